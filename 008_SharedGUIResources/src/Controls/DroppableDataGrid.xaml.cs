@@ -1,0 +1,183 @@
+using SharedGUIResources.Tools;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace SharedGUIResources.Controls
+{
+    public partial class DroppableDataGrid : DataGrid
+    {
+        private DataGridColumn _currentColumn;
+        private readonly Style hiLightStyle;
+        public bool IsDragging { get; set; }
+
+        public DroppableDataGrid() : base()
+        {
+            DragEnter += DroppableDataGrid_DragEnter;
+            DragLeave += DroppableDataGrid_DragLeave;
+            Drop+= DroppableDataGrid_Drop;
+
+            // Throws if no resource with this key is reachable from the application, so the grid
+            // cannot be built without it.
+            hiLightStyle = Application.Current.FindResource("DataGridHeaderHighlight") as Style;
+        }
+
+        protected override void OnDragOver(DragEventArgs e)
+        {
+            base.OnDragOver(e);
+
+            // Auto scroll near the edges
+            // Scroll to right.
+            ScrollViewer sv = UIHelpers.FindVisualParent<ScrollViewer>(this);
+
+            if (sv != null)
+            {
+                // The outer 10% bands on each side trigger a 2-pixel step per DragOver event, so
+                // scrolling speed follows how often WPF raises the event.
+                if (e.GetPosition(sv).X > sv.ActualWidth * 0.9)
+                {
+                    sv.ScrollToHorizontalOffset(sv.HorizontalOffset + 2);
+                }
+
+                if (e.GetPosition(sv).X < sv.ActualWidth * 0.1)
+                {
+                    sv.ScrollToHorizontalOffset(sv.HorizontalOffset - 2);
+                }
+            }
+
+            #region highliting code
+
+            DataGridColumn t_dc = null;
+            int count = 1;
+
+            // A hit on a cell gives its column; only when none is found is a header tried, so
+            // drags over the header row also highlight.
+            var target = UIHelpers.TryFindFromPoint<DataGridCell>(this, e.GetPosition(this));
+
+            if (target != null)
+                t_dc = target.Column;
+            else
+            {
+                var target2 = UIHelpers.TryFindFromPoint<DataGridColumnHeader>(this, e.GetPosition(this));
+                if (target2 != null)
+                    t_dc = target2.Column;
+            }
+
+            // Check to see how many columns we're moving, so we can see what
+            // column we're targeting, rather than the one that we're passing
+            // over...
+            IList selectedItems = e.Data.GetData("Object") as IList;
+
+            // With N dragged items, the hovered column and the N-1 columns to its right are
+            // highlighted. For 3 items over column 2, columns 2, 3 and 4 are marked, clipped at
+            // the last column.
+            if (selectedItems != null)
+                count = selectedItems.Count;
+
+            // Highlight columns accordingly..
+            if (t_dc != null && t_dc != _currentColumn)
+            {
+                bool increment = false;
+
+                Style headerStyle = null;
+
+                // Restores the implicit header style for unmarked columns. If it is not a Style,
+                // null is assigned, falling back to the default look.
+                object result = FindResource(typeof(DataGridColumnHeader));
+                if (result != null && result.GetType() == typeof(Style))
+                {
+                    // the lookup succeeded
+                    headerStyle = (Style)result;
+                }
+
+                _currentColumn = t_dc;
+                for (int i = 0; i < Columns.Count; i++)
+                {
+                    // Change the style for the target column
+                    if (t_dc == Columns[i] || (increment && count > 0))
+                    {
+                        Columns[i].HeaderStyle = hiLightStyle;
+
+                        // Once the target column is found, later columns stay marked until count
+                        // reaches zero; columns before the target are always reset.
+                        increment = true;
+                        count--;
+                    }
+
+                    // Remove the style for non-target columns
+                    else
+                        Columns[i].HeaderStyle = headerStyle;
+                }
+            }
+            #endregion
+        }
+
+
+        private void DroppableDataGrid_Drop(object sender, DragEventArgs e)
+        {
+            EndDrag();
+        }
+
+        /// <summary>
+        /// Clears all highlights and forgets the current column, so the next DragOver restyles even
+        /// over the same column.
+        /// </summary>
+        private void EndDrag()
+        {
+            Style headerStyle = null;
+            object res = FindResource(typeof(DataGridColumnHeader));
+            if (res != null && res.GetType() == typeof(Style))
+            {            
+                // the lookup succeeded
+                headerStyle = (Style)res;
+            }
+
+            IsDragging = false;
+            _currentColumn = null;
+            for (int i = 0; i < Columns.Count; i++)
+            {
+                Columns[i].HeaderStyle = headerStyle;
+            }
+        }
+
+        private void DroppableDataGrid_DragLeave(object sender, DragEventArgs e)
+        {
+            // DragLeave also fires when moving between child elements, immediately followed by
+            // DragEnter. The deferred check ends the drag only if no DragEnter set the flag back
+            // in between.
+            IsDragging = false;
+
+            Dispatcher.BeginInvoke((Action)(() => {
+                if (!IsDragging)
+                {
+                   EndDrag();
+                }
+            }));
+        }
+
+        private void DroppableDataGrid_DragEnter(object sender, DragEventArgs e)
+        {
+            IsDragging = true;
+        }
+
+       
+
+        /// <summary>
+        /// Cancels a pending edit on the selected item when it supports IEditableObject.
+        /// </summary>
+        private void DragableDataGrid_Unloaded(object sender, RoutedEventArgs e)
+        {
+            IEditableObject editable = SelectedItem as IEditableObject;
+            if (editable != null)
+            {
+                editable.CancelEdit();
+            }
+        }
+
+       
+    }
+}
