@@ -24,7 +24,7 @@ namespace Obtanix.Common.CsvReader
 	///		}
     /// </code>
 	/// </summary>
-	public class CsvReader
+	public class CsvReader : ICsvReader
 	{
 		public char FieldSeparatorCharacter = ',';
 		public char QuoteCharacter = '\"';

@@ -9,6 +9,7 @@ using Obtanix.Common.CsvReader;
 using System.Threading;
 using Obtanix.Grouper.PluginLoader;
 using System.Globalization;
+using SortKey = Obtanix.Grouper.RdfMapping.SortKey;
 
 namespace Obtanix.Grouper.Batch
 {

@@ -1483,7 +1483,7 @@ namespace Obtanix.Grouper.Batch
             // out\result_sort.csv.
             inputFileSort = Path.Combine(outputPath, outputRoot) + "_sort.csv";
 
-            // The sort reports success by returning 0.
+            // The sort reports success by returning true.
             bool ret = sort.Sort(
                 inputFile,
                 inputFileSort,
@@ -1494,7 +1494,7 @@ namespace Obtanix.Grouper.Batch
                 progressHandler,
                 cancellor,
                 _stripSortFileHeader == true ? true : (inputFileHeader && outputFileHeaders == false) ? false : false
-                ) == 0;
+                );
 
             MaxRamSort = sort.MaxRamSort;
             MaxRamMerge = sort.MaxRamMerge;
@@ -1918,7 +1918,7 @@ namespace Obtanix.Grouper.Batch
             {
                 // The mapping is built for every plugin in the list, but the modes are resolved
                 // for the first one only.
-                RdfMapping m = new RdfMapping(plist.Select(t => t.Name), pm_data);
+                RdfMapping.RdfMapping m = new RdfMapping.RdfMapping(plist.Select(t => t.Name), pm_data);
                 pluginSchemas = m.ResolveModes(plist[0].Name);
                 if (pluginSchemas != null)
                     ret = true;

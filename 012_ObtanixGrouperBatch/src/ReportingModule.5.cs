@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Text;
-using Obtanix.Grouper.RdfMappings;
+using Obtanix.Grouper.RdfMapping;
 using Obtanix.Grouper.PluginLoader;
 using Newtonsoft.Json;
 using System.Linq;
@@ -11,7 +11,6 @@ namespace Obtanix.Grouper.Batch
 {
     internal partial class ReportingModule
     {
-        private List<StreamWriter> files = new List<StreamWriter>();
 
         /// <summary>
         /// Adds one payload to the per-key totals of every counter in the section, creating a zero

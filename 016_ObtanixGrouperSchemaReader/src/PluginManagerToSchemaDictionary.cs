@@ -11,7 +11,7 @@ namespace Obtanix.Grouper.SchemaReader
         /// Returns one schema per loaded plugin whose protocol format is exactly "JSON"; other
         /// plugins are skipped, and an empty dictionary comes back when none qualify.
         /// </summary>
-        public static Dictionary<string, Schema> ReadSpellEpisodeSchema(PluginManager manager)
+        public static Dictionary<string, Schema> ReadSpellEpisodeSchema(this PluginManager manager)
         {
             if (manager == null)
             {
