@@ -180,7 +180,8 @@ namespace Obtanix.Grouper.Batch
                     }
                     else
                     {
-                        if (sb.Length > 0)
+                        // As for the multi-field cells, an empty first value still opens a column.
+                        if (sb.Length > 0 || rf != mr.fields[0])
                             sb.Append(",");
 
                         if (rf.placeholder)
