@@ -46,7 +46,7 @@ namespace SharedGUIResources.Controllers
         /// <param name="plugins"></param>
         /// <param name="mappings"></param>
         /// <param name="schema"></param>
-        void SetDatabase(PluginManager plugins, RdfMapping mappings, Dictionary<string, Schema> schema, IProcessesManager processesManager);
+        void SetDatabase(PluginManager plugins, RdfMapping mappings, Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> schema, IProcessesManager processesManager);
 
         /// <summary>
         /// Switch to the given process and optionally, sub-process argument

@@ -132,7 +132,7 @@ namespace SharedGUIResources.Tools
                 return;
             }
 
-            if (oldValue == newValue)
+            if (Equals(oldValue, newValue))
             {
                 return;
             }   

@@ -140,7 +140,7 @@ namespace SharedGUIResources.Viewmodels
         {
             if (this._totalRecords + this._offset <= this._pageSize)
             {
-                CurrentPage = 0;
+                CurrentPage = 1;
             }
 
             // Pulls a current page that lies beyond the last page back to the last page, for
