@@ -43,7 +43,7 @@ namespace BatchGUI
         /// <param name="database">Currently loading database.</param>
         /// <param name="schema">Schema file name.</param>
         /// <param name="processesManager">Processes manager</param>
-        public Batch(BatchSessionVM savedSession, RdfMapping mapping, PluginManager database, Dictionary<string, Schema> schema, IProcessesManager processesManager)
+        public Batch(BatchSessionVM savedSession, RdfMapping mapping, PluginManager database, Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> schema, IProcessesManager processesManager)
         {
             //Create the model to hold all our data.
             _model = new BatchVM(){Session = savedSession};

@@ -59,7 +59,7 @@ namespace GUIShell
         private readonly ProcessController _controller;
         private readonly UpdateService _updateService;
         private PluginManager _manager;
-        private Dictionary<string, Schema> _schemas;
+        private Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> _schemas;
 
         public bool Testing { get; set; }
 

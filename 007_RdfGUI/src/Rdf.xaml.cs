@@ -19,6 +19,7 @@ using SharedGUIResources.Viewmodels;
 using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.RdfMapping;
 using Obtanix.Grouper.SchemaReader;
+using Schema = Obtanix.Grouper.SchemaReader.Schema;
 
 namespace RdfGUI
 {

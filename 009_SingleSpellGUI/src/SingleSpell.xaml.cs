@@ -15,6 +15,7 @@ using Obtanix.Grouper.Descriptions;
 using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.RdfMapping;
 using Obtanix.Grouper.SchemaReader;
+using Schema = Obtanix.Grouper.SchemaReader.Schema;
 
 using SingleSpellGUI.Controllers;
 using SingleSpellGUI.Viewmodels;

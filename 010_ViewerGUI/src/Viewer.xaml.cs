@@ -7,7 +7,7 @@ using ViewerGUI.Controller;
 using ViewerGUI.Viewmodels;
 using SharedGUIResources.Controllers;
 using SharedGUIResources.Resources.Localisation;
-using SharedGUIResources.Tools.InputDataFileViewer;
+using static SharedGUIResources.Tools.InputDataFileViewer;
 using SharedGUIResources.Viewmodels;
 using System.Windows;
 using System.Windows.Controls;
@@ -425,7 +425,7 @@ namespace ViewerGUI
         /// </summary>
         private void btn_nav_back(object sender, RoutedEventArgs e)
         {
-            _controller.Navigate(PageNavigationOperation.Back);
+            _controller.Navigate(PageNavigationOperation.Previous);
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace ViewerGUI
         /// </summary>
         private void btn_nav_next(object sender, RoutedEventArgs e)
         {
-            _controller.Navigate(PageNavigationOperation.Forward);
+            _controller.Navigate(PageNavigationOperation.Next);
         }
 
         /// <summary>
@@ -464,11 +464,11 @@ namespace ViewerGUI
         /// </summary>
         private void UIElement_OnKeyDown(object sender, KeyEventArgs e)
         {
-            // Enter and losing focus both trigger Go. Pressing Enter and then tabbing away
+            // Enter and losing focus both trigger Seek. Pressing Enter and then tabbing away
             // navigates twice.
             if (e.Key == Key.Return)
             {
-                _controller.Navigate(PageNavigationOperation.Go);
+                _controller.Navigate(PageNavigationOperation.Seek);
             }
         }
 
@@ -477,7 +477,7 @@ namespace ViewerGUI
         /// </summary>
         private void UIElement_OnLostFocus(object sender, RoutedEventArgs e)
         {
-            _controller.Navigate(PageNavigationOperation.Go);
+            _controller.Navigate(PageNavigationOperation.Seek);
         }
 
         /// <summary>

@@ -519,18 +519,19 @@ static void group_payload(const char *payload, Buf *out)
     "{\"Name\":\"Diagnosis\",\"Type\":\"stringarray\",\"required\":true,\"requiredLimit\":1}," \
     "{\"Name\":\"Procedure\",\"Type\":\"stringarray\"}"
 
+/* SpellId has a default: the single-spell tool (009) shows no spell input but "Id" and sends the others with their default. */
 static const char *schema_json =
     "{\"SchemaHeader\":{\"Format\":\"SpellEpisode\",\"Name\":\"" PLUGIN_NAME "\"},"
     "\"SpellEpisode\":{\"Modes\":["
     "{\"Name\":\"SPELL\",\"Description\":\"Stand-in: rows with the same spell key form one spell\","
     "\"MaxEpisodes\":20,\"HideSpellOutput\":false,"
-    "\"InputSpellFields\":[{\"Name\":\"SpellId\",\"Type\":\"string\",\"required\":true}],"
+    "\"InputSpellFields\":[{\"Name\":\"SpellId\",\"Type\":\"string\",\"required\":true,\"default\":\"1\"}],"
     "\"InputEpisodeFields\":[{\"Name\":\"EpisodeNo\",\"Type\":\"int\",\"required\":true,\"default\":\"1\",\"incrementOnCopy\":\"1\"},"
     EPISODE_INPUTS_COMMON "],"
     SPELL_OUTPUTS "," EPISODE_OUTPUTS "},"
     "{\"Name\":\"EPISODE\",\"Description\":\"Stand-in: each row is a spell of one episode\","
     "\"MaxEpisodes\":1,\"HideSpellOutput\":false,"
-    "\"InputSpellFields\":[{\"Name\":\"SpellId\",\"Type\":\"string\",\"required\":true}],"
+    "\"InputSpellFields\":[{\"Name\":\"SpellId\",\"Type\":\"string\",\"required\":true,\"default\":\"1\"}],"
     "\"InputEpisodeFields\":[" EPISODE_INPUTS_COMMON "],"
     SPELL_OUTPUTS "," EPISODE_OUTPUTS "}"
     "]}}";

@@ -56,7 +56,7 @@ namespace BatchGUI.Controllers
         /// <summary>
         /// The sql schema mapping
         /// </summary>
-        private readonly Dictionary<string, Schema> _pluginSchema;
+        private readonly Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> _pluginSchema;
         /// <summary>
         /// The process controller
         /// </summary>
@@ -82,7 +82,7 @@ namespace BatchGUI.Controllers
         /// <param name="database">The plugin manger</param>
         /// <param name="pluginSchema">The sql schemas</param>
         /// <param name="processesManager">The process manager</param>
-        public BatchController(BatchVM model, RdfMapping mappings, PluginManager database,Dictionary<string,Schema> pluginSchema, IProcessesManager processesManager)
+        public BatchController(BatchVM model, RdfMapping mappings, PluginManager database,Dictionary<string,Obtanix.Grouper.SchemaReader.Schema> pluginSchema, IProcessesManager processesManager)
         {
             _model = model;
             _database = database;
@@ -289,7 +289,7 @@ namespace BatchGUI.Controllers
 
             // The state is set on the calling thread before the task is queued. A second start
             // that arrives before the task runs already sees IsProcessing and is refused.
-            _model.Session.Flag = BaseProcessVM.ProcessFlag.Processing;
+            _model.Session.Flag = BaseProcessVM.ProcessFlag.Running;
             _model.Session.BatchProcess.IsComplete = false;
             _model.Session.BatchProcess.IsProcessing = true;
             //Start batching
@@ -335,20 +335,20 @@ namespace BatchGUI.Controllers
 
                     if (result)
                     {
-                        _model.Session.Flag = BaseProcessVM.ProcessFlag.ProcessedSuccess;
+                        _model.Session.Flag = BaseProcessVM.ProcessFlag.Complete;
                         _model.Session.BatchProcess.Description = "Complete";
                         _model.Session.BatchProcess.Percentage = 100;
-                        _model.Session.BatchProcess.Log.Add(Log.GenerateLogString("Grouping completed"));
+                        Application.Current.Dispatcher.Invoke(() => { _model.Session.BatchProcess.Log.Add(Log.GenerateLogString("Grouping completed")); });
                     }
                     else
                     {
-                        _model.Session.Flag = BaseProcessVM.ProcessFlag.ProcessedFailed;
+                        _model.Session.Flag = BaseProcessVM.ProcessFlag.Error;
                         _model.Session.BatchProcess.Description = "Failed";
                         _model.Session.BatchProcess.Percentage = 0;
                         // Failure is shown as the whole run in error: 0 percent done, 100 in
                         // error.
                         _model.Session.BatchProcess.ErrorRatio = 100;
-                        _model.Session.BatchProcess.Log.Add(Log.GenerateLogString("Grouping failed"));
+                        Application.Current.Dispatcher.Invoke(() => { _model.Session.BatchProcess.Log.Add(Log.GenerateLogString("Grouping failed")); });
                     }
                 }
                 finally
@@ -370,7 +370,7 @@ namespace BatchGUI.Controllers
             // unused source and leave the job running.
             _model.Session.CancellationSource.Cancel();
             _model.Session.CancellationSource = new CancellationTokenSource();
-            _model.Session.BatchProcess.Log.Add(Log.GenerateLogString(Strings.Batch_Messages_UserCanceled));
+            _model.Session.BatchProcess?.Log.Add(Log.GenerateLogString(Strings.Batch_Messages_UserCanceled));
         }
 
         /// <summary>

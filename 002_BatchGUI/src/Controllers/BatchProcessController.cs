@@ -26,7 +26,7 @@ namespace BatchGUI.Controllers
         private int _batchCount;
         private PluginManager _pluginManager;
         private RdfMapping _mapping;
-        private Dictionary<string, Schema> _schema;
+        private Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> _schema;
         private IProcessesManager _processesManager;
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace BatchGUI.Controllers
         /// Stores the shared dependencies passed to every page built by SwitchTo, so this must run
         /// before the first switch.
         /// </summary>
-        public void SetDatabase(PluginManager plugins, RdfMapping mapping, Dictionary<string, Schema> schema, IProcessesManager processesManager)
+        public void SetDatabase(PluginManager plugins, RdfMapping mapping, Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> schema, IProcessesManager processesManager)
         {
             _schema = schema;
             _pluginManager = plugins;

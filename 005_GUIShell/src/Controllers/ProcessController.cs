@@ -53,7 +53,7 @@ namespace GUIShell.Controllers {
         /// Every controller gets the same plugin manager, mapping and schemas plus this manager.
         /// Until this has run, creating, opening and file queries return null.
         /// </summary>
-        public void SetDatabases(PluginManager manager, RdfMapping mapping, Dictionary<string, Schema> schemas) {
+        public void SetDatabases(PluginManager manager, RdfMapping mapping, Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> schemas) {
             foreach (var controller in _controllers) {
                 controller.Value.SetDatabase(manager, mapping, schemas, this);
             }

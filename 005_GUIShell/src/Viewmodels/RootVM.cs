@@ -133,7 +133,7 @@ namespace GUIShell.Viewmodels
 
         /// <summary>
         /// Computed on every read and never raised through PropertyChanged, so a binding must query
-        /// it again to see a change. Only a batch in PROCESSING blocks closing. Single and
+        /// it again to see a change. Only a batch in Running blocks closing. Single and
         /// reference-data sessions block only while they hold unsaved changes, and viewers are
         /// never checked. Empty lists give true.
         /// </summary>
@@ -143,7 +143,7 @@ namespace GUIShell.Viewmodels
             {
                 foreach (BaseProcessVM p in BatchProcess)
                 {
-                    if (p.Flag == BaseProcessVM.ProcessFlag.PROCESSING)
+                    if (p.Flag == BaseProcessVM.ProcessFlag.Running)
                         return false;
                 }
                 foreach (var p in SingleProcess)

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.RdfMapping;
 using Obtanix.Grouper.SchemaReader;
+using Schema = Obtanix.Grouper.SchemaReader.Schema;
 using SharedGUIResources.Controllers;
 using SharedGUIResources.Resources.Localisation;
 using SharedGUIResources.Tools;

@@ -12,6 +12,7 @@ using static Obtanix.Grouper.PluginLoader.PluginManager;
 using System.Collections.ObjectModel;
 using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.SchemaReader;
+using Schema = Obtanix.Grouper.SchemaReader.Schema;
 using Obtanix.Grouper.RdfMapping;
 using RdfGUI.Properties;
 

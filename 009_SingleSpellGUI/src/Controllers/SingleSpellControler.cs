@@ -25,6 +25,7 @@ using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.RdfMapping;
 using Obtanix.Grouper.SchemaReader;
 using Obtanix.Grouper.SchemaReader.Models;
+using Schema = Obtanix.Grouper.SchemaReader.Schema;
 using SingleSpellGUI.Properties;
 
 namespace SingleSpellGUI.Controllers
@@ -707,7 +708,7 @@ namespace SingleSpellGUI.Controllers
                     _model.Session.CurrentRdfFields = rdfFields;
                     _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0}: {1}", Strings.Log_ChangedRdf, _model.Session.CurrentRdf.FilePath)));
                     string plugin, algorithm;
-                    if (_mapping.DetermineBestAlgorithm(_model.Session.CurrentRdfFields.Select(t => t.FieldName).ToList(), out plugin, out algorithm, includeNotFullMatches: true))
+                    if (_mapping.DetermineBestAlgorithm(_model.Session.CurrentRdfFields.Select(t => t.FieldName).ToList(), out plugin, out algorithm, exactMatch: false))
                     {
                         _model.Session.CurrentDatabase =
                             _model.Databases.FirstOrDefault(t => t.Plugin == plugin && t.Algorithm == algorithm);

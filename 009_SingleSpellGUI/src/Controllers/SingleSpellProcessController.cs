@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Controls;
 using SharedGUIResources.Controllers;
-using SharedGUIResources.Resources;
+using Localisation = SharedGUIResources.Resources.Localisation;
 using SharedGUIResources.Viewmodels;
 using SingleSpellGUI.Viewmodels;
 using Obtanix.Grouper.AutoComplete;
@@ -12,6 +12,7 @@ using Obtanix.Grouper.Descriptions;
 using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.RdfMapping;
 using Obtanix.Grouper.SchemaReader;
+using Schema = Obtanix.Grouper.SchemaReader.Schema;
 
 namespace SingleSpellGUI.Controllers
 {

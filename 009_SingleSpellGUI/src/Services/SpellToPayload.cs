@@ -24,6 +24,11 @@ namespace SingleSpellGUI.Services
                 AddField(field, array, root.Spell);
             }
 
+            foreach (var val in array)
+            {
+                root.Spell.Add(val.Key, val.Value);
+            }
+
             foreach (var episode in inputEpisodes)
             {
                 JObject node = new JObject();

@@ -21,7 +21,7 @@ namespace SingleSpellGUI.Viewmodels {
         int    _index                     = -1;
         Format _format                    = Format.None;
         string _arrayFormat               = "{0} {1}";
-        Obtanix.Grouper.SchemaReader.Models.FieldOwner _section = null;
+        Obtanix.Grouper.SchemaReader.Models.FieldOwner? _section = null;
 
         /// <summary>
         /// Format tells the view how to present Value. None leaves the text as it is.
@@ -37,8 +37,7 @@ namespace SingleSpellGUI.Viewmodels {
         /// <summary>
         /// Copies every field except the name override and the value format, so a copy shows
         /// FriendlyName from the schema or field name and has Format.None until those are set
-        /// again. The FieldOwner reference is shared between the original and the copy, not
-        /// duplicated.
+        /// again.
         /// </summary>
         public SingleSpellFieldVM(SingleSpellFieldVM copy) {
             _pluginFieldName  = copy._pluginFieldName;
@@ -207,7 +206,7 @@ namespace SingleSpellGUI.Viewmodels {
         /// <summary>
         /// The schema owner that groups this field into a section of the screen.
         /// </summary>
-        public Obtanix.Grouper.SchemaReader.Models.FieldOwner Section {
+        public Obtanix.Grouper.SchemaReader.Models.FieldOwner? Section {
             get {
                 return _section;
             }

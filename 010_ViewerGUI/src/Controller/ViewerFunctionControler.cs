@@ -8,7 +8,7 @@ using ViewerGUI.Viewmodels;
 using ViewerGUI.Properties;
 using System.Collections.Generic;
 using SharedGUIResources.Resources.Localisation;
-using SharedGUIResources.Viewmodels.Pagination;
+using static SharedGUIResources.Viewmodels.Pagination;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Collections.Specialized;

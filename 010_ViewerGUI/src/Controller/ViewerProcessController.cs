@@ -135,7 +135,7 @@ namespace ViewerGUI.Controller
         /// <summary>
         /// Only the plugins and the process manager are kept; mapping and schema are not used here.
         /// </summary>
-        public void SetDatabase(PluginManager plugins, RdfMapping mapping, Dictionary<string, Schema> schema, IProcessesManager processesManager)
+        public void SetDatabase(PluginManager plugins, RdfMapping mapping, Dictionary<string, Obtanix.Grouper.SchemaReader.Schema> schema, IProcessesManager processesManager)
         {
             _plugins = plugins;
             _processesManager = processesManager;

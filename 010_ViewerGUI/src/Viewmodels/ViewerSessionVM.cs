@@ -1,5 +1,5 @@
 using SharedGUIResources.Resources.Localisation;
-using SharedGUIResources.Tools.InputDataFileViewer;
+using static SharedGUIResources.Tools.InputDataFileViewer;
 using SharedGUIResources.Viewmodels;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
