@@ -480,10 +480,10 @@ namespace BatchGUI.Controllers
                 _model.Session.CurrentRdf = null;
                 //There was an issue, either file not found or corrupt/incorrect format
                 _model.Session.BatchProcess?.Log.Add(
-                    Log.GenerateLogString(string.Format("{0}: {1}", Strings.Log_FailedLoadRdf, newRdf.FilePath)));
+                    Log.GenerateLogString(string.Format(Strings.Log_FailedLoadRdf, newRdf.FilePath)));
                 // BatchProcess is null until the first start, and then this box is the only notice
                 // of the failure.
-                MessageBox.Show(string.Format("{0}: {1}", Strings.Log_FailedLoadRdf, newRdf.FilePath),"Warning",MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(string.Format(Strings.Log_FailedLoadRdf, newRdf.FilePath),"Warning",MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             //Raise event for UI change

@@ -198,7 +198,7 @@ namespace RdfGUI.Controller
 
             if (RdfWriter.SaveRDFDefinition(fileName, _model.Session.RdfFieldMapping))
             {
-                _model.Session.Log.Add(Log.GenerateLogString(string.Format("{0}: {1}", Strings.Log_Saved, fileName)));
+                _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_Saved, fileName)));
 
                 // Saving under a new name changes CurrentRdf. The session handler then runs
                 // RdfChanged, which reloads the mapping from the file just written.
@@ -506,7 +506,7 @@ namespace RdfGUI.Controller
 
             if (RdfReader.LoadRDFDefinition(_model.Session.CurrentRdf.FilePath, out List<RdfFieldDefinition> definitions))
             {
-                _model.Session.Log.Add(Log.GenerateLogString(string.Format("{0}: {1}", Strings.Log_ChangedRdf, value.FilePath)));
+                _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedRdf, value.FilePath)));
                 definitions.ForEach(t => _model.Session.RdfFieldMapping.Add(t));
 
                 // Setting CurrentDatabase runs DatabaseChanged through the session handler. If no
@@ -529,7 +529,7 @@ namespace RdfGUI.Controller
             }
             else
             {
-                _model.Session.Log.Add(Log.GenerateLogString(Strings.Log_FailedLoadRdf));
+                _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_FailedLoadRdf, value.FilePath)));
             }
         }
 
@@ -605,7 +605,7 @@ namespace RdfGUI.Controller
                 }
             }
 
-            _model.Session.Log.Add(Log.GenerateLogString(string.Format("{0}: {1}", Strings.Log_ChangedDatabase, db.FullDescription)));
+            _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedDatabase, db.FullDescription)));
             // The rebuild above produced add and remove records. Clearing them stops undo from
             // stepping back into another algorithm's field set.
             _undoHistory.Clear();
@@ -620,7 +620,7 @@ namespace RdfGUI.Controller
                 {
                     _model.SampleLines.Clear();
                     results.ForEach(t => _model.SampleLines.Add(t));
-                    _model.Session.Log.Add(Log.GenerateLogString(string.Format("{0}: {1}", Strings.Log_ChangedDatafile, value.FilePath)));
+                    _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedDatafile, value.FilePath)));
                 }
                 else
                 {

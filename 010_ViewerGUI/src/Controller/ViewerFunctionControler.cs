@@ -183,7 +183,7 @@ namespace ViewerGUI.Controller
                 _model.Session.RdfFieldMapping.Clear();
                 fields.ForEach(t => _model.Session.RdfFieldMapping.Add(t));
             }
-            _model.Session.Log.Add(Log.GenerateLogString(Strings.Log_ChangedRdf));
+            _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedRdf, value.FilePath)));
             if (UiChanged != null) { UiChanged(this); }
         }
 
@@ -207,7 +207,7 @@ namespace ViewerGUI.Controller
             // Lines are cleared before the null check, so deselecting a file leaves an empty grid.
             _model.SampleLines.Clear();
             if (value == null) { return; }
-            _model.Session.Log.Add(Log.GenerateLogString($"{Strings.Log_ChangedDatafile} {value.FilePath}"));
+            _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedDatafile, value.FilePath)));
 	        // Exceptions from SetFile are swallowed. The header setup and the page load below
 	        // still run.
 	        try
@@ -367,8 +367,9 @@ namespace ViewerGUI.Controller
 		    foreach (var item in _model.Session.RdfFieldMapping)
 		    {
 			    // FieldNumber is 1-based, so field 1 reads Columns[0]. Fields past the end of the
-			    // line are skipped: on a 5-column line, field 6 gives 5 >= 5 and is skipped.
-			    if (item.FieldNumber - 1 >= line.Columns.Length)
+			    // line are skipped: on a 5-column line, field 6 gives 5 >= 5 and is skipped. So are
+			    // unmapped fields (a blank column reads as -1).
+			    if (item.FieldNumber - 1 >= line.Columns.Length || item.FieldNumber < 1)
 			    {
 				    continue;
 			    }
