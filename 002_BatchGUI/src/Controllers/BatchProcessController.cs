@@ -102,6 +102,7 @@ namespace BatchGUI.Controllers
         /// <returns></returns>
         public bool CloseAll()
         {
+            foreach (var tmp in _model.OfType<BatchSessionVM>()) tmp.CancellationSource?.Cancel();
             _model.Clear();
             // The count resets with the list, so the next session is named 1.
             _batchCount = 0;

@@ -131,7 +131,7 @@ namespace SharedGUIResources.Controls
                 {
                     row = firstRow;
                     SelectedItems.Clear();
-                    SelectedItems.Add(row);
+                    SelectedItems.Add(row.Item);
                 }
 
                 // An upward drag with IntelligenceDrag carries only the single row under the

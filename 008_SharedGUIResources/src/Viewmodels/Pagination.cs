@@ -22,9 +22,9 @@ namespace SharedGUIResources.Viewmodels
         };
 
         /// <summary>
-        /// This is the zero-based index, so the initial 1 makes CurrentPage read 2 until it is set.
+        /// This is the zero-based index, so CurrentPage starts at 1.
         /// </summary>
-        private int _pageIndex = 1;
+        private int _pageIndex = 0;
         private int _pageSize = 18;
         private int _totalRecords = 0;
         private int _totalPages = 0;

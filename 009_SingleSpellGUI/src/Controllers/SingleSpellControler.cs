@@ -221,6 +221,11 @@ namespace SingleSpellGUI.Controllers
         {
             SingleEpisodeVM previousEpisode = null;
 
+            if (_model.Session.CurrentEpisode == null)
+            {
+                return;
+            }
+
             _undoHistory.StartTransaction();
 
             if (_model.Session.CurrentEpisode.EpisodeOrder > 1)
@@ -931,7 +936,7 @@ namespace SingleSpellGUI.Controllers
                     newField.PropertyChanged += DescriptionPropertyChanged;
                     newField.PropertyChanged += InputOnPropertyChanged;
                     newField.PropertyValueChanged += Input_PropertyValueChanged;
-                    for (int i = 0; i < _model.Session.CurrentEpisode.InputFields.Count; i++)
+                    for (int i = 0; i < episode.InputFields.Count; i++)
                     {
                         if (episode.InputFields[i].Index == max && episode.InputFields[i].FieldName == field.FieldName)
                         {
@@ -1028,7 +1033,7 @@ namespace SingleSpellGUI.Controllers
                 {
                     if (_mapping.IsFieldSortable(_model.Session.CurrentDatabase.Plugin, _model.Session.CurrentDatabase.Algorithm, field.RdfName, true))
                     {
-                        spellFirstEpisodeValues[field.RdfName] = field.Value;
+                        spellFirstEpisodeValues[field.RdfName] = field.Value.Trim();
                     }
                 }
             }
@@ -1705,9 +1710,9 @@ namespace SingleSpellGUI.Controllers
                 {
                     subProcess.IsSelected = false;
                     _model.Session.SubProcesses.Remove(subProcess);
-                    // CurrentEpisodeIndex is 1-based, so clamping to Count keeps it on the last
-                    // remaining episode.
-                    _model.Session.CurrentEpisodeIndex = Math.Min(_model.Session.CurrentEpisodeIndex, _model.Session.SubProcesses.Count);
+                    // CurrentEpisodeIndex is 1-based. Deleting an earlier episode moves the current
+                    // one down a place, and clamping to Count keeps it on the last remaining episode.
+                    _model.Session.CurrentEpisodeIndex = Math.Min(((SingleEpisodeVM) subProcess).EpisodeOrder < _model.Session.CurrentEpisodeIndex ? _model.Session.CurrentEpisodeIndex - 1 : _model.Session.CurrentEpisodeIndex, _model.Session.SubProcesses.Count);
                     //Re-order the episodes
                     for (var i = ((SingleEpisodeVM) subProcess).EpisodeOrder - 1;
                         i < _model.Session.SubProcesses.Count;

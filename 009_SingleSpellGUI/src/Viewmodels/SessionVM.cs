@@ -312,9 +312,9 @@ namespace SingleSpellGUI.Viewmodels
             }
             set
             {
-                // Only EpisodeOrder is announced here, although Name also changes with this value.
                 _epiOrder = value;
                 NotifyChanged("EpisodeOrder");
+                NotifyChanged("Name");
             }
         }
 

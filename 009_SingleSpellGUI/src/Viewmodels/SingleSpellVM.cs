@@ -35,15 +35,15 @@ namespace SingleSpellGUI.Viewmodels {
         public SingleSpellFieldVM() { }
 
         /// <summary>
-        /// Copies every field except the name override and the value format, so a copy shows
-        /// FriendlyName from the schema or field name and has Format.None until those are set
-        /// again.
+        /// Copies every field.
         /// </summary>
         public SingleSpellFieldVM(SingleSpellFieldVM copy) {
             _pluginFieldName  = copy._pluginFieldName;
             _rdfName          = copy._rdfName;
+            _ssNameOverride   = copy._ssNameOverride;
             _value            = copy._value;
             _arrayFormat      = copy._arrayFormat;
+            _format           = copy._format;
             _index            = copy._index;
             _description      = copy._description;
             _errorMessage     = copy._errorMessage;

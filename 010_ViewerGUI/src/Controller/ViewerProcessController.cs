@@ -63,7 +63,7 @@ namespace ViewerGUI.Controller
             // The counter is pre-incremented, so the first tab is numbered 1.
             var session = new ViewerSessionVM
             {
-                Name = $"{Strings.Viewer_Process} {++_batchCount}"
+                Name = $"{Strings.Viewer_Process_Name} {++_batchCount}"
             };
 
             _model.Add(session);
@@ -83,7 +83,7 @@ namespace ViewerGUI.Controller
 	    {
             var session = new ViewerSessionVM
             {
-                Name = $"{Strings.Viewer_Process} {++_batchCount}"
+                Name = $"{Strings.Viewer_Process_Name} {++_batchCount}"
             };
             session.CurrentDataFile = new FileVM(filePath);
             if (Settings.Default.Input_History == null) { Settings.Default.Input_History = new StringCollection(); }
