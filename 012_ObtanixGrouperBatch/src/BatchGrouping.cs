@@ -480,7 +480,7 @@ namespace Obtanix.Grouper.Batch
                         // Writes the cleaned field values, not the raw line, followed by the
                         // original row number. The merge therefore reads cleaned data, and the
                         // final output holds cleaned values.
-                        sw.WriteLine("{0},{1}", String.Join(",", r.cleanedData), r.row);
+                        sw.WriteLine("{0},{1}", String.Join(",", r.cleanedData.Select(v => v.Contains(",") || v.Contains("\"") ? "\"" + v.Replace("\"", "\"\"") + "\"" : v)), r.row);
                     }
 
                 }
@@ -491,24 +491,21 @@ namespace Obtanix.Grouper.Batch
 
         /// <summary>
         /// Reads a chunk line and drops its last field, which is the original row number added by
-        /// WritePayload. The key fields come from the re-cleaned values, and row stays null-derived
-        /// 0, so merge tie-breaks use 0 for every item.
+        /// WritePayload. The key fields come from the values as Split cleaned them, and row stays
+        /// null-derived 0, so merge tie-breaks use 0 for every item.
         /// </summary>
         Sorting GetNextMergeItem(StreamReader sr)
         {
             Sorting rtn = null;
-            rtn = GetNextSortItem(sr);
+            rtn = GetNextSortItem(sr, false);
             if(rtn != null)
             {
-                string[] data = CsvReader.SplitText(rtn.data, ',', '"', true).ToArray();
-                String[] newdata = new String[data.Length - 1];
-                Array.Copy(data, newdata, data.Length - 1);
-                rtn.data = String.Join(",", newdata);
+                rtn.data = rtn.data.Substring(0, rtn.data.LastIndexOf(','));
             }
             return rtn;
         }
 
-        Sorting GetNextSortItem(StreamReader sr)
+        Sorting GetNextSortItem(StreamReader sr, bool clean = true)
         {
             Sorting rtn = null;
             string rawData = sr.ReadLine();
@@ -522,7 +519,7 @@ namespace Obtanix.Grouper.Batch
 
                     // Cleans the split values in place, so sort keys are built from cleaned
                     // values. The raw line is kept separately in data.
-                    _rdf.CleanLine(data);
+                    if (clean) _rdf.CleanLine(data);
 
                     rtn.fields = new List<SortItem>();
 

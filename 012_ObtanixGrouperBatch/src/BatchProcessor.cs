@@ -1063,7 +1063,9 @@ namespace Obtanix.Grouper.Batch
                 }
             }
 
-            sb.Append(",\"Episodes\":[");
+            if (spellOutputCount > 0)
+                sb.Append(",");
+            sb.Append("\"Episodes\":[");
 
             for (int i = 0; i < p.payloads.Count; i++)
             {

@@ -146,11 +146,9 @@ namespace Obtanix.Grouper.Batch
             {
                 var prow = pay.payloads[payk];
                 // The column index is taken as 1-based, so index n reads prow[n - 1]; index 0 or
-                // below gives "not found".
+                // below, or beyond the row, gives "not found".
                 var index = rdf.GetColumnFromName(f.name);
-                // The upper check is strict, so the last column (index equal to prow.Length) is
-                // also reported as "not found".
-                if (index > 0 && index < prow.Length)
+                if (index > 0 && index <= prow.Length)
                 {
                     value = prow[index - 1];
                 }

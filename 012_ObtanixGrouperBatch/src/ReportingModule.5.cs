@@ -87,14 +87,20 @@ namespace Obtanix.Grouper.Batch
         /// </summary>
         private void ReportPayloadFields(RecordDefinition rdf, ReportFile mr, StringBuilder sb, Payload pay,int payk, dynamic dResults, StreamWriter mf, int Iteration, String Iterator, dynamic djson)
         {
+            // Set once a field has been written, so every later field opens its column with a
+            // comma even when all before it were empty.
+            bool written = false;
             foreach (ReportField rf in mr.fields)
             {
+                if (rf.hidden) continue;
                 if (!String.IsNullOrEmpty(rf.source) && rf.source == "rdfconditional" && rdf.GetColumnFromName(rf.name) > 0)
                 {   // Column is loaded from the INR necessary to calculate it
 
                 }
                 else {
                     String val = this.GetReportPayloadField(rdf, rf, pay, payk, dResults, Iteration, Iterator, djson);
+                    bool lead = sb.Length > 0 || written;
+                    written = true;
 
                     if (rf.maxFields > 0)
                     {// This is a multi field output which must be a fixed length regardless of the number of values in the CSV field - old practice compatibility
@@ -121,7 +127,7 @@ namespace Obtanix.Grouper.Batch
                                             // The comma goes before each value, not after it, so a
                                             // field that opens the line adds no leading comma; i >
                                             // 0 covers an empty first value.
-                                            if (sb.Length > 0 || i > 0)
+                                            if (lead || i > 0)
                                                 sb.Append(",");
                                             if (rf.placeholder)
                                                 sb.Append(rf.value);
@@ -140,7 +146,7 @@ namespace Obtanix.Grouper.Batch
                                 {
                                     if (i < rf.maxFields)
                                     {
-                                        if (sb.Length > 0 || i > 0)
+                                        if (lead || i > 0)
                                             sb.Append(",");
 
                                         if (rf.placeholder)
@@ -164,7 +170,7 @@ namespace Obtanix.Grouper.Batch
                             // cells, and values past maxFields are dropped.
                             for (; i < rf.maxFields; i++)
                             {
-                                if (sb.Length > 0 || i > 0)
+                                if (lead || i > 0)
                                     sb.Append(",");
                                 if (i < saVals.Length)
                                 {
@@ -180,8 +186,7 @@ namespace Obtanix.Grouper.Batch
                     }
                     else
                     {
-                        // As for the multi-field cells, an empty first value still opens a column.
-                        if (sb.Length > 0 || rf != mr.fields[0])
+                        if (lead)
                             sb.Append(",");
 
                         if (rf.placeholder)

@@ -364,9 +364,8 @@ namespace Obtanix.Grouper.Batch
                                     // pad out new headers with Client Data
                                     int Len = pay.payloads[0].Length;
                                     bool First = true;
-                                    // A separator is only added between these columns. Nothing is
-                                    // put in front of them even when the line already holds
-                                    // earlier columns.
+                                    // A separator goes between these columns, and in front of
+                                    // them when the line already holds earlier columns.
                                     for (int j = 0; j < Len; j++)
                                     {
                                         if (j != Len - 1 || mySchema.sortkey == null)
@@ -375,7 +374,7 @@ namespace Obtanix.Grouper.Batch
                                             // one empty column per payload value, less the last
                                             // when a sort key is set. For example, 4 values and a
                                             // sort key gives 3 empty columns, written as 2 commas.
-                                            if (!First) line.Append(",");
+                                            if (!First || line.Length > 0) line.Append(",");
                                             First = false;
                                         }
                                     }
