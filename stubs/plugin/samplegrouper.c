@@ -44,17 +44,26 @@ typedef struct {
     int cc;             /* counts towards complexity as a secondary diagnosis */
 } Entry;
 
-static Entry *table = NULL;
-static int ntable = 0;
+typedef struct {
+    Entry *entries;
+    int count;
+} Table;
+
+/* The loaded table. Each host (and each thread) may call CS_Prepare while
+   another groups, so a new table is built apart, then published in one atomic
+   store; a replaced table is never freed, as a reader may still hold it. */
+static Table *loaded = NULL;
 
 static const Entry *lookup(char kind, const char *code)
 {
+    const Table *table = __atomic_load_n(&loaded, __ATOMIC_ACQUIRE);
     const Entry *best = NULL;
     size_t bestlen = 0;
-    for (int i = 0; i < ntable; i++) {
-        size_t l = strlen(table[i].code);
-        if (table[i].kind == kind && l > bestlen && strncmp(code, table[i].code, l) == 0) {
-            best = &table[i];
+    for (int i = 0; table && i < table->count; i++) {
+        const Entry *t = &table->entries[i];
+        size_t l = strlen(t->code);
+        if (t->kind == kind && l > bestlen && strncmp(code, t->code, l) == 0) {
+            best = t;
             bestlen = l;
         }
     }
@@ -567,6 +576,7 @@ int CS_Prepare(const char *dir)
     char path[4096], line[512];
     size_t l = strlen(dir);
     FILE *f;
+    Table *table;
 
     snprintf(path, sizeof path, "%s%sgrouptable.csv", dir, (l && (dir[l - 1] == '/' || dir[l - 1] == '\\')) ? "" : "/");
     f = fopen(path, "r");
@@ -574,9 +584,7 @@ int CS_Prepare(const char *dir)
         fprintf(stderr, PLUGIN_NAME ": cannot read %s\n", path);
         return 0;
     }
-    free(table);
-    table = NULL;
-    ntable = 0;
+    table = calloc(1, sizeof *table);
     while (fgets(line, sizeof line, f)) {
         char *fld[6];
         int nf = 0;
@@ -593,16 +601,22 @@ int CS_Prepare(const char *dir)
         }
         if (nf < 5 || (fld[0][0] != 'D' && fld[0][0] != 'P'))
             continue;
-        table = realloc(table, (ntable + 1) * sizeof(Entry));
-        table[ntable].kind = fld[0][0];
-        trimcopy(table[ntable].code, sizeof table[ntable].code, fld[1]);
-        trimcopy(table[ntable].group, sizeof table[ntable].group, fld[2]);
-        table[ntable].weight = atoi(fld[3]);
-        table[ntable].cc = atoi(fld[4]);
-        ntable++;
+        Entry *e;
+        table->entries = realloc(table->entries, (table->count + 1) * sizeof(Entry));
+        e = &table->entries[table->count++];
+        e->kind = fld[0][0];
+        trimcopy(e->code, sizeof e->code, fld[1]);
+        trimcopy(e->group, sizeof e->group, fld[2]);
+        e->weight = atoi(fld[3]);
+        e->cc = atoi(fld[4]);
     }
     fclose(f);
-    return ntable > 0;
+    if (table->count == 0) {
+        free(table);
+        return 0;
+    }
+    __atomic_store_n(&loaded, table, __ATOMIC_RELEASE);
+    return 1;
 }
 
 /* Returns the reply length; when size is too small, the length it needs (buf gets ""). */
