@@ -373,7 +373,8 @@ namespace Obtanix.Grouper.Batch
                                             // No text is added here, only commas. The header gets
                                             // one empty column per payload value, less the last
                                             // when a sort key is set. For example, 4 values and a
-                                            // sort key gives 3 empty columns, written as 2 commas.
+                                            // sort key gives 3 empty columns, written as 2 commas,
+                                            // or as 3 after earlier columns.
                                             if (!First || line.Length > 0) line.Append(",");
                                             First = false;
                                         }

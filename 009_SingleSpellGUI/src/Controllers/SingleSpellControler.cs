@@ -390,7 +390,7 @@ namespace SingleSpellGUI.Controllers
 
                 if (_model.Session.CurrentDatabase != null)
                 {
-                    _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0}: {1}", Strings.Log_ChangedDatabase,
+                    _model.Session.Log.Add(Log.GenerateLogString(String.Format(Strings.Log_ChangedDatabase,
                         _model.Session.CurrentDatabase.FullDescription)));
                 }
             }
@@ -711,7 +711,7 @@ namespace SingleSpellGUI.Controllers
                 if (RdfReader.LoadRDFDefinition(newRdf.FilePath, out rdfFields))
                 {
                     _model.Session.CurrentRdfFields = rdfFields;
-                    _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0}: {1}", Strings.Log_ChangedRdf, _model.Session.CurrentRdf.FilePath)));
+                    _model.Session.Log.Add(Log.GenerateLogString(String.Format(Strings.Log_ChangedRdf, _model.Session.CurrentRdf.FilePath)));
                     string plugin, algorithm;
                     if (_mapping.DetermineBestAlgorithm(_model.Session.CurrentRdfFields.Select(t => t.FieldName).ToList(), out plugin, out algorithm, exactMatch: false))
                     {
@@ -743,8 +743,8 @@ namespace SingleSpellGUI.Controllers
                     _model.RdfFileHistory.Remove(newRdf);
                     _model.Session.CurrentRdfFields.Clear();
                     _model.Session.CurrentRdf = null;
-                    _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0}: {1}", Strings.Log_FailedLoadRdf, newRdf.FilePath)));
-                    MessageBox.Show(String.Format("{0}: {1}", Strings.Log_FailedLoadRdf, newRdf.FilePath), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    _model.Session.Log.Add(Log.GenerateLogString(String.Format(Strings.Log_FailedLoadRdf, newRdf.FilePath)));
+                    MessageBox.Show(String.Format(Strings.Log_FailedLoadRdf, newRdf.FilePath), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 _model.Session.CurrentDatabase = null;
             }
@@ -1690,7 +1690,7 @@ namespace SingleSpellGUI.Controllers
 
             RefreshDescriptions(newEpisode);
             _model.Session.SubProcesses.Add(newEpisode);
-            _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0}: {1}", Strings.Single_Log_AddEpisode, newEpisode.Name)));
+            _model.Session.Log.Add(Log.GenerateLogString(String.Format(Strings.Single_Log_AddEpisode, newEpisode.Name)));
             UpdateGroup();
             return true;
         }
@@ -1726,7 +1726,7 @@ namespace SingleSpellGUI.Controllers
                 {
                     DatabaseChanged(_model.Session.CurrentDatabase);
                 }
-                _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0}: {1}", Strings.Single_Log_DeleteEpisode, subProcess.Name)));
+                _model.Session.Log.Add(Log.GenerateLogString(String.Format(Strings.Single_Log_DeleteEpisode, subProcess.Name)));
                 return true;
             }
             return false;
