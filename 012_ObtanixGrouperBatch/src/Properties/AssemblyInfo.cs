@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
 
-// The tests check record definition files against the internal RecordDefinition.
+// The GUI tools read record definition files through the internal RecordDefinition, and the
+// tests check files against it.
+[assembly: InternalsVisibleTo("SharedGUIResources")]
 [assembly: InternalsVisibleTo("Tests")]
