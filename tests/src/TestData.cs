@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Parameters;
 
 namespace Tests
 {
@@ -26,29 +24,8 @@ namespace Tests
         public string WriteEncrypted(string relativePath, string text, string key)
         {
             var file = Write(relativePath, "");
-            File.WriteAllBytes(file, Encrypt(Encoding.ASCII.GetBytes(text), key));
+            File.WriteAllBytes(file, EncryptTool.Program.Encrypt(Encoding.ASCII.GetBytes(text), key));
             return file;
-        }
-
-        /// <summary>
-        /// BlowFish ECB with little-endian 4-byte halves, zero-padded to whole blocks: the
-        /// convention the encrypted reader decrypts.
-        /// </summary>
-        public static byte[] Encrypt(byte[] plain, string key)
-        {
-            var data = new byte[(plain.Length + 7) / 8 * 8];
-            Array.Copy(plain, data, plain.Length);
-            var engine = new BlowfishEngine();
-            engine.Init(true, new KeyParameter(Encoding.ASCII.GetBytes(key)));
-            for (var offset = 0; offset < data.Length; offset += 8)
-            {
-                Array.Reverse(data, offset, 4);
-                Array.Reverse(data, offset + 4, 4);
-                engine.ProcessBlock(data, offset, data, offset);
-                Array.Reverse(data, offset, 4);
-                Array.Reverse(data, offset + 4, 4);
-            }
-            return data;
         }
 
         public void Dispose()

@@ -34,20 +34,28 @@ namespace EncryptTool
                 return 1;
             }
 
+            File.WriteAllBytes(args[2], Encrypt(plain, args[0]));
+            return 0;
+        }
+
+        /// <summary>
+        /// The plain bytes zero-padded to whole blocks and encrypted with the ASCII key (the tests
+        /// encrypt their data with it too).
+        /// </summary>
+        public static byte[] Encrypt(byte[] plain, string key)
+        {
             byte[] data = new byte[(plain.Length + BLOCK_SIZE - 1) / BLOCK_SIZE * BLOCK_SIZE];
             Array.Copy(plain, data, plain.Length);
 
             var engine = new BlowfishEngine();
-            engine.Init(true, new KeyParameter(Encoding.ASCII.GetBytes(args[0])));
+            engine.Init(true, new KeyParameter(Encoding.ASCII.GetBytes(key)));
             for (int offset = 0; offset < data.Length; offset += BLOCK_SIZE)
             {
                 SwapHalves(data, offset);
                 engine.ProcessBlock(data, offset, data, offset);
                 SwapHalves(data, offset);
             }
-
-            File.WriteAllBytes(args[2], data);
-            return 0;
+            return data;
         }
 
         private static void SwapHalves(byte[] block, int offset)
