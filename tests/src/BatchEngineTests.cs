@@ -13,17 +13,9 @@ namespace Tests
     /// The batch engine's request, report and sort rules, through Program.Main and BatchProcessor
     /// with the stand-ins laid out beside the test assembly.
     /// </summary>
+    [Collection(GrouperJobTests.MainCollection)]
     public class BatchEngineTests
     {
-        private static (int code, string output) Main(params string[] args)
-        {
-            var previous = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try { return (HRGGrouperc.Program.Main(args), output.ToString()); }
-            finally { Console.SetOut(previous); }
-        }
-
         [Fact]
         public void EpisodeRowsKeepTheHeadersColumnsWithTheSpellFieldUnmapped()
         {
@@ -33,7 +25,7 @@ namespace Tests
                 var rdf = dir.Write("in.rdf", File.ReadAllText(Path.Combine(GrouperJobTests.Samples, "episodes.rdf")).Replace("REC_ID,Record identifier,1", "REC_ID,Record identifier,"));
                 var input = dir.Write("in.csv", "E001,81,12,S72.0,I50.0,N18.4,W46.1,K40.1\nE002,29,1,J45.0,,,,\n");
 
-                var (code, text) = Main("-i", input, "-o", Path.Combine(dir.Path, "res.csv"), "-d", rdf, "-l", "EPISODE");
+                var (code, text) = GrouperJobTests.Main("-i", input, "-o", Path.Combine(dir.Path, "res.csv"), "-d", rdf, "-l", "EPISODE");
 
                 Assert.True(code == 0, text);
                 // The "rows" report: RowNo, ClientData after it (no input header), a hidden Weight and
@@ -49,10 +41,9 @@ namespace Tests
         public void MergeOfTwoChunksKeepsSpellsTogetherAndQuotedValuesWhole()
         {
             using (var dir = new TempDir())
-            using (var plugins = new PluginManager())
+            using (var plugins = GrouperJobTests.Plugins())
             using (var cancel = new CancellationTokenSource())
             {
-                Assert.True(plugins.Initialise(Path.Combine(GrouperJobTests.Bin, "Plugins"), Path.Combine(GrouperJobTests.Bin, "PluginData")), plugins.LastError);
                 // Over 1,000,000 rows make two sorted chunks; spell "1b" opens the first and is the
                 // whole second. Its picture drops the first character, so cleaning twice would sort
                 // "2a" before it.

@@ -17,13 +17,6 @@ namespace Tests
     /// </summary>
     public class BatchGuiTests
     {
-        private static PluginManager Plugins()
-        {
-            var plugins = new PluginManager();
-            Assert.True(plugins.Initialise(Path.Combine(GrouperJobTests.Bin, "Plugins"), Path.Combine(GrouperJobTests.Bin, "PluginData")), plugins.LastError);
-            return plugins;
-        }
-
         /// <summary>
         /// BatchController.RdfChanged: the RDF's field names, the exact-match detection, and the
         /// offered database of that plug-in and mode (null when none fits).
@@ -44,7 +37,7 @@ namespace Tests
         public void TheLogicIsDetectedOnlyFromAnRdfWithEveryRequiredFieldOfAMode()
         {
             using (var dir = new TempDir())
-            using (var plugins = Plugins())
+            using (var plugins = GrouperJobTests.Plugins())
             {
                 var database = Detect(plugins, Path.Combine(GrouperJobTests.Samples, "sample.rdf"));
                 Assert.Equal(("SampleGrouper", "SPELL"), (database?.Plugin, database?.Algorithm));
@@ -61,7 +54,7 @@ namespace Tests
         public void TheStartedBatchWritesEveryReportBesideTheOutputFile(bool outputHeader)
         {
             using (var dir = new TempDir())
-            using (var plugins = Plugins())
+            using (var plugins = GrouperJobTests.Plugins())
             using (var cancel = new CancellationTokenSource())
             {
                 var rdf = Path.Combine(GrouperJobTests.Samples, "sample.rdf");

@@ -12,12 +12,29 @@ namespace Tests
     /// The command-line grouper's job, through Program.Main, with the stand-ins that the README's
     /// build command lays out beside the test assembly.
     /// </summary>
+    [Collection(MainCollection)]
     public class GrouperJobTests
     {
+        /// <summary>
+        /// Main writes to the process-wide Console.Out, which each call captures, so the classes that
+        /// call it share this collection and never run at the same time.
+        /// </summary>
+        internal const string MainCollection = "Program.Main";
+
         internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         internal static readonly string Samples = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "stubs", "sample"));
 
-        private static (int code, string output) Main(params string[] args)
+        /// <summary>
+        /// A plug-in manager with the stand-in plug-in loaded from beside the test assembly.
+        /// </summary>
+        internal static PluginManager Plugins()
+        {
+            var plugins = new PluginManager();
+            Assert.True(plugins.Initialise(Path.Combine(Bin, "Plugins"), Path.Combine(Bin, "PluginData")), plugins.LastError);
+            return plugins;
+        }
+
+        internal static (int code, string output) Main(params string[] args)
         {
             var previous = Console.Out;
             var output = new StringWriter();
@@ -115,10 +132,9 @@ namespace Tests
         public void CancelledBatchReturnsFalse()
         {
             using (var dir = new TempDir())
-            using (var plugins = new PluginManager())
+            using (var plugins = GrouperJobTests.Plugins())
             using (var cancel = new CancellationTokenSource())
             {
-                Assert.True(plugins.Initialise(Path.Combine(GrouperJobTests.Bin, "Plugins"), Path.Combine(GrouperJobTests.Bin, "PluginData")), plugins.LastError);
                 cancel.Cancel();
                 var config = new BatchGrouperConfig
                 {

@@ -20,13 +20,8 @@ namespace Tests
     /// </summary>
     public class GuiSlipTests : IDisposable
     {
-        private readonly PluginManager _plugins = new PluginManager();
+        private readonly PluginManager _plugins = GrouperJobTests.Plugins();
         private readonly TempDir _dir = new TempDir();
-
-        public GuiSlipTests()
-        {
-            Assert.True(_plugins.Initialise(Path.Combine(GrouperJobTests.Bin, "Plugins"), Path.Combine(GrouperJobTests.Bin, "PluginData")), _plugins.LastError);
-        }
 
         public void Dispose()
         {
@@ -34,24 +29,8 @@ namespace Tests
             _dir.Dispose();
         }
 
-        /// <summary>
-        /// A Single Spell controller as in SingleSpellTests (hooks off), over the given mapping
-        /// folder; with a grouper, its form is built by the reset that deleting the only episode does.
-        /// </summary>
-        private SingleSpellControler Controller(SingleSessionVM session, string mappingDir, bool withGrouper = true)
-        {
-            var names = _plugins.ListPlugins().Select(t => t.Name).ToList();
-            var schemas = _plugins.ReadSpellEpisodeSchema();
-            var controller = new SingleSpellControler(new SingleSpellVM { Session = session }, _plugins, new Mapping(names, mappingDir),
-                new DescriptionManager(names, _plugins.GetPluginDataDir()), new AutoCompleteManager(names, _plugins.GetPluginDataDir()), schemas, null);
-            if (withGrouper)
-            {
-                session.CurrentDatabase = PluginManagerToDatabaseVMConverter.Convert(_plugins, schemas).Single(t => t.Algorithm == "SPELL");
-                session.CurrentEpisode = new SingleEpisodeVM(session);
-                controller.DeleteEpisode();
-            }
-            return controller;
-        }
+        private SingleSpellControler Controller(SingleSessionVM session, string mappingDir, bool withGrouper = true) =>
+            SingleSpellTests.Controller(_plugins, session, mappingDir, withGrouper);
 
         private static SingleSpellFieldVM Field(SingleEpisodeVM episode, string name, int index = -1) =>
             episode.InputFields.Single(t => t.FieldName == name && t.Index == index);

@@ -16,9 +16,8 @@ namespace Tests
         [Fact]
         public void AboutListsTheLoadedPluginsVersionsAndAlgorithms()
         {
-            using (var plugins = new PluginManager())
+            using (var plugins = GrouperJobTests.Plugins())
             {
-                Assert.True(plugins.Initialise(Path.Combine(GrouperJobTests.Bin, "Plugins"), Path.Combine(GrouperJobTests.Bin, "PluginData")), plugins.LastError);
                 var schemas = plugins.ReadSpellEpisodeSchema();
                 var versions = new DatabaseVersionManager(plugins.ListPlugins().Select(t => t.Name), plugins.GetPluginDataDir());
 

@@ -24,27 +24,34 @@ namespace Tests
     /// </summary>
     public class SingleSpellTests : IDisposable
     {
-        private readonly PluginManager _plugins = new PluginManager();
-        private readonly DescriptionManager _descriptions;
+        private readonly PluginManager _plugins = GrouperJobTests.Plugins();
         private readonly SingleSessionVM _session = new SingleSessionVM();
         private readonly SingleSpellControler _controller;
 
         public SingleSpellTests()
         {
-            Assert.True(_plugins.Initialise(Path.Combine(GrouperJobTests.Bin, "Plugins"), Path.Combine(GrouperJobTests.Bin, "PluginData")), _plugins.LastError);
-            // The managers as SingleSpellProcessController.Create makes them for the page.
-            var names = _plugins.ListPlugins().Select(t => t.Name).ToList();
-            var schemas = _plugins.ReadSpellEpisodeSchema();
-            _descriptions = new DescriptionManager(names, _plugins.GetPluginDataDir());
-            _controller = new SingleSpellControler(new SingleSpellVM { Session = _session }, _plugins,
-                new Mapping(names, _plugins.GetPluginDataDir()), _descriptions,
-                new AutoCompleteManager(names, _plugins.GetPluginDataDir()), schemas, null);
+            _controller = Controller(_plugins, _session, _plugins.GetPluginDataDir());
+        }
 
-            // The grouper an RDF of the SPELL mode picks. The form for it is built by DatabaseChanged,
-            // which without the hooks is reached by deleting the only episode (the reset it does).
-            _session.CurrentDatabase = PluginManagerToDatabaseVMConverter.Convert(_plugins, schemas).Single(t => t.Algorithm == "SPELL");
-            _session.CurrentEpisode = new SingleEpisodeVM(_session);
-            _controller.DeleteEpisode();
+        /// <summary>
+        /// A controller with the managers as SingleSpellProcessController.Create makes them for the
+        /// page, over the given mapping folder. With a grouper, the session gets the one an RDF of
+        /// the SPELL mode picks; the form for it is built by DatabaseChanged, which without the
+        /// hooks is reached by deleting the only episode (the reset it does).
+        /// </summary>
+        internal static SingleSpellControler Controller(PluginManager plugins, SingleSessionVM session, string mappingDir, bool withGrouper = true)
+        {
+            var names = plugins.ListPlugins().Select(t => t.Name).ToList();
+            var schemas = plugins.ReadSpellEpisodeSchema();
+            var controller = new SingleSpellControler(new SingleSpellVM { Session = session }, plugins, new Mapping(names, mappingDir),
+                new DescriptionManager(names, plugins.GetPluginDataDir()), new AutoCompleteManager(names, plugins.GetPluginDataDir()), schemas, null);
+            if (withGrouper)
+            {
+                session.CurrentDatabase = PluginManagerToDatabaseVMConverter.Convert(plugins, schemas).Single(t => t.Algorithm == "SPELL");
+                session.CurrentEpisode = new SingleEpisodeVM(session);
+                controller.DeleteEpisode();
+            }
+            return controller;
         }
 
         public void Dispose() => _plugins.Dispose();
@@ -81,7 +88,7 @@ namespace Tests
 
             // The description shown beside a result, looked up as the page does for a changed value.
             var group = Field(second.OutputEpisodeFields, "HRG");
-            Assert.Equal("Asthma with moderate complexity", _descriptions.GetDescription(_session.CurrentDatabase.Plugin, group.FieldName, group.Value));
+            Assert.Equal("Asthma with moderate complexity", new DescriptionManager(_plugins.ListPlugins().Select(t => t.Name).ToList(), _plugins.GetPluginDataDir()).GetDescription(_session.CurrentDatabase.Plugin, group.FieldName, group.Value));
         }
 
         [Fact]
