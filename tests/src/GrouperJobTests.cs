@@ -16,10 +16,11 @@ namespace Tests
     public class GrouperJobTests
     {
         /// <summary>
-        /// Main writes to the process-wide Console.Out, which each call captures, so the classes that
-        /// call it share this collection and never run at the same time.
+        /// Main writes to the process-wide Console.Out, which each call captures, and the page
+        /// controllers write their Properties.Settings.Default, which is not thread-safe: the classes
+        /// that touch either share this collection and never run at the same time.
         /// </summary>
-        internal const string MainCollection = "Program.Main";
+        internal const string MainCollection = "Process-wide state";
 
         internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         internal static readonly string Samples = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "stubs", "sample"));

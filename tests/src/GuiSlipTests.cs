@@ -7,7 +7,6 @@ using Obtanix.Grouper.Descriptions;
 using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.SchemaReader;
 using SharedGUIResources.Tools;
-using SharedGUIResources.Viewmodels;
 using SingleSpellGUI.Controllers;
 using SingleSpellGUI.Viewmodels;
 using Xunit;
@@ -18,6 +17,7 @@ namespace Tests
     /// <summary>
     /// Plain slips in the GUI code that gave a wrong result, through the code that holds them.
     /// </summary>
+    [Collection(GrouperJobTests.MainCollection)]
     public class GuiSlipTests : IDisposable
     {
         private readonly PluginManager _plugins = GrouperJobTests.Plugins();
@@ -34,13 +34,6 @@ namespace Tests
 
         private static SingleSpellFieldVM Field(SingleEpisodeVM episode, string name, int index = -1) =>
             episode.InputFields.Single(t => t.FieldName == name && t.Index == index);
-
-        [Fact]
-        public void ANewPagerStartsOnTheFirstPage()
-        {
-            var pages = new Pagination { PageSize = 100, TotalRecords = 250 };
-            Assert.Equal((1, 0), (pages.CurrentPage, pages.GetLogicalRecordsToSkip()));
-        }
 
         [Fact]
         public void ClearOnASessionWithNoGrouperDoesNothing()

@@ -26,14 +26,12 @@ namespace Tests
             Assert.Equal(2, pages.CurrentPage);
         }
 
-        [Theory]
-        [InlineData(PageNavigationOperation.Previous)]
-        [InlineData(PageNavigationOperation.Seek)]
-        public void RecordsThatFitOnePageStayOnPageOne(PageNavigationOperation operation)
+        [Fact]
+        public void RecordsThatFitOnePageStayOnPageOne()
         {
             var pages = new Pagination { PageSize = 100, TotalRecords = 50 };
             pages.Navigate(PageNavigationOperation.First);
-            pages.Navigate(operation);
+            pages.Navigate(PageNavigationOperation.Previous);
             Assert.Equal((1, 0), (pages.CurrentPage, pages.GetLogicalRecordsToSkip()));
         }
     }

@@ -22,6 +22,7 @@ namespace Tests
     /// data. The page's hooks (Initialised) stay off: through them a value edit queues the grouping
     /// on WPF's dispatcher, so here the tests press Process (UpdateGroup) themselves.
     /// </summary>
+    [Collection(GrouperJobTests.MainCollection)]
     public class SingleSpellTests : IDisposable
     {
         private readonly PluginManager _plugins = GrouperJobTests.Plugins();

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests drive the internal RdfEditorController as the page does.
+[assembly: InternalsVisibleTo("Tests")]
