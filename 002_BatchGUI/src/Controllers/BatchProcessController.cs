@@ -157,7 +157,7 @@ namespace BatchGUI.Controllers
         /// <returns></returns>
         public BaseSubProcessVM CreateNewSubProcess(BaseProcessVM process)
         {
-            throw new NotSupportedException();
+            return null;
         }
 
         /// <summary>

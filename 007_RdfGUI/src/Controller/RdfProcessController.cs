@@ -125,7 +125,7 @@ namespace RdfGUI.Controller
 
 		public BaseSubProcessVM CreateNewSubProcess(BaseProcessVM process)
 		{
-			throw new NotSupportedException();
+			return null;
 		}
 
 		public bool CloseSubProcess(BaseSubProcessVM process)

@@ -143,7 +143,7 @@ namespace ViewerGUI.Controller
 
 	    public BaseSubProcessVM CreateNewSubProcess(BaseProcessVM process)
 	    {
-		    throw new NotSupportedException();
+		    return null;
 	    }
 
 	    public bool CloseSubProcess(BaseSubProcessVM process)
