@@ -314,6 +314,7 @@ namespace BatchGUI.Controllers
             // The config and selectedDb are fixed before the task starts, so session edits made
             // during the run do not reach this job. selectedDb is null if no loaded plugin has
             // that name, and it is passed on as is.
+            CancellationToken token = _model.Session.CancellationSource.Token;
             Task.Run(() =>
             {
                 // Running below normal priority leaves room for the UI thread. It is restored in
@@ -321,12 +322,11 @@ namespace BatchGUI.Controllers
                 Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
                 try
                 {
-                    // The token is read when the task runs, not when it is queued. A later Cancel
-                    // cancels this source before replacing it, so this job still sees the
-                    // cancellation.
+                    // The token is taken when the job is queued, so a Cancel that lands before
+                    // the task starts still reaches this job.
                     bool result =
                     _model.Session.BatchProcess.BatchGrouper.Process(_database, selectedDb,
-                        config, _model.Session.CancellationSource.Token);
+                        config, token);
                     // Both flags are cleared once Process returns, whatever the result, before the
                     // outcome is reported.
                     _model.Session.BatchProcess.IsComplete = true;
