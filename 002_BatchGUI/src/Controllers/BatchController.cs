@@ -563,11 +563,11 @@ namespace BatchGUI.Controllers
             catch (Exception e)
             {
                 //File no longer found
+                // Setting this to null raises CurrentInputFile and re-enters this method with
+                // null, which clears PreviewLines, so it comes before the error row is added.
+                _model.Session.CurrentInputFile = null;
                 _model.Session.PreviewLines.Clear();
                 _model.Session.PreviewLines.Add(new InputFileLineVM { Columns = new[] { "Input file could not be read", e.Message}});
-                // Setting this to null raises CurrentInputFile and re-enters this method with
-                // null, which clears PreviewLines.
-                _model.Session.CurrentInputFile = null;
                 // The file leaves the visible history only; the Settings history keeps it.
                 _model.InputFileHistory.Remove(value);
                 MessageBox.Show(string.Format(Strings.Log_FailedLoadDatafile, value.FilePath), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
