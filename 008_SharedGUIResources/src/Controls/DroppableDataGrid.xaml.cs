@@ -13,6 +13,7 @@ namespace SharedGUIResources.Controls
     {
         private DataGridColumn _currentColumn;
         private readonly Style hiLightStyle;
+        private readonly Dictionary<DataGridColumn, Style> _ownStyles = new Dictionary<DataGridColumn, Style>();
         public bool IsDragging { get; set; }
 
         public DroppableDataGrid() : base()
@@ -97,6 +98,9 @@ namespace SharedGUIResources.Controls
                 _currentColumn = t_dc;
                 for (int i = 0; i < Columns.Count; i++)
                 {
+                    // Each column's own style is kept before the drag first restyles it.
+                    if (!_ownStyles.ContainsKey(Columns[i])) _ownStyles.Add(Columns[i], Columns[i].HeaderStyle);
+
                     // Change the style for the target column
                     if (t_dc == Columns[i] || (increment && count > 0))
                     {
@@ -123,25 +127,18 @@ namespace SharedGUIResources.Controls
         }
 
         /// <summary>
-        /// Clears all highlights and forgets the current column, so the next DragOver restyles even
-        /// over the same column.
+        /// Clears all highlights, giving each column back its own header style, and forgets the
+        /// current column, so the next DragOver restyles even over the same column.
         /// </summary>
         private void EndDrag()
         {
-            Style headerStyle = null;
-            object res = FindResource(typeof(DataGridColumnHeader));
-            if (res != null && res.GetType() == typeof(Style))
-            {            
-                // the lookup succeeded
-                headerStyle = (Style)res;
-            }
-
             IsDragging = false;
             _currentColumn = null;
             for (int i = 0; i < Columns.Count; i++)
             {
-                Columns[i].HeaderStyle = headerStyle;
+                if (_ownStyles.TryGetValue(Columns[i], out Style own)) Columns[i].HeaderStyle = own;
             }
+            _ownStyles.Clear();
         }
 
         private void DroppableDataGrid_DragLeave(object sender, DragEventArgs e)
