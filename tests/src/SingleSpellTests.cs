@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Obtanix.Grouper.AutoComplete;
 using Obtanix.Grouper.Descriptions;
@@ -22,6 +23,7 @@ namespace Tests
     /// data. The page's hooks (Initialised) stay off: through them a value edit queues the grouping
     /// on WPF's dispatcher, so here the tests press Process (UpdateGroup) themselves.
     /// </summary>
+    [Collection(GrouperJobTests.MainCollection)]
     public class SingleSpellTests : IDisposable
     {
         private readonly PluginManager _plugins = GrouperJobTests.Plugins();
@@ -89,6 +91,38 @@ namespace Tests
             // The description shown beside a result, looked up as the page does for a changed value.
             var group = Field(second.OutputEpisodeFields, "HRG");
             Assert.Equal("Asthma with moderate complexity", new DescriptionManager(_plugins.ListPlugins().Select(t => t.Name).ToList(), _plugins.GetPluginDataDir()).GetDescription(_session.CurrentDatabase.Plugin, group.FieldName, group.Value));
+        }
+
+        [Fact]
+        public void AnEmptiedArrayGrowsBackAndUndoingADeleteRestoresTheEpisodeAsItWas()
+        {
+            // Two episodes the plug-in accepts: the undo steps need the hooks on, and with them on,
+            // grouping must touch no input field, whose change would reach WPF's dispatcher.
+            var first = _session.CurrentEpisode;
+            Field(first.InputFields, "Age").Value = "75";
+            Field(first.InputFields, "Diagnosis", 0).Value = "I21";
+            Assert.True(_controller.AddEpisode());
+            var second = (SingleEpisodeVM)_session.SubProcesses[1];
+            Field(second.InputFields, "Diagnosis", 0).Value = "J45";
+
+            // Procedure's count may go down to 0 and back: its first row returns in its place.
+            var names = first.InputFields.Select(t => t.FriendlyName).Where(t => t != "PROC_02").ToList();
+            var procedures = _session.RdfFieldCounts.Single(t => t.FieldName == "PROC");
+            procedures.Count = 0;
+            procedures.Count = 1;
+            Assert.Equal(names, first.InputFields.Select(t => t.FriendlyName));
+            Assert.Equal(names, second.InputFields.Select(t => t.FriendlyName));
+
+            // On the second episode, delete the first, then undo: the second is still the current
+            // one, and the first's fields carry one set of handlers again (counted, as an edit
+            // through them would reach WPF's dispatcher).
+            _controller.Initialised();
+            _session.CurrentEpisodeIndex = 2;
+            _controller.DeleteEpisode(first);
+            _controller.Undo();
+            Assert.Equal((2, second), (_session.CurrentEpisodeIndex, _session.CurrentEpisode));
+            var handlers = (Delegate)typeof(SingleSpellFieldVM).GetField("PropertyValueChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Field(first.InputFields, "Age"));
+            Assert.Single(handlers.GetInvocationList());
         }
 
         [Fact]

@@ -42,6 +42,7 @@ namespace SingleSpellGUI.Controllers
         private readonly IProcessesManager _processManager;
         private bool _disposed;
         private bool _updateGroupPending;
+        private readonly Dictionary<RdfFieldCount, SingleSpellFieldVM> _arrayFirstFields = new Dictionary<RdfFieldCount, SingleSpellFieldVM>();
 
         public SingleSpellControler(SingleSpellVM model, PluginManager database, RdfMapping mapping, DescriptionManager descriptionManager, AutoCompleteManager autoCompleteManager, Dictionary<string, Schema> schema, IProcessesManager processManager)
         {
@@ -113,6 +114,10 @@ namespace SingleSpellGUI.Controllers
                             _model.Session.SubProcesses.Remove(episodeToAdd);
                         }
                     }
+                    // The 1-based index follows the current episode, or stays clamped to Count when
+                    // that episode went; the page's handler selects the episode at the index.
+                    int current = _model.Session.SubProcesses.IndexOf(_model.Session.CurrentEpisode) + 1;
+                    _model.Session.CurrentEpisodeIndex = current > 0 ? current : Math.Min(_model.Session.CurrentEpisodeIndex, _model.Session.SubProcesses.Count);
                 }
             }
         }
@@ -174,7 +179,7 @@ namespace SingleSpellGUI.Controllers
 
         /// <summary>
         /// Only additions to a TrulyObservableCollection are wired up and recorded. Removals are
-        /// recorded whatever the sender.
+        /// unwired and recorded whatever the sender, so an episode put back by Undo is wired once.
         /// </summary>
         private void SubProcessesOnCollectionChanged(object sender, NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)
         {
@@ -208,6 +213,19 @@ namespace SingleSpellGUI.Controllers
 
             if (notifyCollectionChangedEventArgs.Action == NotifyCollectionChangedAction.Remove)
             {
+                foreach (SingleEpisodeVM singleEpisode in notifyCollectionChangedEventArgs.OldItems)
+                {
+                    foreach (var vm in singleEpisode.InputFields)
+                    {
+                        vm.PropertyChanged -= DescriptionPropertyChanged;
+                        vm.PropertyChanged -= InputOnPropertyChanged;
+                        vm.PropertyValueChanged -= Input_PropertyValueChanged;
+                    }
+                    foreach (var field in singleEpisode.OutputEpisodeFields)
+                    {
+                        field.PropertyChanged -= DescriptionPropertyChanged;
+                    }
+                }
                 _undoHistory.AddActionHistory("RemoveEpisode", notifyCollectionChangedEventArgs.OldItems.Cast<SingleEpisodeVM>().ToList());
             }
         }
@@ -278,12 +296,12 @@ namespace SingleSpellGUI.Controllers
                     } else if (previousField != null && fieldDefinition.IncrementOnCopy)
                     {
                         //Incremement on copy
+                        field.Value = fieldDefinition.DefaultValue;
                         if (fieldDefinition.IsDate)
                         {
                             DateTime date;
                             // Dates are yyyyMMdd and advance one calendar day, with month and year
-                            // rollover. A value that does not parse leaves this field's current
-                            // value as it is, and does not copy the previous one.
+                            // rollover. A value that does not parse leaves the default.
                             if (DateTime.TryParseExact(previousField.Value, "yyyyMMdd", null, DateTimeStyles.None,
                                 out date))
                             {
@@ -295,7 +313,7 @@ namespace SingleSpellGUI.Controllers
                             if (int.TryParse(previousField.Value, out value))
                             {
                                 // A whole number goes up by one, so "7" becomes "8". Text that is
-                                // not an int is left unchanged.
+                                // not an int leaves the default.
                                 field.Value = (++value).ToString("D");
                             }
                         }
@@ -853,8 +871,8 @@ namespace SingleSpellGUI.Controllers
 
         /// <summary>
         /// Resizes an array field on every episode, one element per step, to match the new Count.
-        /// currentMax is the highest index plus one, so indexes 0 to 4 give 5. At least one input
-        /// field with that RDF name must exist, or Max throws on an empty sequence.
+        /// currentMax is the highest index plus one, so indexes 0 to 4 give 5, and none gives 0. The
+        /// array's first field is remembered, so a count set to 0 can grow again from it.
         /// </summary>
         private void RdfCount_PropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
@@ -864,12 +882,14 @@ namespace SingleSpellGUI.Controllers
                 return;
             }
 
-            int currentMax = _model.Session.CurrentEpisode.InputFields.Where(t => t.RdfName == model.FieldName).Max(t => t.Index) + 1;
+            var fields = _model.Session.CurrentEpisode.InputFields.Where(t => t.RdfName == model.FieldName).ToList();
+            if (fields.Any()) { _arrayFirstFields[model] = fields.First(); }
+            int currentMax = fields.Select(t => t.Index).DefaultIfEmpty(-1).Max() + 1;
             if (model.Count > currentMax)
             {
                 for (var i = currentMax; i < model.Count; i++)
                 {
-                    AddToField(_model.Session.CurrentEpisode.InputFields.First(t => t.RdfName == model.FieldName));
+                    AddToField(_arrayFirstFields[model]);
                 }
             } else if (model.Count < currentMax)
             {
@@ -911,8 +931,8 @@ namespace SingleSpellGUI.Controllers
 
         /// <summary>
         /// Appends one blank, non-required element after the current highest index in every
-        /// episode. Handlers are attached here because these fields do not arrive through the
-        /// SubProcesses collection event.
+        /// episode, or at its sort place where the array has none. Handlers are attached here
+        /// because these fields do not arrive through the SubProcesses collection event.
         /// </summary>
         public void AddToField(SingleSpellFieldVM field)
         {
@@ -926,7 +946,7 @@ namespace SingleSpellGUI.Controllers
                 SingleEpisodeVM episode = subProcess as SingleEpisodeVM;
                 if (episode != null)
                 {
-                    int max = episode.InputFields.Where(t => t.FieldName == field.FieldName).Max(t => t.Index);
+                    int max = episode.InputFields.Where(t => t.FieldName == field.FieldName).Select(t => t.Index).DefaultIfEmpty(-1).Max();
                     var newField = new SingleSpellFieldVM(field)
                     {
                         Index = max + 1
@@ -936,6 +956,10 @@ namespace SingleSpellGUI.Controllers
                     newField.PropertyChanged += DescriptionPropertyChanged;
                     newField.PropertyChanged += InputOnPropertyChanged;
                     newField.PropertyValueChanged += Input_PropertyValueChanged;
+                    if (max == -1)
+                    {
+                        episode.InputFields.Insert(episode.InputFields.TakeWhile(t => t.SortKey <= newField.SortKey).Count(), newField);
+                    }
                     for (int i = 0; i < episode.InputFields.Count; i++)
                     {
                         if (episode.InputFields[i].Index == max && episode.InputFields[i].FieldName == field.FieldName)
@@ -1005,7 +1029,7 @@ namespace SingleSpellGUI.Controllers
         {
             var now = DateTime.Now;
             UpdateGroup();
-            _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0}: {1}ms", Strings.Single_Log_Grouped, (DateTime.Now - now).TotalMilliseconds)));
+            _model.Session.Log.Add(Log.GenerateLogString(String.Format("{0} {1}ms", String.Format(Strings.Single_Log_Grouped, _model.Session.CurrentEpisode.Name), (DateTime.Now - now).TotalMilliseconds)));
         }
 
         /// <summary>
