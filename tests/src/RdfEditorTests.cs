@@ -1,7 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Obtanix.Grouper.SchemaReader;
+using RdfGUI.Controller;
+using RdfGUI.Viewmodels;
 using SharedGUIResources.Tools;
+using SharedGUIResources.Viewmodels;
 using Xunit;
 using Mapping = Obtanix.Grouper.RdfMapping.RdfMapping;
 
@@ -11,6 +15,7 @@ namespace Tests
     /// The RDF editor's detection of the logic and the fields it lists for it, on the stand-in's
     /// mappings. The editor's controller is WPF-bound, so its 015 calls are made here as it makes them.
     /// </summary>
+    [Collection(GrouperJobTests.MainCollection)]
     public class RdfEditorTests
     {
         private const string Plugin = "SampleGrouper";
@@ -70,6 +75,30 @@ namespace Tests
         public void TheLogicsFieldsAreListedWithArraysSizedByTheRdfOrByDefault(string rdf, string logic, string listed)
         {
             Assert.Equal(listed.Split(' '), Listed(logic, rdf == null ? new List<string>() : Names(Path.Combine(GrouperJobTests.Samples, rdf))));
+        }
+
+        [Fact]
+        public void ARowDeletedAndBroughtBackByUndoRecordsEachEditOnce()
+        {
+            using (var plugins = GrouperJobTests.Plugins())
+            {
+                // As the page does: Initialise on load, then UIChanged is subscribed.
+                var model = new RdfVM { Session = new RdfSessionVM() };
+                var controller = new RdfEditorController(model, plugins, Mapping, plugins.ReadSpellEpisodeSchema(), null);
+                controller.Initialise();
+                controller.UIChanged += sender => { };
+                controller.AddToField(null);
+                var row = model.Session.RdfFieldMapping.Single();
+
+                // Ctrl+Delete, Ctrl+Z, then two edits: two Ctrl+Z take both back.
+                controller.RemoveDefinitions(new List<RdfFieldDefinition> { row });
+                controller.Undo();
+                row.FieldName = "A";
+                row.FieldName = "B";
+                controller.Undo();
+                controller.Undo();
+                Assert.Equal("", row.FieldName);
+            }
         }
     }
 }

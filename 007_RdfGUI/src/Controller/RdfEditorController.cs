@@ -653,6 +653,16 @@ namespace RdfGUI.Controller
                 }
             }
 
+            // Removed entries are unhooked, so a row that comes back is hooked only once.
+            if (args.Action == NotifyCollectionChangedAction.Remove)
+            {
+                foreach (RdfFieldDefinition definition in args.OldItems.Cast<RdfFieldDefinition>())
+                {
+                    definition.PropertyChanged -= FieldDefinition_PropertyChanged;
+                    definition.PropertyValueChanged -= FieldDefinition_PropertyValueChanged;
+                }
+            }
+
             // Removals are recorded and revalidated only while UIChanged has subscribers.
             if (args.Action == NotifyCollectionChangedAction.Remove && UIChanged != null)
             {
