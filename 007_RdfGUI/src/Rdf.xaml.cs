@@ -487,14 +487,15 @@ namespace RdfGUI
         private void DgRdfView_OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             // A plain Delete clears the selected cells column by column, passing the column's
-            // DisplayIndex. Ctrl+Delete is left alone so that it reaches RemoveRowCommand.
+            // index in Columns, which a drag of its header leaves as is. Ctrl+Delete is left alone
+            // so that it reaches RemoveRowCommand.
             if (e.Key == Key.Delete && ((Keyboard.Modifiers & ModifierKeys.Control) != ModifierKeys.Control))
             {
                 foreach (IGrouping<DataGridColumn, DataGridCellInfo> selectedCell in DgRdfView.SelectedCells.GroupBy(t => t.Column))
                 {
                     // The exact type test skips the new-item placeholder row and any other item
                     // that is not exactly RdfFieldDefinition.
-                    _controller.Clear(selectedCell.Select(t => t.Item).Where(t => t.GetType() == typeof(RdfFieldDefinition)).Cast<RdfFieldDefinition>(), selectedCell.Key.DisplayIndex);
+                    _controller.Clear(selectedCell.Select(t => t.Item).Where(t => t.GetType() == typeof(RdfFieldDefinition)).Cast<RdfFieldDefinition>(), DgRdfView.Columns.IndexOf(selectedCell.Key));
                 }
                 e.Handled = true;
             }
