@@ -173,8 +173,9 @@ namespace ViewerGUI.Controller
         private void RdfChanged(FileVM value)
         {
             List<RdfFieldDefinition> fields;
-            // On a failed load the previous mapping stays in place, but the log entry and refresh
-            // still happen. The path comes from the session, not from value.
+            // A failed load, as on the Single Spell page, drops the mapping and deselects the file,
+            // which re-enters here with null. The path comes from the session, not from value.
+            if (value == null) { return; }
             if (RdfReader.LoadRDFDefinition(_model.Session.CurrentRdf.FilePath, out fields))
             {
                 // Clear raises a Reset, which redraws through RdfFieldMappingOnCollectionChanged.
@@ -182,8 +183,15 @@ namespace ViewerGUI.Controller
                 // is full.
                 _model.Session.RdfFieldMapping.Clear();
                 fields.ForEach(t => _model.Session.RdfFieldMapping.Add(t));
+                _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedRdf, value.FilePath)));
             }
-            _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedRdf, value.FilePath)));
+            else
+            {
+                _model.RdfFileHistory.Remove(value);
+                _model.Session.RdfFieldMapping.Clear();
+                _model.Session.CurrentRdf = null;
+                _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_FailedLoadRdf, value.FilePath)));
+            }
             if (UiChanged != null) { UiChanged(this); }
         }
 
