@@ -150,11 +150,10 @@ namespace SingleSpellGUI.Controllers
 
                 if (datapack.ContainsKey("Fields") && datapack.ContainsKey("Values"))
                 {
-                    // Fields and values are split on commas and passed as two parallel arrays; an
-                    // entry that itself contains a comma splits into two, which shifts every later
-                    // pair.
-                    var fields = datapack["Fields"].Split(',');
-                    var values = datapack["Values"].Split(',');
+                    // Fields and values are split as CSV lines and passed as two parallel arrays; a
+                    // quoted entry that itself contains a comma stays one entry.
+                    var fields = Obtanix.Common.CsvReader.CsvReader.SplitText(datapack["Fields"]).ToArray();
+                    var values = Obtanix.Common.CsvReader.CsvReader.SplitText(datapack["Values"]).ToArray();
                     spellControler.MagicPaste(fields, values);
                 }
             }

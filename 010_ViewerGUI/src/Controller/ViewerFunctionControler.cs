@@ -386,10 +386,10 @@ namespace ViewerGUI.Controller
 		    }
 
 		    // Names and values are added together, so the nth entry in Fields pairs with the nth
-		    // entry in Values.
+		    // entry in Values. Each is quoted as in a CSV line, so a comma inside a cell stays in it.
 		    var data = new Dictionary<string, string>() {{"Rdf", _model.Session.CurrentRdf.FilePath},
-		        {"Fields", string.Join(",", fields)},
-		        { "Values", string.Join(",", values)}
+		        {"Fields", string.Join(",", fields.Select(t => "\"" + t.Replace("\"", "\"\"") + "\""))},
+		        { "Values", string.Join(",", values.Select(t => "\"" + t.Replace("\"", "\"\"") + "\""))}
 			};
 		    _processesManager.CreateNewProcess(Strings.Single_Process_Name, data);
 	    }
