@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Obtanix.Grouper.PluginLoader;
 using Obtanix.Grouper.SchemaReader;
 using RdfGUI.Controller;
 using RdfGUI.Viewmodels;
 using SharedGUIResources.Tools;
+using SharedGUIResources.Viewmodels;
 using Xunit;
 using Mapping = Obtanix.Grouper.RdfMapping.RdfMapping;
 
@@ -16,6 +19,15 @@ namespace Tests
     [Collection(GrouperJobTests.MainCollection)]
     public class RdfEditorTests
     {
+        /// <summary>The controller as the page makes it, started as on the page's load.</summary>
+        private static RdfEditorController Started(PluginManager plugins, RdfVM model)
+        {
+            var controller = new RdfEditorController(model, plugins, new Mapping(plugins.ListPlugins().Select(t => t.Name), plugins.GetPluginDataDir()),
+                plugins.ReadSpellEpisodeSchema(), null);
+            controller.Initialise();
+            return controller;
+        }
+
         private static string Listed(RdfSessionVM session) =>
             string.Join(" ", session.RdfFieldMapping.Select(t => t.FieldName + (t.RequiredField ? "+" : "")));
 
@@ -27,9 +39,7 @@ namespace Tests
             using (var plugins = GrouperJobTests.Plugins())
             {
                 var model = new RdfVM { Session = new RdfSessionVM() };
-                var controller = new RdfEditorController(model, plugins, new Mapping(plugins.ListPlugins().Select(t => t.Name), plugins.GetPluginDataDir()),
-                    plugins.ReadSpellEpisodeSchema(), null);
-                controller.Initialise();
+                var controller = Started(plugins, model);
                 if (rdf == null)
                 {
                     model.Session.CurrentDatabase = model.Databases.Single(t => t.Algorithm == logic);
@@ -41,6 +51,29 @@ namespace Tests
 
                 Assert.Equal(logic, model.Session.CurrentDatabase.Algorithm);
                 Assert.Equal(listed, Listed(model.Session));
+            }
+        }
+
+        [Fact]
+        public void ARowDeletedAndBroughtBackByUndoRecordsEachEditOnce()
+        {
+            using (var plugins = GrouperJobTests.Plugins())
+            {
+                // As the page does: UIChanged is subscribed once the controller is started.
+                var model = new RdfVM { Session = new RdfSessionVM() };
+                var controller = Started(plugins, model);
+                controller.UIChanged += sender => { };
+                controller.AddToField(null);
+                var row = model.Session.RdfFieldMapping.Single();
+
+                // Ctrl+Delete, Ctrl+Z, then two edits: two Ctrl+Z take both back.
+                controller.RemoveDefinitions(new List<RdfFieldDefinition> { row });
+                controller.Undo();
+                row.FieldName = "A";
+                row.FieldName = "B";
+                controller.Undo();
+                controller.Undo();
+                Assert.Equal("", row.FieldName);
             }
         }
     }
