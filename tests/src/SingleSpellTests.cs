@@ -20,8 +20,9 @@ namespace Tests
 {
     /// <summary>
     /// The Single Spell page's jobs through SingleSpellControler, with the stand-in plug-in and its
-    /// data. The page's hooks (Initialised) stay off: through them a value edit queues the grouping
-    /// on WPF's dispatcher, so here the tests press Process (UpdateGroup) themselves.
+    /// data. The page's hooks (Initialised) stay off unless a test needs the undo steps they record:
+    /// through them a value edit queues the grouping on WPF's dispatcher, so here the tests press
+    /// Process (UpdateGroup) themselves.
     /// </summary>
     [Collection(GrouperJobTests.MainCollection)]
     public class SingleSpellTests : IDisposable

@@ -387,9 +387,10 @@ namespace ViewerGUI.Controller
 
 		    // Names and values are added together, so the nth entry in Fields pairs with the nth
 		    // entry in Values. Each is quoted as in a CSV line, so a comma inside a cell stays in it.
+		    string CsvLine(List<string> cells) => string.Join(",", cells.Select(t => "\"" + t.Replace("\"", "\"\"") + "\""));
 		    var data = new Dictionary<string, string>() {{"Rdf", _model.Session.CurrentRdf.FilePath},
-		        {"Fields", string.Join(",", fields.Select(t => "\"" + t.Replace("\"", "\"\"") + "\""))},
-		        { "Values", string.Join(",", values.Select(t => "\"" + t.Replace("\"", "\"\"") + "\""))}
+		        {"Fields", CsvLine(fields)},
+		        { "Values", CsvLine(values)}
 			};
 		    _processesManager.CreateNewProcess(Strings.Single_Process_Name, data);
 	    }
