@@ -100,8 +100,8 @@ namespace Obtanix.Grouper.Batch
         }
 
         /// <summary>
-        /// Returns false when the input is empty, a sort key name cannot be resolved, no key lies
-        /// beyond the first column, cancellation is requested or any exception occurs. The output
+        /// Returns false when the input is empty, a sort key name cannot be resolved, there is no
+        /// sort key, cancellation is requested or any exception occurs. The output
         /// file is created before those checks, so it may be left empty or partial on failure.
         /// </summary>
         public bool Sort(string input,
@@ -129,10 +129,10 @@ namespace Obtanix.Grouper.Batch
 
             try
             {
-                // Counts every line including any header, so the total reported in progress
-                // includes the header line.
+                // Counts every non-empty line including any header; the total reported in
+                // progress leaves the header out.
                 inputRecords = this.GetNumInputRecords(input);
-                Total = inputRecords;
+                Total = hasheader ? inputRecords - 1 : inputRecords;
                 _argsP.JobName = "Sort - Split";
                 _argsP.Total = Total;
 
@@ -165,9 +165,8 @@ namespace Obtanix.Grouper.Batch
                                     maxSortCol = s.column;
                                 }
                             }
-                            // Rejects the case where every key resolved to index 0. Records are
-                            // also only accepted when they have more fields than maxSortCol.
-                            if (maxSortCol == 0)
+                            // Rejects a sort without keys.
+                            if (sortKey.Length == 0)
                             {
                                 return false;
                             }
@@ -200,7 +199,7 @@ namespace Obtanix.Grouper.Batch
 
         /// <summary>
         /// Returns false when Split fails or cancellation is requested mid-merge; on cancellation
-        /// the chunk readers stay open and the chunk files are not deleted.
+        /// the chunk readers are closed and the chunk files deleted as after a full merge.
         /// </summary>
         bool Merge(StreamReader sr, StreamWriter sw)
         {
@@ -288,13 +287,13 @@ namespace Obtanix.Grouper.Batch
 
                     if (_cancellor.IsCancellationRequested)
                     {
-                        return false;
+                        bSuccess = false;
+                        break;
                     }
 
                     lineCount++;
                     // Progress is reported roughly once per whole percent, plus a final report
-                    // when lineCount reaches the total. Because Total includes a header line, the
-                    // last data line may never trigger that final report.
+                    // when lineCount reaches the total.
                     var thisPercent = (100.0 * lineCount) / _argsP.Total;
 
                     if (thisPercent >= _argsP.ProcessedPercentage + 1 || lineCount == _argsP.Total)
@@ -348,8 +347,8 @@ namespace Obtanix.Grouper.Batch
         }
 
         /// <summary>
-        /// A sortSize of 0 means a single chunk holding all records. Lines that are blank or have
-        /// too few fields are skipped and never written out.
+        /// A sortSize of 0 means a single chunk holding all records. Blank lines are skipped and
+        /// never written out; a line with too few fields for the sort keys gets them blank.
         /// </summary>
         bool Split(StreamReader sr, List<MergeFile> files)
         {
@@ -368,8 +367,8 @@ namespace Obtanix.Grouper.Batch
 
             while (!sr.EndOfStream)
             {
-                // The two checks below flush a chunk as soon as the limit is reached. An empty or
-                // rejected line still loops, so reading continues until the end of the stream.
+                // The two checks below flush a chunk as soon as the limit is reached. An empty
+                // line still loops, so reading continues until the end of the stream.
                 if (payload.Count < inputRecords && payload.Count < sortSize)
                 {
                     Sorting item = this.GetNextSortItem(sr);
@@ -491,8 +490,8 @@ namespace Obtanix.Grouper.Batch
 
         /// <summary>
         /// Reads a chunk line and drops its last field, which is the original row number added by
-        /// WritePayload. The key fields come from the values as Split cleaned them, and row stays
-        /// null-derived 0, so merge tie-breaks use 0 for every item.
+        /// WritePayload. The key fields come from the values as Split cleaned them, and row is
+        /// that original row number, so merge tie-breaks keep the input order.
         /// </summary>
         Sorting GetNextMergeItem(StreamReader sr)
         {
@@ -500,6 +499,7 @@ namespace Obtanix.Grouper.Batch
             rtn = GetNextSortItem(sr, false);
             if(rtn != null)
             {
+                rtn.row = long.Parse(rtn.data.Substring(rtn.data.LastIndexOf(',') + 1));
                 rtn.data = rtn.data.Substring(0, rtn.data.LastIndexOf(','));
             }
             return rtn;
@@ -512,7 +512,9 @@ namespace Obtanix.Grouper.Batch
             if (!string.IsNullOrEmpty(rawData))
             {
                 string[] data = CsvReader.SplitText(rawData, ',', '"', true).ToArray();
-                if (data.Length > maxSortCol)
+                // A row with too few fields for the sort keys gets the missing ones blank.
+                if (data.Length <= maxSortCol)
+                    data = data.Concat(Enumerable.Repeat("", maxSortCol + 1 - data.Length)).ToArray();
                 {
                     rtn = new Sorting(); 
                     rtn.data = rawData;
@@ -572,8 +574,8 @@ namespace Obtanix.Grouper.Batch
             {
                 while (!sr.EndOfStream)
                 {
-                    sr.ReadLine();
-                    rtc++;
+                    if (sr.ReadLine().Length > 0)
+                        rtc++;
                 }
                 sr.Close();
             }

@@ -633,7 +633,9 @@ namespace Obtanix.Grouper.Batch
                             }
 
                             jsonString.Clear();
-                            GetPayload(sr);
+                            // The payload is empty when only empty lines were left.
+                            if (GetPayload(sr).payloads.Count == 0)
+                                continue;
 
                             string jsonInput = "";
                             // GenerateJSON is retried with a doubled buffer capacity whenever it
@@ -1248,11 +1250,15 @@ namespace Obtanix.Grouper.Batch
             do
             {
                 // Create data rows containing a unique patient or episode
-                var fields = Common.CsvReader.CsvReader.SplitText(reader.ReadLine(), ',', '"', true).ToArray();
+                var line = reader.ReadLine();
+                // Empty lines are not records.
+                if (line.Length == 0)
+                    continue;
+                var fields = Common.CsvReader.CsvReader.SplitText(line, ',', '"', true).ToArray();
                 RowNo++;
 
-                // With no sort key, every line is its own payload and no lookahead row is ever
-                // kept.
+                // With no sort key, every non-empty line is its own payload and no lookahead row
+                // is ever kept.
                 if (sortKey == null)
                 {
                     // If no sortkeys to check we have no nextPayload
@@ -1357,12 +1363,12 @@ namespace Obtanix.Grouper.Batch
                         }
                     }
 
-                    // Every line after the header counts as a record, blank lines included. This
-                    // total is the denominator for the progress percentages.
+                    // Every non-empty line after the header counts as a record. This total is the
+                    // denominator for the progress percentages.
                     while (!sr.EndOfStream)
                     {
-                        sr.ReadLine();
-                        records++;
+                        if (sr.ReadLine().Length > 0)
+                            records++;
                     }
                 }
             }

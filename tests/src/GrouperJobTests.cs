@@ -52,9 +52,11 @@ namespace Tests
                     "A,S9,2,60,5,I50.1,E11.9,,,,\nB,S7,1,30,2,J45.0,,,,,\nC,S9,1,60,1,I21.0,,,,K40.1,\n");
                 var output = Path.Combine(dir.Path, "res.csv");
 
-                var (code, text) = Main("-i", input, "-o", output, "-d", Path.Combine(Samples, "sample.rdf"), "-l", "spell", "-h");
+                var (code, text) = Main("-i", input, "-o", output, "-d", Path.Combine(Samples, "sample.rdf"), "-l", "spell", "-h", "-v");
 
                 Assert.True(code == 0, text);
+                // The sort's progress counts the records, not the header, and reaches 100%.
+                Assert.Contains("Sort - Merge records:3 total:3 errors:0 Percent:100", text);
                 var reports = File.ReadAllLines(output).Select(l => l.Substring("Output file: ".Length)).ToList();
                 Assert.Contains(Path.Combine(dir.Path, "res_episodes.csv"), reports);
                 Assert.All(reports, r => Assert.True(File.Exists(r), r));
