@@ -456,9 +456,7 @@ namespace HRGGrouperc
         {
             List<string> usage = new List<string>();
 
-            // The dash before i is an en dash, not a hyphen, so copying this line literally gives
-            // an argument the parser rejects.
-            usage.Add("HRGGrouperc.exe –i <Input File> -o <Output File> -d <RecordDefinition File> -l <Grouping Logic> [-h] [-t] [-v] [-?]");
+            usage.Add("HRGGrouperc.exe -i <Input File> -o <Output File> -d <RecordDefinition File> -l <Grouping Logic> [-h] [-t] [-v] [-?]");
             usage.Add("Command line parameters:");
             usage.Add("-i The path and filename of the input file.");
             usage.Add("-o The path and filename of the output file.");

@@ -88,6 +88,7 @@ namespace Tests
             var (code, text) = Main("-?");
             Assert.Equal(0, code);
             Assert.Contains("The available values are: SPELL,EPISODE", text);
+            Assert.Contains("HRGGrouperc.exe -i <Input File> -o", text);
         }
 
         [Theory]
