@@ -514,7 +514,9 @@ namespace Obtanix.Grouper.Batch
                 string[] data = CsvReader.SplitText(rawData, ',', '"', true).ToArray();
                 // A row with too few fields for the sort keys gets the missing ones blank.
                 if (data.Length <= maxSortCol)
+                {
                     data = data.Concat(Enumerable.Repeat("", maxSortCol + 1 - data.Length)).ToArray();
+                }
                 {
                     rtn = new Sorting(); 
                     rtn.data = rawData;
