@@ -138,17 +138,7 @@ namespace SingleSpellGUI.Controllers
             {
                 foreach (SingleEpisodeVM episode in _model.Session.SubProcesses)
                 {
-                    foreach (SingleSpellFieldVM inputField in episode.InputFields)
-                    {
-                        inputField.PropertyChanged -= DescriptionPropertyChanged;
-                        inputField.PropertyChanged -= InputOnPropertyChanged;
-                        inputField.PropertyValueChanged -= Input_PropertyValueChanged;
-                    }
-
-                    foreach (SingleSpellFieldVM outputField in episode.OutputEpisodeFields)
-                    {
-                        outputField.PropertyChanged -= DescriptionPropertyChanged;
-                    }
+                    Unhook(episode);
                 }
 
                 foreach (SingleSpellFieldVM field in _model.Session.OutputSpellFields)
@@ -170,6 +160,24 @@ namespace SingleSpellGUI.Controllers
                 Settings.Default.Save();
             }
             _disposed = true;
+        }
+
+        /// <summary>
+        /// Detaches the handlers that the collection event and AddToField attach to an episode's fields.
+        /// </summary>
+        private void Unhook(SingleEpisodeVM episode)
+        {
+            foreach (SingleSpellFieldVM inputField in episode.InputFields)
+            {
+                inputField.PropertyChanged -= DescriptionPropertyChanged;
+                inputField.PropertyChanged -= InputOnPropertyChanged;
+                inputField.PropertyValueChanged -= Input_PropertyValueChanged;
+            }
+
+            foreach (SingleSpellFieldVM outputField in episode.OutputEpisodeFields)
+            {
+                outputField.PropertyChanged -= DescriptionPropertyChanged;
+            }
         }
 
         private void Input_PropertyValueChanged(object sender, PropertyValueChangedEventArgs e)
@@ -215,16 +223,7 @@ namespace SingleSpellGUI.Controllers
             {
                 foreach (SingleEpisodeVM singleEpisode in notifyCollectionChangedEventArgs.OldItems)
                 {
-                    foreach (var vm in singleEpisode.InputFields)
-                    {
-                        vm.PropertyChanged -= DescriptionPropertyChanged;
-                        vm.PropertyChanged -= InputOnPropertyChanged;
-                        vm.PropertyValueChanged -= Input_PropertyValueChanged;
-                    }
-                    foreach (var field in singleEpisode.OutputEpisodeFields)
-                    {
-                        field.PropertyChanged -= DescriptionPropertyChanged;
-                    }
+                    Unhook(singleEpisode);
                 }
                 _undoHistory.AddActionHistory("RemoveEpisode", notifyCollectionChangedEventArgs.OldItems.Cast<SingleEpisodeVM>().ToList());
             }
