@@ -479,7 +479,7 @@ namespace Obtanix.Grouper.Batch
                         // Writes the cleaned field values, not the raw line, followed by the
                         // original row number. The merge therefore reads cleaned data, and the
                         // final output holds cleaned values.
-                        sw.WriteLine("{0},{1}", String.Join(",", r.cleanedData.Select(v => v.Contains(",") || v.Contains("\"") ? "\"" + v.Replace("\"", "\"\"") + "\"" : v)), r.row);
+                        sw.WriteLine("{0},{1}", String.Join(",", r.cleanedData.Select(ReportingModule.CsvCell)), r.row);
                     }
 
                 }

@@ -184,7 +184,7 @@ namespace Obtanix.Grouper.Batch
                     {
                         sb.Append(",");
                     }
-                    sb.Append(json[j]);
+                    sb.Append(CsvCell(json[j]));
                     k++;
                 }
                 value = sb.ToString();

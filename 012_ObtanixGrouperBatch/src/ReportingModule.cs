@@ -25,6 +25,15 @@ namespace Obtanix.Grouper.Batch
         /// </summary>
         List<StreamWriter> files = new List<StreamWriter>();
 
+        /// <summary>
+        /// Quotes a value that holds a comma or a quote, doubling its quotes, so that it reads
+        /// back as one CSV cell. Other values are returned as they are.
+        /// </summary>
+        internal static string CsvCell(string value)
+        {
+            return value.Contains(",") || value.Contains("\"") ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
+        }
+
         public bool Reset()
         {
             bool retVal = true;
@@ -355,7 +364,7 @@ namespace Obtanix.Grouper.Batch
                                         if (i != Header.Length - 1 || mySchema.sortkey == null)
                                         {
                                             if (line.Length > 0) line.Append(",");
-                                            line.Append(Header[i]);
+                                            line.Append(CsvCell(Header[i]));
                                         }
                                     }
                                 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Obtanix.Common.CsvReader;
 using Obtanix.Grouper.Batch;
 using Obtanix.Grouper.PluginLoader;
 using Xunit;
@@ -23,8 +24,8 @@ namespace Tests
             {
                 // REC_ID, the only spell input, has no column, so the request's Spell holds only Episodes.
                 var rdf = dir.Write("in.rdf", File.ReadAllText(Path.Combine(GrouperJobTests.Samples, "episodes.rdf")).Replace("REC_ID,Record identifier,1", "REC_ID,Record identifier,"));
-                // Empty lines are not records.
-                var input = dir.Write("in.csv", "E001,81,12,S72.0,I50.0,N18.4,W46.1,K40.1\n\nE002,29,1,J45.0,,,,\n\n");
+                // Empty lines are not records; E002's quoted cell holds a comma.
+                var input = dir.Write("in.csv", "E001,81,12,S72.0,I50.0,N18.4,W46.1,K40.1\n\nE002,29,1,J45.0,\"N18,4\",,,\n\n");
 
                 var (code, text) = GrouperJobTests.Main("-i", input, "-o", Path.Combine(dir.Path, "res.csv"), "-d", rdf, "-l", "EPISODE");
 
@@ -32,9 +33,10 @@ namespace Tests
                 Assert.Contains("Processed 2 records", text);
                 // The "rows" report: RowNo, ClientData after it (no input header), a hidden Weight and
                 // PROC_02, the last input column, read through the RDF.
-                var rows = File.ReadAllLines(Path.Combine(dir.Path, "res_rows.csv")).Select(l => l.Split(',')).ToList();
+                var rows = File.ReadAllLines(Path.Combine(dir.Path, "res_rows.csv")).Select(l => CsvReader.SplitText(l, ',', '"', true).ToArray()).ToList();
                 Assert.Equal(3, rows.Count);
                 Assert.All(rows, r => Assert.Equal(10, r.Length));
+                Assert.Equal("N18,4", rows[2][5]);
                 Assert.Equal(new[] { "LastColumn", "K401", "" }, rows.Select(r => r[9]));
             }
         }
