@@ -364,8 +364,7 @@ namespace RdfGUI
             {
                 FileDialog saveFile = new SaveFileDialog();
                 
-                // CurrentRdf is dereferenced here before the null check on the next lines.
-                if (_model.Session.CurrentRdf.FilePath == Strings.Rdf_NewRdf_FriendlyName)
+                if (_model.Session.CurrentRdf?.FilePath == Strings.Rdf_NewRdf_FriendlyName)
                 {
                     saveFile.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 }

@@ -294,6 +294,7 @@ namespace BatchGUI.Controllers
             _model.Session.BatchProcess.IsProcessing = true;
             //Start batching
             _model.Session.BatchProcess.Percentage = 0;
+            _model.Session.BatchProcess.ErrorRatio = 0;
             _model.Session.BatchProcess.Description = "Starting";
             _model.Session.BatchProcess.Log.Add(Log.GenerateLogString(
                 $"Starting grouping of {_model.Session.CurrentInputFile.FilePath} mode {_model.Session.CurrentDatabase.FullDescription}"));

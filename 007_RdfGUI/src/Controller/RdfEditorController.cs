@@ -599,7 +599,7 @@ namespace RdfGUI.Controller
                         // entries 1 and 2 are required and entries 3 and 4 are optional.
                         for (int i = 0; i < rec.Count; i++)
                         {
-                            AddFieldFromRdf(string.Format(field.format, field.name, i + 1), fieldsToRemove, i < field.array.minSize, true, false);
+                            AddFieldFromRdf(string.Format(field.format, field.name, i + 1), fieldsToRemove, i < field.array.minSize, true, true);
                         }
                     }
                 }

@@ -48,12 +48,14 @@ namespace SharedGUIResources.Controls
                     }
 
                     // Adds through the collection view so a bound source collection gets the new
-                    // item. If the view cannot add, nothing is selected.
+                    // item, and commits the add so the view leaves its pending add. If the view
+                    // cannot add, nothing is selected.
                     IEditableCollectionViewAddNewItem collView = Items;
                     var newSelection = new FileVM(filePaths[0]);
                     if (collView.CanAddNew)
                     {
                         collView.AddNewItem(newSelection);
+                        collView.CommitNew();
                         SelectedItem = newSelection;
                     }
                 }
@@ -121,6 +123,7 @@ namespace SharedGUIResources.Controls
                 if (collView.CanAddNew)
                 {
                     collView.AddNewItem(newSelection);
+                    collView.CommitNew();
                     SelectedItem = newSelection;
                 }
             }
@@ -134,9 +137,9 @@ namespace SharedGUIResources.Controls
                 if (filePaths != null && filePaths.Length > 0)
                 {
                     Text = filePaths[0];
-                    // This selects a new FileVM that is not added to Items, unlike the typed-text
-                    // path.
-                    SelectedItem = new FileVM(filePaths[0]);
+                    // The dropped path is then taken as typed text: an entry with that path is
+                    // selected, or a new one is added to Items and selected.
+                    EditableFileComboBox_LostFocus(this, e);
                 }
             }
         }

@@ -17,8 +17,8 @@ namespace SharedGUIResources.Controls
             for (double i = Minimum; i <= Maximum; i += TickFrequency)
             {
                 // Rounding to the nearest integer before the modulo keeps floating steps such as
-                // 9.9999 from being missed as 10.
-                FormattedText formattedText = new FormattedText(tooManyTicks && ((int)(i + 0.5)) % 10 != 0 ? "·" : i.ToString(),
+                // 9.9999 or -10.0001 from being missed as 10 or -10.
+                FormattedText formattedText = new FormattedText(tooManyTicks && ((int)System.Math.Round(i)) % 10 != 0 ? "·" : i.ToString(),
                     System.Globalization.CultureInfo.CurrentCulture,
                     System.Windows.FlowDirection.LeftToRight,
                     new Typeface("Verdana"),

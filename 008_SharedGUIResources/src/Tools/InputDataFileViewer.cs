@@ -41,10 +41,13 @@ namespace SharedGUIResources.Tools
 
         /// <summary>
         /// Opens the file for viewing. Unless keepFilters is set, the filters become those given
-        /// (none when null). False when the file does not exist.
+        /// (none when null). False when the file does not exist. The previous file is let go
+        /// first, so a file that fails to open leaves no file to page through.
         /// </summary>
         public bool SetFile(string filePath, bool keepFilters, List<ColumnFilter> filters)
         {
+            _filePath = null;
+            _firstLine = null;
             if (!File.Exists(filePath))
             {
                 return false;

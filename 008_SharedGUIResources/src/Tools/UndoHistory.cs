@@ -83,12 +83,14 @@ namespace SharedGUIResources.Tools
             if (_inTransaction)
             {
                 // The group goes in as a single Transaction entry whose Target is the list of its
-                // changes, newest first. Only this step counts against the depth limit.
-                _transactionCache.AddFirst(new ModifyAction()
-                {
-                    ActionType = UndoAction.Transaction,
-                    Target = _undo
-                });
+                // changes, newest first. Only this step counts against the depth limit. A group
+                // with no changes leaves no step.
+                if (_undo.Count > 0)
+                    _transactionCache.AddFirst(new ModifyAction()
+                    {
+                        ActionType = UndoAction.Transaction,
+                        Target = _undo
+                    });
 
                 if (_transactionCache.Count > _historyDepth)
                     _transactionCache.RemoveLast();
@@ -161,15 +163,23 @@ namespace SharedGUIResources.Tools
                 return;
 
             _inOperation = true;
-            var undoitem = _undo.First();
-            if (undoitem != null)
+            // The flag is cleared even when a replayed setter or the callback throws, so later
+            // changes are still recorded.
+            try
             {
-                ExecuteAction(undoitem, false);
+                var undoitem = _undo.First();
+                if (undoitem != null)
+                {
+                    ExecuteAction(undoitem, false);
 
-                _redo.AddFirst(undoitem);
-                _undo.RemoveFirst();
+                    _redo.AddFirst(undoitem);
+                    _undo.RemoveFirst();
+                }
             }
-            _inOperation = false;
+            finally
+            {
+                _inOperation = false;
+            }
         }
 
         public void Redo()
@@ -178,15 +188,21 @@ namespace SharedGUIResources.Tools
                 return;
 
             _inOperation = true;
-            var redoitem = _redo.First();
-            if (redoitem != null)
+            try
             {
-                ExecuteAction(redoitem,true);
+                var redoitem = _redo.First();
+                if (redoitem != null)
+                {
+                    ExecuteAction(redoitem,true);
 
-                _undo.AddFirst(redoitem);
-                _redo.RemoveFirst();
+                    _undo.AddFirst(redoitem);
+                    _redo.RemoveFirst();
+                }
             }
-            _inOperation = false;
+            finally
+            {
+                _inOperation = false;
+            }
         }
 
         public void Clear()

@@ -1834,9 +1834,9 @@ namespace SingleSpellGUI.Controllers
         }
 
         /// <summary>
-        /// A value with a comma or a newline is quoted, and newlines become ";", so a two-line
-        /// value "A" and "B" is written as "A;B" in quotes. Null is returned as null and writes
-        /// nothing.
+        /// A value with a comma or a newline is quoted, with its quotes doubled, and newlines
+        /// become ";", so a two-line value "A" and "B" is written as "A;B" in quotes. Null is
+        /// returned as null and writes nothing.
         /// </summary>
         public string EscapeField(string value)
         {
@@ -1854,7 +1854,7 @@ namespace SingleSpellGUI.Controllers
 
             if (wrap)
             {
-                return "\"" + value + "\"";
+                return "\"" + value.Replace("\"", "\"\"") + "\"";
             }
 
             return value;

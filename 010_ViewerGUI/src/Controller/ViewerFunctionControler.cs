@@ -216,7 +216,7 @@ namespace ViewerGUI.Controller
             _model.SampleLines.Clear();
             if (value == null) { return; }
             _model.Session.Log.Add(Log.GenerateLogString(string.Format(Strings.Log_ChangedDatafile, value.FilePath)));
-	        // Exceptions from SetFile are swallowed. The header setup and the page load below
+	        // A failed or throwing SetFile is reported. The header setup and the page load below
 	        // still run.
 	        try
 	        {
@@ -237,9 +237,9 @@ namespace ViewerGUI.Controller
 					MessageBox.Show("Unable to load file");
 				}
 			}
-	        catch (Exception)
+	        catch (Exception ex)
 	        {
-				//Skip this step
+				MessageBox.Show("Unable to load file: " + ex.Message);
 	        }
 			//If the rdf wasn't selected by the user then use file headers instead
 	        if (_model.Session.CurrentRdf == null)
@@ -419,9 +419,9 @@ namespace ViewerGUI.Controller
 			// clears it.
 			Application.Current.Dispatcher.InvokeAsync(new Action(() =>
 			{
-				// A null input removes the filter. An empty string still adds one, whose pattern
-				// "^$" matches only empty cells.
-				if (_model.FilterInput == null)
+				// A null or empty input removes the filter; StartEditFilter sets an empty string for
+				// a column with none.
+				if (string.IsNullOrEmpty(_model.FilterInput))
 			    {
 					//remove the filter if it exists
 				    var filter = _reader.GetFilter().FirstOrDefault(t => t.ColumnIndex == _model.FilterColumn);
