@@ -113,7 +113,7 @@ namespace HRGGrouperc
             {
 
                 // On failure arguments are still parsed so errors are printed, but usageonly
-                // forces a usage-only exit.
+                // forces a usage-only exit, with code 12 unless an argument error overwrites it.
                 if (pm.Initialise(Pluginfolder, Datafolder) == true)
                 {
                     batch.setPluginManager(pm, Datafolder);
@@ -123,6 +123,7 @@ namespace HRGGrouperc
                 {
                     Console.WriteLine("{0}: {1}", DateTime.Now, String.IsNullOrEmpty(pm.LastError) ? "" : pm.LastError);
                     usageonly = true;
+                    returnvalue = 12;
                 }
 
                 // Every argument is parsed before any validation, so several errors can print in

@@ -265,7 +265,7 @@ namespace Obtanix.Common.CsvReader
 					if (quotes > 2)
 					{
 						quotes -= 2;
-						fieldBuffer.Append("\"");
+						fieldBuffer.Append(quoteCharacter);
 					}
 					continue;
 				}

@@ -143,6 +143,9 @@ namespace Obtanix.Grouper.Batch
             TariffVersion = "";
             PluginVersion = "";
             BatchVersion = "";
+
+            MaxRamSort = 0;
+            MaxRamMerge = 0;
         }
 
         /// <summary>
@@ -638,16 +641,16 @@ namespace Obtanix.Grouper.Batch
                                 continue;
 
                             string jsonInput = "";
-                            // GenerateJSON is retried with a doubled buffer capacity whenever it
-                            // throws. The loop ends only once a non-empty string comes back, so an
-                            // exception that doubling cannot cure would repeat here without end.
+                            // GenerateJSON is retried with a doubled buffer capacity whenever the
+                            // buffer could not grow. Any other exception reaches the outer catch,
+                            // which reports it.
                             do
                             {
                                 try
                                 {
                                     jsonInput = GenerateJSON(jsonString, currentPayload);
                                 }
-                                catch (Exception)
+                                catch (OutOfMemoryException)
                                 {
                                     jsonString.Capacity *= 2;
                                 }
@@ -728,8 +731,9 @@ namespace Obtanix.Grouper.Batch
                                 {
                                     try
                                     {
-                                        RAMCounter = new PerformanceCounter("Memory", "Available MBytes");
-                                        ram = RAMCounter.NextValue();
+                                        // Each counter is disposed once read, so none pile up.
+                                        using (RAMCounter = new PerformanceCounter("Memory", "Available MBytes"))
+                                            ram = RAMCounter.NextValue();
                                     }
                                     catch (Exception)
                                     {
@@ -1753,6 +1757,14 @@ namespace Obtanix.Grouper.Batch
                     }
                 }
             }
+            else
+            {
+                // Schemas loaded by an earlier call or by setLogic are listed as they are.
+                foreach (Schema schema in pluginSchemas.schemas)
+                {
+                    logics.Add(schema.name);
+                }
+            }
 
             return logics;
         }
@@ -1767,10 +1779,11 @@ namespace Obtanix.Grouper.Batch
             bool ret = false;
             logic = l;
 
-            // Override everything as we know we need an explicit logic
+            // Override everything as we know we need an explicit logic. A plugin selected by the
+            // caller is the only one eligible.
             if (pluginSchemas == null)
             {
-                List<PluginManager.PluginElement> eligible = pm.ListPlugins();
+                List<PluginManager.PluginElement> eligible = pmElement != null ? new List<PluginManager.PluginElement> { pmElement } : pm.ListPlugins();
                 if (eligible.Count == 1)
                 {
                     GetPluginSchemas(eligible);

@@ -233,18 +233,20 @@ namespace Obtanix.Grouper.Batch
                                     string index = sp["Index"];
                                     string section = sp["Section"];
 
+                                    bool warning = string.Equals(section, "warning", StringComparison.OrdinalIgnoreCase);
+
                                     // In join mode each error begins with "|" and the list ends
                                     // with one more "|", so two errors read "|e1|e2|" with no
                                     // commas.
-                                    if (f.function == "join")
+                                    if (f.function == "join" && !warning)
                                     {
                                         spellerror.Append("|");
                                     }
 
                                     // first is only set outside join mode, so commas separate
-                                    // entries only there; a warning entry sets nothing, so it adds
-                                    // no comma.
-                                    if (first)
+                                    // entries only there; a warning entry writes nothing, not even
+                                    // a comma.
+                                    if (first && !warning)
                                     {
                                         spellerror.Append(",");
                                     }

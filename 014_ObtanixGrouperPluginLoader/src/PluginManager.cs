@@ -101,7 +101,10 @@ namespace Obtanix.Grouper.PluginLoader
                             if (newDll.LoadGrouperDLL(dllpath.ToString(), pluginDataDir))
                             {
                                 // Add throws on a duplicate plugin name, which the catch below
-                                // turns into a false result.
+                                // turns into a false result. The duplicate is disposed first, so
+                                // its library is freed now.
+                                if (_list.ContainsKey(newDll.GetName()))
+                                    newDll.Dispose();
                                 _list.Add(newDll.GetName(), newDll);
                             }
                             else

@@ -158,6 +158,8 @@ namespace Obtanix.Grouper.PluginLoader
                         Dispose();
                         return false;
                     }
+                    // An incompatible library is freed before the throw, as after a failed prepare.
+                    Dispose();
                     throw new Exception("Plugin is not compatible with this version");
                 }
                 // GetLastWin32Error is meaningful here because LoadLibrary is declared with

@@ -78,14 +78,15 @@ namespace Obtanix.Grouper.RdfMapping
 
             foreach (var loadedPlugin in _maps)
             {
+                // In exact mode the first valid schema wins, in whichever plugin it is found.
+                if (exactMatch && bestPlugin != null)
+                    break;
+
                 var schemas = loadedPlugin.Value.schemas;
                 if (schemas != null)
                 {
                     foreach (var schema in schemas)
                     {
-                        // In exact mode the first valid schema wins, but break only leaves the
-                        // schema loop, so a valid schema in a later plugin overwrites the earlier
-                        // result.
                         if (exactMatch)
                         {
                             if (IsRdfValidForAlgorithm(fieldNames, loadedPlugin.Key, schema.name))

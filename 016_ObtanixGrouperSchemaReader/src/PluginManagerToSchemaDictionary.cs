@@ -37,8 +37,10 @@ namespace Obtanix.Grouper.SchemaReader
                     {
                         Schema schema = Schema.Parse(schemaString.ToString());
                         // Keys are plugin names only, so two versions of the same plugin would
-                        // throw on Add.
-                        returnDictionary.Add(element.Name, schema);
+                        // throw on Add. A schema in no recognised format parses to null and is
+                        // left out too.
+                        if (schema != null)
+                            returnDictionary.Add(element.Name, schema);
                     }
                 }
             }

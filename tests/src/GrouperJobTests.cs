@@ -113,6 +113,27 @@ namespace Tests
                 Assert.Equal(expected, Main(paths).code);
             }
         }
+
+        [Fact]
+        public void WithoutItsPluginsItExitsWithAnError()
+        {
+            using (var dir = new TempDir())
+            {
+                // The grouper alone, beside no Plugins folder, with well-formed arguments.
+                foreach (var file in Directory.GetFiles(Bin))
+                {
+                    File.Copy(file, Path.Combine(dir.Path, Path.GetFileName(file)));
+                }
+                var start = new System.Diagnostics.ProcessStartInfo("mono", $"\"{Path.Combine(dir.Path, "HRGGrouperc.exe")}\" -i \"{Path.Combine(Samples, "input.csv")}\" " +
+                    $"-o \"{Path.Combine(dir.Path, "out.csv")}\" -d \"{Path.Combine(Samples, "sample.rdf")}\" -l SPELL -h") { UseShellExecute = false, RedirectStandardOutput = true };
+                using (var grouper = System.Diagnostics.Process.Start(start))
+                {
+                    var text = grouper.StandardOutput.ReadToEnd();
+                    grouper.WaitForExit();
+                    Assert.True(grouper.ExitCode == 12, text);
+                }
+            }
+        }
     }
 
     public class PluginLoadingTests
@@ -129,6 +150,19 @@ namespace Tests
                     Assert.True(plugins.Initialise(Path.Combine(dir.Path, "Plugins"), Path.Combine(GrouperJobTests.Bin, "PluginData")), plugins.LastError);
                     Assert.Equal(new[] { "SampleGrouper" }, plugins.ListPlugins().Select(p => p.Name));
                 }
+            }
+        }
+
+        [Fact]
+        public void LogicsAreListedAgainOnceLoaded()
+        {
+            using (var plugins = GrouperJobTests.Plugins())
+            {
+                var batch = new BatchProcessor();
+                batch.setPluginManager(plugins, plugins.GetPluginDataDir());
+                Assert.Equal(new[] { "SPELL", "EPISODE" }, batch.getLogic());
+                Assert.True(batch.setLogic("SPELL"));
+                Assert.Equal(new[] { "SPELL", "EPISODE" }, batch.getLogic());
             }
         }
 

@@ -65,9 +65,9 @@ namespace Obtanix.Grouper.RdfMapping.PluginLoader
                     // lines loses its line break.
                     myStr.Append(lline);
                 }
-                // JSON text of "null" makes this return true with null mappings.
+                // An empty file or JSON text of "null" gives null mappings, which is a failure.
                 mappings = JsonConvert.DeserializeObject<Modes>(myStr.ToString());
-                return true;
+                return mappings != null;
             }
             catch (Exception ex)
             {
