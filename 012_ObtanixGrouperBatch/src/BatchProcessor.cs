@@ -1748,18 +1748,13 @@ namespace Obtanix.Grouper.Batch
                 List<PluginManager.PluginElement> eligible = pm.ListPlugins();
                 if (eligible.Count == 1)
                 {
-                    if (GetPluginSchemas(eligible))
-                    {
-                        foreach (Schema schema in pluginSchemas.schemas)
-                        {
-                            logics.Add(schema.name);
-                        }
-                    }
+                    GetPluginSchemas(eligible);
                 }
             }
-            else
+
+            // Schemas loaded by an earlier call or by setLogic are listed too.
+            if (pluginSchemas != null)
             {
-                // Schemas loaded by an earlier call or by setLogic are listed as they are.
                 foreach (Schema schema in pluginSchemas.schemas)
                 {
                     logics.Add(schema.name);
