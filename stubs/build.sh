@@ -2,7 +2,7 @@
 # stubs/build.sh DIR [DIR...]
 #
 # Builds the plain stand-ins in stubs/ (not the real native parts) and lays them out
-# beside a built grouper executable, e.g. 006_HRGGrouperc/bin/Debug:
+# beside a built grouper executable, e.g. HRGGrouperc/bin/Debug:
 #   DIR/libkernel32.so + DIR/Obtanix.Grouper.PluginLoader.dll.config   stand-in for kernel32.dll
 #   DIR/Plugins/plugins.txt + DIR/Plugins/SampleGrouper_x64.dll        stand-in grouping plug-in
 #   DIR/PluginData/SampleGrouper/                                      its data (plain and .enc)
@@ -11,7 +11,7 @@
 set -e
 
 if [ $# -lt 1 ]; then
-    echo "usage: $0 DIR [DIR...]   (e.g. 006_HRGGrouperc/bin/Debug)" >&2
+    echo "usage: $0 DIR [DIR...]   (e.g. HRGGrouperc/bin/Debug)" >&2
     exit 2
 fi
 
