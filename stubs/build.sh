@@ -26,8 +26,8 @@ gcc -shared -fPIC -O2 -Wall -o "$build/libkernel32.so" "$here/kernel32/kernel32.
 gcc -shared -fPIC -O2 -Wall -o "$build/${name}_x64.dll" "$here/plugin/samplegrouper.c"
 
 # The encrypt tool, then the .enc files with the keys their readers use:
-# reports (012 ReportingModule.GetReport): <name>obtanix
-# DBVersion/Pricing_Version (012 BatchProcessor.GetVersions): <name>ENCRYPTION_KEY_SUFFIX
+# reports (ReportingModule.GetReport): <name>obtanix
+# DBVersion/Pricing_Version (BatchProcessor.GetVersions): <name>ENCRYPTION_KEY_SUFFIX
 dotnet build "$here/EncryptTool/EncryptTool.csproj" -nologo -v q -clp:NoSummary
 encrypt="$here/EncryptTool/bin/Debug/EncryptTool.exe"
 data="$build/PluginData/$name"

@@ -1,7 +1,7 @@
 /*
  * kernel32.c - a plain stand-in for kernel32.dll on Linux.
  *
- * 014 DllHost.cs imports LoadLibrary, GetProcAddress and FreeLibrary from
+ * DllHost.cs imports LoadLibrary, GetProcAddress and FreeLibrary from
  * "kernel32.dll". Under Mono, Obtanix.Grouper.PluginLoader.dll.config maps that
  * name to libkernel32.so (this file, built by stubs/build.sh), and these three
  * functions forward to dlopen, dlsym and dlclose. Nothing else of kernel32 is

@@ -2,17 +2,17 @@
  * samplegrouper.c - a plain stand-in for the native grouping plug-in.
  *
  * This is NOT a real grouping engine. It is a small, self-contained library
- * that speaks the plug-in interface 014 pGrouper.cs binds (cdecl exports,
+ * that speaks the plug-in interface pGrouper.cs binds (cdecl exports,
  * interface version 11, protocol "JSON") so that the command-line grouper and
  * the tools can run end to end on Linux. Built by stubs/build.sh as
  * Plugins/SampleGrouper_x64.dll (an ELF shared object; the name ending is what
- * 014 PluginManager asks for).
+ * PluginManager asks for).
  *
  * What it does:
  * - CS_Prepare(dir) reads grouptable.csv from PluginData/SampleGrouper/:
  *   kind (D diagnosis / P procedure), code prefix, group, weight, cc flag, text.
  * - CS_Process(version, payload, buf, size) parses the payload JSON built by
- *   012 BatchProcessor.GenerateJSON or 009 SpellToPayload:
+ *   BatchProcessor.GenerateJSON or SpellToPayload:
  *     {"Group":"<mode>","Spell":{"SpellId":"..","Episodes":[{"Age":"..",
  *      "Days":"..","EpisodeNo":"..","Diagnosis":[..],"Procedure":[..]}]}}
  *   and groups each episode: the primary diagnosis (longest prefix in the
@@ -528,7 +528,7 @@ static void group_payload(const char *payload, Buf *out)
     "{\"Name\":\"Diagnosis\",\"Type\":\"stringarray\",\"required\":true,\"requiredLimit\":1}," \
     "{\"Name\":\"Procedure\",\"Type\":\"stringarray\"}"
 
-/* SpellId has a default: the single-spell tool (009) shows no spell input but "Id" and sends the others with their default. */
+/* SpellId has a default: the single-spell tool (SingleSpellGUI) shows no spell input but "Id" and sends the others with their default. */
 static const char *schema_json =
     "{\"SchemaHeader\":{\"Format\":\"SpellEpisode\",\"Name\":\"" PLUGIN_NAME "\"},"
     "\"SpellEpisode\":{\"Modes\":["

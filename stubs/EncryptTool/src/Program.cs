@@ -1,6 +1,6 @@
 // EncryptTool: a small build-time tool for the plain stand-in data in stubs/data.
-// It writes the ".enc" files that 011 EncryptedCsvReader decrypts: BlowFish (BouncyCastle's
-// BlowfishEngine) in ECB over the whole file, with the NonStandard convention of 011 BlowFish.cs
+// It writes the ".enc" files that EncryptedCsvReader decrypts: BlowFish (BouncyCastle's
+// BlowfishEngine) in ECB over the whole file, with the NonStandard convention of BlowFish.cs
 // (each 4-byte half of a block is byte-reversed before and after the engine), the key being the
 // ASCII bytes given. The reader stops a 4096-byte chunk at a 0 byte, so the plain text is padded
 // with zero bytes to a multiple of 8; it splits lines at LF only, so CR bytes are dropped.
