@@ -79,7 +79,7 @@ namespace BatchGUI.Controllers
         /// <returns></returns>
         public bool Close(BaseProcessVM item)
         {
-            if (item as BatchSessionVM is BatchSessionVM tmp)
+            if (item is BatchSessionVM tmp)
             {
                 // Any running job is cancelled through its token before the session leaves the
                 // list.
