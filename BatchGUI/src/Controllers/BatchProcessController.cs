@@ -79,11 +79,11 @@ namespace BatchGUI.Controllers
         /// <returns></returns>
         public bool Close(BaseProcessVM item)
         {
-            if (item is BatchSessionVM tmp)
+            if (item is BatchSessionVM session)
             {
                 // Any running job is cancelled through its token before the session leaves the
                 // list.
-                tmp.CancellationSource?.Cancel();
+                session.CancellationSource?.Cancel();
             }
 
             _model.Remove((BatchSessionVM)item);
@@ -102,7 +102,7 @@ namespace BatchGUI.Controllers
         /// <returns></returns>
         public bool CloseAll()
         {
-            foreach (var tmp in _model.OfType<BatchSessionVM>()) tmp.CancellationSource?.Cancel();
+            foreach (var session in _model.OfType<BatchSessionVM>()) session.CancellationSource?.Cancel();
             _model.Clear();
             // The count resets with the list, so the next session is named 1.
             _batchCount = 0;
@@ -128,11 +128,11 @@ namespace BatchGUI.Controllers
         public Page SwitchTo(BaseProcessVM process, BaseSubProcessVM argument, BaseProcessVM switchingFrom)
         {
             //Create a UI for the session
-            if (process is BatchSessionVM tmp)
+            if (process is BatchSessionVM session)
             {
                 // A new page is built on every switch from the dependencies given to SetDatabase.
                 // They are null until SetDatabase has been called.
-                return new Batch(tmp, _mapping, _pluginManager, _schema, _processesManager);
+                return new Batch(session, _mapping, _pluginManager, _schema, _processesManager);
             }
 
             return null;
