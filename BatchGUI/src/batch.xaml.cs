@@ -26,12 +26,12 @@ namespace BatchGUI
     /// </summary>
     public partial class Batch : Page
     {
+        private readonly BatchVM _model;
+        private readonly BatchController _controller;
         /// <summary>
         /// Set when a table rebuild is queued and cleared only at the end of RegenerateRdfTable, so
         /// a burst of UI-changed events produces one rebuild.
         /// </summary>
-        private readonly BatchVM _model;
-        private readonly BatchController _controller;
         private bool _isUpdating;
 
 
