@@ -244,7 +244,7 @@ namespace GUIShell
             {
                 ContentFrame.Navigate(page);
 
-                ExpandReleventTree(item.ProcessMode);
+                ExpandRelevantTree(item.ProcessMode);
 
                 Title = string.Format("{0} - {1}", item.Name, ProductLocalisation.MainWindow_Title);
             }
@@ -435,7 +435,7 @@ namespace GUIShell
             if (process != null)
             {
                 process.IsSelected = true;
-                ExpandReleventTree(process.ProcessMode);
+                ExpandRelevantTree(process.ProcessMode);
             }
         }
 
@@ -528,7 +528,7 @@ namespace GUIShell
         }
 
         // sets isExpanded on a treeview item, called from switchToProcess to make sure the Process is always shown when switching to a child 
-        private void ExpandReleventTree(string process)
+        private void ExpandRelevantTree(string process)
         {
             if (process == Strings.Batch_Process_Name)
 
