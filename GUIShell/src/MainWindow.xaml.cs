@@ -121,10 +121,10 @@ namespace GUIShell
                 // Ready stays false so no workspace can be opened.
                 if (_manager.Initialise("plugins", "pluginData"))
                 {
-                    var plugins = new RdfMapping(_manager.ListPlugins().Select(t => t.Name), "pluginData");
+                    var mapping = new RdfMapping(_manager.ListPlugins().Select(t => t.Name), "pluginData");
                     _schemas = _manager.ReadSpellEpisodeSchema();
 
-                    _controller.SetDatabases(_manager, plugins, _schemas);
+                    _controller.SetDatabases(_manager, mapping, _schemas);
 
                     _vm.DatabaseLoading = false;
                     _vm.Ready = true;
