@@ -553,13 +553,13 @@ namespace GUIShell
         /// </summary>
         private FrameworkElement GetTreeItemFromContextButton(object sender)
         {
-            var scr = sender as MenuItem;
-            if (scr != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                var dots = scr.CommandParameter as ContextMenu;
-                if (dots != null)
+                var contextMenu = menuItem.CommandParameter as ContextMenu;
+                if (contextMenu != null)
                 {
-                    var elem = dots.PlacementTarget as FrameworkElement;
+                    var elem = contextMenu.PlacementTarget as FrameworkElement;
                     if (elem != null)
                     {
                         return elem;
