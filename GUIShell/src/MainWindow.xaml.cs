@@ -271,18 +271,18 @@ namespace GUIShell
         // ---------------------------- MENU EVENTS ----------------------------
         private void MenuItem_CloseSubProcess(object sender, RoutedEventArgs e)
         {
-            var scrProcess = GetTreeItemFromContextButton(sender);
+            var treeItem = GetTreeItemFromContextButton(sender);
 
-            if (scrProcess != null)
-                CloseSubProcess(scrProcess.DataContext as BaseSubProcessVM);
+            if (treeItem != null)
+                CloseSubProcess(treeItem.DataContext as BaseSubProcessVM);
         }
 
         private void MenuItem_NewSubProcess(object sender, RoutedEventArgs e)
         {
-            var scrProcess = GetTreeItemFromContextButton(sender);
+            var treeItem = GetTreeItemFromContextButton(sender);
 
-            if (scrProcess != null)
-                NewSubProcess(scrProcess.DataContext as BaseProcessVM);
+            if (treeItem != null)
+                NewSubProcess(treeItem.DataContext as BaseProcessVM);
         }
 
         // create new from a context menu, a treeview item or a menu button
@@ -294,18 +294,18 @@ namespace GUIShell
                        ?? UIHelpers.TryFindParent<TreeViewItem>(sender as FrameworkElement) //or via its parents
                        ?? sender as FrameworkElement; //finally try to see if the selected object has a data context
 
-            if (item is FrameworkElement scrProcess)
+            if (item is FrameworkElement treeItem)
             {
                 // Category items carry their process name in Tag; process items have no Tag, so
                 // the mode comes from the bound view model.
-                if (scrProcess.Tag == null)
+                if (treeItem.Tag == null)
                 {
-                    var vm = scrProcess.DataContext as BaseProcessVM;
+                    var vm = treeItem.DataContext as BaseProcessVM;
                     if (vm != null) CreateNewProcess(vm.ProcessMode);
                 }
                 else
                 {
-                    CreateNewProcess(scrProcess.Tag.ToString());
+                    CreateNewProcess(treeItem.Tag.ToString());
                 }
 
                 e.Handled = true;
@@ -316,21 +316,21 @@ namespace GUIShell
         private void MenuItem_Open(object sender, RoutedEventArgs e)
         {
             //attempt 2 different ways of obtaining the item
-            var scrProcess = GetTreeItemFromContextButton(sender) ?? UIHelpers.TryFindParent<TreeViewItem>((FrameworkElement) sender);
+            var treeItem = GetTreeItemFromContextButton(sender) ?? UIHelpers.TryFindParent<TreeViewItem>((FrameworkElement) sender);
 
             //sender might not be a treeview item eg on a treeview item under process
-            if (scrProcess == null) scrProcess = sender as FrameworkElement;
+            if (treeItem == null) treeItem = sender as FrameworkElement;
 
-            if (scrProcess != null)
+            if (treeItem != null)
             {
-                if (scrProcess.Tag == null)
+                if (treeItem.Tag == null)
                 {
-                    var vm = scrProcess.DataContext as BaseProcessVM;
+                    var vm = treeItem.DataContext as BaseProcessVM;
                     if (vm != null) OpenForProcess(vm.ProcessMode);
                 }
                 else
                 {
-                    OpenForProcess(scrProcess.Tag.ToString());
+                    OpenForProcess(treeItem.Tag.ToString());
                 }
             }
         }
@@ -353,47 +353,47 @@ namespace GUIShell
         // close one
         private void MenuItem_Close(object sender, RoutedEventArgs e)
         {
-            var scrProcess = GetTreeItemFromContextButton(sender);
+            var treeItem = GetTreeItemFromContextButton(sender);
 
-            if (scrProcess != null)
-                CloseForProcess(scrProcess.DataContext as BaseProcessVM);
+            if (treeItem != null)
+                CloseForProcess(treeItem.DataContext as BaseProcessVM);
         }
 
 
         // call switchto from menu
         private void MenuItem_SwitchTo(object sender, RoutedEventArgs e)
         {
-            var scrProcess = GetTreeItemFromContextButton(sender) ?? sender as FrameworkElement;
+            var treeItem = GetTreeItemFromContextButton(sender) ?? sender as FrameworkElement;
 
-            if (scrProcess != null)
+            if (treeItem != null)
             {
-                if (scrProcess.DataContext is BaseProcessVM item)
+                if (treeItem.DataContext is BaseProcessVM item)
                 {
                     item.IsSelected = true;
                     return;
                 }
 
-                if (scrProcess.DataContext is BaseSubProcessVM subProcess) subProcess.Select();
+                if (treeItem.DataContext is BaseSubProcessVM subProcess) subProcess.Select();
             }
         }
 
         // close all
         private void MenuItem_CloseAll(object sender, RoutedEventArgs e)
         {
-            var scrProcess = GetTreeItemFromContextButton(sender);
+            var treeItem = GetTreeItemFromContextButton(sender);
             string name = null;
 
-            if (scrProcess != null)
+            if (treeItem != null)
             {
-                if (scrProcess.Tag != null)
+                if (treeItem.Tag != null)
                 {
                     // Category tags are localised strings set in XAML, so the cast to string holds
                     // for the category items.
-                    name = (string) scrProcess.Tag;
+                    name = (string) treeItem.Tag;
                 }
                 else
                 {
-                    var selected = scrProcess.DataContext as BaseProcessVM;
+                    var selected = treeItem.DataContext as BaseProcessVM;
                     if (selected != null) name = selected.ProcessMode;
                 }
             }
