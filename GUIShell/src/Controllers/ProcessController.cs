@@ -184,8 +184,7 @@ namespace GUIShell.Controllers {
             IProcessController controller;
 
             if (_databaseReady && _controllers.TryGetValue(process, out controller)) {
-                var types = controller.GetOpenFileTypes();
-                return types;
+                return controller.GetOpenFileTypes();
             }
 
             return null;
@@ -212,8 +211,7 @@ namespace GUIShell.Controllers {
             IProcessController controller;
 
             if (_databaseReady && _controllers.TryGetValue(process, out controller)) {
-                var path = controller.GetSuggestedOpenFolder();
-                return path;
+                return controller.GetSuggestedOpenFolder();
             }
 
             return null;
