@@ -55,8 +55,8 @@ namespace About.Controller
         {
             // This relies on SetDatabase having run first. Otherwise the page gets a null plugin
             // manager and AboutScreen dereferences it. Any other process type yields null.
-            if (process is AboutSessionVM batch)
-                return new AboutGUI.AboutScreen(batch, _pluginManager, _schemas, _applicationPackageVersion);
+            if (process is AboutSessionVM session)
+                return new AboutGUI.AboutScreen(session, _pluginManager, _schemas, _applicationPackageVersion);
             return null;
         }
 
