@@ -54,11 +54,11 @@ namespace AboutGUI
             }
             foreach (var plugin in plugins.ListPlugins())
             {
-                var postcodeVersion = databaseVersionManager.GetPricingVersion(plugin.Name);
+                var pricingVersion = databaseVersionManager.GetPricingVersion(plugin.Name);
                 // A pricing row appears only for plugins that return a non-null pricing version.
-                if (postcodeVersion != null)
+                if (pricingVersion != null)
                 {
-                    this._model.GrouperVersions.Add(new AboutVersionItem() { Name = string.Format("{0} ({1})", Strings.About_Pricing, plugin.Name), Value = postcodeVersion });
+                    this._model.GrouperVersions.Add(new AboutVersionItem() { Name = string.Format("{0} ({1})", Strings.About_Pricing, plugin.Name), Value = pricingVersion });
                 }
             }
 
