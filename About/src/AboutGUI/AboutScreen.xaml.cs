@@ -96,7 +96,7 @@ namespace AboutGUI
             if (url.Contains("@"))
                 url = "mailto:" + url;
             // explorer.exe passes the target to the default handler for its scheme.
-            System.Diagnostics.Process.Start("explorer.exe", $@"{url}");
+            System.Diagnostics.Process.Start("explorer.exe", url);
         }
     }
 }
