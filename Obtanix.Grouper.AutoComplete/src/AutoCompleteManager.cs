@@ -16,15 +16,15 @@ namespace Obtanix.Grouper.AutoComplete
         {
             foreach (var pluginName in pluginTrees.Keys)
             {
-                var trieTree = pluginTrees[pluginName];
+                var trees = pluginTrees[pluginName];
                 // "Procedure" and "Diagnosis" share the same tree instance as "OPCS" and "ICD", so
                 // words added through either name appear under both.
-                if (trieTree.ContainsKey("OPCS"))
-                { trieTree.Add("Procedure", trieTree["OPCS"]); }
-                if (trieTree.ContainsKey("ICD"))
-                { trieTree.Add("Diagnosis", trieTree["ICD"]); }
+                if (trees.ContainsKey("OPCS"))
+                { trees.Add("Procedure", trees["OPCS"]); }
+                if (trees.ContainsKey("ICD"))
+                { trees.Add("Diagnosis", trees["ICD"]); }
                 // The caller's inner dictionary is stored and changed in place, not copied.
-                _pluginTrees.Add(pluginName, trieTree);
+                _pluginTrees.Add(pluginName, trees);
             }
         }
 
