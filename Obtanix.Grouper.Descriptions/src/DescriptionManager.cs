@@ -46,34 +46,34 @@ namespace Obtanix.Grouper.Descriptions
         }
 
         //Load built-in descriptions embedded within the assembly
-        public DescriptionManager(IEnumerable<string> embededDescriptionNamespaces)
+        public DescriptionManager(IEnumerable<string> embeddedDescriptionNamespaces)
         {
-            foreach (string embededDescriptionNamespace in embededDescriptionNamespaces)
+            foreach (string embeddedDescriptionNamespace in embeddedDescriptionNamespaces)
             {
-                bool success = CodeDescriptionReader.LoadEmbeded(embededDescriptionNamespace, out Dictionary<string, Dictionary<string, string>> loadedTree);
+                bool success = CodeDescriptionReader.LoadEmbedded(embeddedDescriptionNamespace, out Dictionary<string, Dictionary<string, string>> loadedTree);
 
                 if (success)
                 {
                     AddTreeAliases(loadedTree);
-                    _pluginTrees.Add(embededDescriptionNamespace, loadedTree);
+                    _pluginTrees.Add(embeddedDescriptionNamespace, loadedTree);
                 }
             }
         }
 
         //Load from single embeded text (Hard coded into the software)
-        public DescriptionManager(string embededDescriptionNamespace)
+        public DescriptionManager(string embeddedDescriptionNamespace)
         {
             // An empty namespace is rejected, but an unknown one only leaves the manager empty, so
             // check IsLoaded afterwards.
-            if (String.IsNullOrEmpty(embededDescriptionNamespace))
+            if (String.IsNullOrEmpty(embeddedDescriptionNamespace))
                 throw new ArgumentException("Invalid namespace for descriptions to load from");
 
-            bool success = CodeDescriptionReader.LoadEmbeded(embededDescriptionNamespace, out Dictionary<string, Dictionary<string, string>> loadedTree);
+            bool success = CodeDescriptionReader.LoadEmbedded(embeddedDescriptionNamespace, out Dictionary<string, Dictionary<string, string>> loadedTree);
 
             if (success)
             {
                 AddTreeAliases(loadedTree);
-                _pluginTrees.Add(embededDescriptionNamespace, loadedTree);
+                _pluginTrees.Add(embeddedDescriptionNamespace, loadedTree);
             }
         }
 

@@ -21,14 +21,14 @@ namespace Obtanix.Grouper.Descriptions.Definitions
         public static DateTime P_2324_DATE = new DateTime(2023, 4, 1);
 
         /// <summary>
-        /// Must be changed together with Resolve and AvailableDefintions when a new year is added.
+        /// Must be changed together with Resolve and AvailableDefinitions when a new year is added.
         /// </summary>
         public static string LATEST = P_2324;   //The latest if none are specified.
 
         /// <summary>
         /// Returns a new list each call, oldest set first.
         /// </summary>
-        public static IList<string> AvailableDefintions()
+        public static IList<string> AvailableDefinitions()
         {
             return new List<string>()
             {

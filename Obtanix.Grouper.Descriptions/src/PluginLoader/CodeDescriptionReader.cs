@@ -11,10 +11,10 @@ namespace Obtanix.Grouper.Descriptions.PluginLoader
         private const string ENCRYPTED_FILE_EXTENSION = ".enc";
 
         //Load a hard coded Code.csv file embedded within the assembly
-        public static bool LoadEmbeded(string embededPath, out Dictionary<string, Dictionary<string, string>> trees)
+        public static bool LoadEmbedded(string embeddedPath, out Dictionary<string, Dictionary<string, string>> trees)
         {
             // The name must be the full manifest resource name, e.g. the Definitions constants.
-            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(embededPath))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(embeddedPath))
             {
                 if (stream != null)
                 {
