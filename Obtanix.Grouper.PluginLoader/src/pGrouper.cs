@@ -24,7 +24,7 @@ namespace Obtanix.Grouper.PluginLoader
 
         private GroupFunction _funcGroup;
         private PrepareFunction _funcPrep;
-        private ProtocolFunction _funcProtocal;
+        private ProtocolFunction _funcProtocol;
         private SchemaFunction _funcGetSchema;
         private DescriptionFunction _funcDescription;
 
@@ -136,19 +136,19 @@ namespace Obtanix.Grouper.PluginLoader
                         // load the main functions
                         _funcPrep = DllHost.LoadFunction<PrepareFunction>(_loadedDll, @"CS_Prepare");
                         _funcGroup = DllHost.LoadFunction<GroupFunction>(_loadedDll, @"CS_Process");
-                        _funcProtocal = DllHost.LoadFunction<ProtocolFunction>(_loadedDll, @"CS_ProtocolFormat");
+                        _funcProtocol = DllHost.LoadFunction<ProtocolFunction>(_loadedDll, @"CS_ProtocolFormat");
                         _funcGetSchema = DllHost.LoadFunction<SchemaFunction>(_loadedDll, @"CS_GetSchema");
                         _funcDescription= DllHost.LoadFunction<DescriptionFunction>(_loadedDll, @"CS_Description");
 
                         // Prep
                         // This folder (DataDirectory) + Grouper name is where we will find mission data
                         // add a trailing slash 
-                        string successfulDir = Path.Combine(DataDirRoot, _GrouperName) + Path.DirectorySeparatorChar + "\0";
+                        string dataDirectory = Path.Combine(DataDirRoot, _GrouperName) + Path.DirectorySeparatorChar + "\0";
                         // The directory passed on is DataDirRoot, then the name, then a separator
                         // and an extra null. For example, root C:\data and name Alpha give
                         // C:\data\Alpha\ followed by the null. An empty name fails before
                         // CS_Prepare is called.
-                        if (!string.IsNullOrEmpty(_GrouperName) && _funcPrep(successfulDir))
+                        if (!string.IsNullOrEmpty(_GrouperName) && _funcPrep(dataDirectory))
                         {
                             _Initialised = true;
                             return true;
@@ -177,7 +177,7 @@ namespace Obtanix.Grouper.PluginLoader
                 return "NotInitalised";
             } else
             {
-                IntPtr intPtr = _funcProtocal();
+                IntPtr intPtr = _funcProtocol();
                 string pStr = Marshal.PtrToStringAnsi(intPtr);
             
                 return pStr;
