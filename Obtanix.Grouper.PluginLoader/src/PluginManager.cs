@@ -40,17 +40,17 @@ namespace Obtanix.Grouper.PluginLoader
         {
             _pluginDir = pluginDir;
             _pluginDataDir = pluginDataDir;
-            var pluginsListDir = Path.Combine(pluginDir, "plugins.txt");
+            var pluginsListPath = Path.Combine(pluginDir, "plugins.txt");
 
-            if (!File.Exists(pluginsListDir))
+            if (!File.Exists(pluginsListPath))
             {
-                LastError = "Could not find " + pluginsListDir + " please check installation.";
+                LastError = "Could not find " + pluginsListPath + " please check installation.";
                 return false;
             }
 
             try
             {
-                using (var sr = new StreamReader(pluginsListDir))
+                using (var sr = new StreamReader(pluginsListPath))
                 {
                     string line;
                     // plugin list file is a line by line, so read til EOF
