@@ -22,8 +22,7 @@ namespace Obtanix.Grouper.PluginLoader
         public static T LoadFunction<T>(IntPtr dll, string name) where T : class
         {
             var address = GetProcAddress(dll, name);
-            var functionPointer = Marshal.GetDelegateForFunctionPointer(address, typeof(T));
-            return functionPointer as T;
+            return Marshal.GetDelegateForFunctionPointer(address, typeof(T)) as T;
         }
     }
 }

@@ -127,7 +127,7 @@ namespace Obtanix.Grouper.PluginLoader
 
         public List<PluginElement> ListPlugins() {
             // Each entry calls into the native library for its protocol and description.
-            var list = _list.Select(item => new PluginElement()
+            return _list.Select(item => new PluginElement()
             {
                 Name = item.Key,
                 VersionMajor = item.Value.GetVersionMjr(),
@@ -136,7 +136,6 @@ namespace Obtanix.Grouper.PluginLoader
                 Description = item.Value.GetDescription()
             })
                 .ToList();
-            return list;
         }   
 
         /// <summary>

@@ -177,10 +177,7 @@ namespace Obtanix.Grouper.PluginLoader
                 return "NotInitalised";
             } else
             {
-                IntPtr intPtr = _funcProtocol();
-                string pStr = Marshal.PtrToStringAnsi(intPtr);
-            
-                return pStr;
+                return Marshal.PtrToStringAnsi(_funcProtocol());
             }
               
         }
