@@ -52,18 +52,18 @@ namespace Obtanix.Grouper.RdfMapping
         /// </summary>
         public int GetRdfFitnessForAlgorithm(IList<string> fieldNames, string selectedPlugin, string selectedAlgorithm)
         {
-            int fitNess = 0;
+            int fitness = 0;
 
             var requiredFields = GetRequiredFields(selectedPlugin, selectedAlgorithm);
             foreach (var requiredField in requiredFields.Where(t => t.rdfIgnore == false))
             {
                 var hasField = fieldNames.Any(t => t.StartsWith(requiredField.name));
                 if (hasField)
-                    fitNess++;
+                    fitness++;
                 else
-                    fitNess--;
+                    fitness--;
             }
-            return fitNess;
+            return fitness;
         }
 
         /// <summary>

@@ -58,15 +58,15 @@ namespace Obtanix.Grouper.RdfMapping.PluginLoader
                 // Every variant, csv included, is read line by line and parsed as JSON; the
                 // extension only decides whether decryption is used.
                 CsvReader csvReader = targetFile.EndsWith(".enc") ? new EncryptedCsvReader(key) : new CsvReader();
-                var myStr = new StringBuilder();
-                foreach (var lline in csvReader.GetFileLines(targetFile, 0))
+                var jsonText = new StringBuilder();
+                foreach (var line in csvReader.GetFileLines(targetFile, 0))
                 {
                     // Lines are joined with no separator, so a JSON string value split across
                     // lines loses its line break.
-                    myStr.Append(lline);
+                    jsonText.Append(line);
                 }
                 // An empty file or JSON text of "null" gives null mappings, which is a failure.
-                mappings = JsonConvert.DeserializeObject<Modes>(myStr.ToString());
+                mappings = JsonConvert.DeserializeObject<Modes>(jsonText.ToString());
                 return mappings != null;
             }
             catch (Exception ex)
