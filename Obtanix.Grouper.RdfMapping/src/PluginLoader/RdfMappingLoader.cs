@@ -69,9 +69,8 @@ namespace Obtanix.Grouper.RdfMapping.PluginLoader
                 mappings = JsonConvert.DeserializeObject<Modes>(jsonText.ToString());
                 return mappings != null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var message = ex.Message;
             }
             return false;
         }
