@@ -36,13 +36,13 @@ namespace Obtanix.Grouper.SchemaReader
             OutputEpisodeFields = GetFields(algorithm.OutputEpisodeFields, FieldDirection.Output, FieldOwner.Episode);
         }
 
-        protected static List<GrouperFieldDefinition> GetFields(dynamic algorithm, FieldDirection direction, FieldOwner owner)
+        protected static List<GrouperFieldDefinition> GetFields(dynamic fieldList, FieldDirection direction, FieldOwner owner)
         {
             var fields = new List<GrouperFieldDefinition>();
 
             // Each element is read both by index, to test whether a key is present, and by member
             // name, so it must support both kinds of access.
-            foreach (dynamic f in algorithm)
+            foreach (dynamic f in fieldList)
             {
                 string defaultValue = "";
                 bool required = false;
