@@ -27,8 +27,7 @@ namespace Obtanix.Grouper.SchemaReader
             dynamic js = JsonConvert.DeserializeObject(jsonString);
 
             // Parse the JObject into the Schema object
-            Schema s = Parse(js);
-            return s;
+            return Parse(js);
         }
 
         /// <summary>
