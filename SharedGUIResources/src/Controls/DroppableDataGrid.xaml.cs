@@ -12,7 +12,7 @@ namespace SharedGUIResources.Controls
     public partial class DroppableDataGrid : DataGrid
     {
         private DataGridColumn _currentColumn;
-        private readonly Style hiLightStyle;
+        private readonly Style _highlightStyle;
         private readonly Dictionary<DataGridColumn, Style> _ownStyles = new Dictionary<DataGridColumn, Style>();
         public bool IsDragging { get; set; }
 
@@ -24,7 +24,7 @@ namespace SharedGUIResources.Controls
 
             // Throws if no resource with this key is reachable from the application, so the grid
             // cannot be built without it.
-            hiLightStyle = Application.Current.FindResource("DataGridHeaderHighlight") as Style;
+            _highlightStyle = Application.Current.FindResource("DataGridHeaderHighlight") as Style;
         }
 
         protected override void OnDragOver(DragEventArgs e)
@@ -52,7 +52,7 @@ namespace SharedGUIResources.Controls
 
             #region highliting code
 
-            DataGridColumn t_dc = null;
+            DataGridColumn targetColumn = null;
             int count = 1;
 
             // A hit on a cell gives its column; only when none is found is a header tried, so
@@ -60,12 +60,12 @@ namespace SharedGUIResources.Controls
             var target = UIHelpers.TryFindFromPoint<DataGridCell>(this, e.GetPosition(this));
 
             if (target != null)
-                t_dc = target.Column;
+                targetColumn = target.Column;
             else
             {
-                var target2 = UIHelpers.TryFindFromPoint<DataGridColumnHeader>(this, e.GetPosition(this));
-                if (target2 != null)
-                    t_dc = target2.Column;
+                var targetHeader = UIHelpers.TryFindFromPoint<DataGridColumnHeader>(this, e.GetPosition(this));
+                if (targetHeader != null)
+                    targetColumn = targetHeader.Column;
             }
 
             // Check to see how many columns we're moving, so we can see what
@@ -80,7 +80,7 @@ namespace SharedGUIResources.Controls
                 count = selectedItems.Count;
 
             // Highlight columns accordingly..
-            if (t_dc != null && t_dc != _currentColumn)
+            if (targetColumn != null && targetColumn != _currentColumn)
             {
                 bool increment = false;
 
@@ -95,16 +95,16 @@ namespace SharedGUIResources.Controls
                     headerStyle = (Style)result;
                 }
 
-                _currentColumn = t_dc;
+                _currentColumn = targetColumn;
                 for (int i = 0; i < Columns.Count; i++)
                 {
                     // Each column's own style is kept before the drag first restyles it.
                     if (!_ownStyles.ContainsKey(Columns[i])) _ownStyles.Add(Columns[i], Columns[i].HeaderStyle);
 
                     // Change the style for the target column
-                    if (t_dc == Columns[i] || (increment && count > 0))
+                    if (targetColumn == Columns[i] || (increment && count > 0))
                     {
-                        Columns[i].HeaderStyle = hiLightStyle;
+                        Columns[i].HeaderStyle = _highlightStyle;
 
                         // Once the target column is found, later columns stay marked until count
                         // reaches zero; columns before the target are always reset.
