@@ -26,7 +26,7 @@ namespace SharedGUIResources.Controls
             PreviewMouseDown += OnPreviewMouseDown;
             MouseUp += DragableDataGrid_MouseUp;
             BeginningEdit += DragableDataGrid_BeginningEdit;
-            RowEditEnding += DragableDataGrid_CellEditEnding;
+            RowEditEnding += DragableDataGrid_RowEditEnding;
             MouseMove += DragableDataGrid_MouseMove;
             Unloaded += DragableDataGrid_Unloaded;
             PreviewDragLeave += DragableDataGrid_PreviewDragLeave;
@@ -179,7 +179,7 @@ namespace SharedGUIResources.Controls
             IsEditing = true;
         }
 
-        private void DragableDataGrid_CellEditEnding(object sender, DataGridRowEditEndingEventArgs e)
+        private void DragableDataGrid_RowEditEnding(object sender, DataGridRowEditEndingEventArgs e)
         {
             IsEditing = false;
         }

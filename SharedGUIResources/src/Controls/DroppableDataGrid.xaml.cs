@@ -166,7 +166,7 @@ namespace SharedGUIResources.Controls
         /// <summary>
         /// Cancels a pending edit on the selected item when it supports IEditableObject.
         /// </summary>
-        private void DragableDataGrid_Unloaded(object sender, RoutedEventArgs e)
+        private void DroppableDataGrid_Unloaded(object sender, RoutedEventArgs e)
         {
             IEditableObject editable = SelectedItem as IEditableObject;
             if (editable != null)
