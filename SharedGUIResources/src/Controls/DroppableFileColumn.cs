@@ -119,7 +119,7 @@ namespace SharedGUIResources.Controls
                 }
 
                 IEditableCollectionViewAddNewItem collView = Items;
-                var newSelection = new FileVM((string)Text);
+                var newSelection = new FileVM(Text);
                 if (collView.CanAddNew)
                 {
                     collView.AddNewItem(newSelection);

@@ -55,8 +55,7 @@ namespace SharedGUIResources.Converters
                         foregroundBrush)
                     { TextAlignment = TextAlignment.Center },
                     new Point(0, 0));
-            var image = new DrawingImage(drawingVisual.Drawing);
-            return image;
+            return new DrawingImage(drawingVisual.Drawing);
         }
 
         public override object ProvideValue(IServiceProvider serviceProvider)
