@@ -10,9 +10,9 @@ namespace SharedGUIResources.Converters
         /// Returns the first non-empty string in order, skipping non-strings. A whitespace-only
         /// string still wins. If there is none, the result is an empty string.
         /// </summary>
-        public object Convert(object[] value, Type targetTypes, object parameter, CultureInfo culture)
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            foreach (var item in value)
+            foreach (var item in values)
             {
                 var tempString = item as string;
                 if (!string.IsNullOrEmpty(tempString))

@@ -13,11 +13,11 @@ namespace SharedGUIResources.Converters
         /// Joins the last N strings of every IList&lt;string&gt; value, one per line, with N taken
         /// from the parameter. A list of 5 with "2" gives its last 2.
         /// </summary>
-        public object Convert(object[] value, Type targetTypes, object parameter, CultureInfo culture)
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             var toTake = 0;
             var output = new StringBuilder();
-            foreach (var item in value)
+            foreach (var item in values)
             {
                 var list = item as IList<string>;
                 if (list != null)
