@@ -41,11 +41,11 @@ namespace SharedGUIResources.Controls
 
         private MessageBoxModel _model = new MessageBoxModel();
 
-        public YesNoDontAskMe(string message, string Title = "Dialog", MessageBoxButton buttons = MessageBoxButton.OK, bool RemindMe = false, string icon = "")
+        public YesNoDontAskMe(string message, string title = "Dialog", MessageBoxButton buttons = MessageBoxButton.OK, bool showRemindMe = false, string icon = "")
         {
-            _model.Title = Title;
+            _model.Title = title;
             _model.Message = message;
-            _model.ShowRemindMe = RemindMe;
+            _model.ShowRemindMe = showRemindMe;
             _model.FaIcon = icon;
             switch (buttons)
             {
@@ -74,7 +74,7 @@ namespace SharedGUIResources.Controls
             InitializeComponent();
 
             // Extra room for the check box row on the fixed-size, non-resizable window.
-            if (RemindMe)
+            if (showRemindMe)
                 this.Height += 20;
 
             // Extra width for the icon column docked on the left.
