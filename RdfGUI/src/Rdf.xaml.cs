@@ -39,7 +39,7 @@ namespace RdfGUI
         private bool _isUpdating;
         private NavigationService _navsvc;
 
-        public Rdf(RdfSessionVM savedSession, PluginManager database, RdfMapping mapping, Dictionary<string, Schema> schema, IProcessesManager _processesManager)
+        public Rdf(RdfSessionVM savedSession, PluginManager database, RdfMapping mapping, Dictionary<string, Schema> schema, IProcessesManager processesManager)
         {
             _model = new RdfVM()
             {
@@ -49,7 +49,7 @@ namespace RdfGUI
             Loaded += OnLoaded;
             InitializeComponent();
             DataContext = _model;
-            _controller = new RdfEditorController( _model , database, mapping, schema, _processesManager);
+            _controller = new RdfEditorController( _model , database, mapping, schema, processesManager);
             _controller.OnInitialised += ControllerOnInitialised;
         }
 
