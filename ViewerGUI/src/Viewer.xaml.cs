@@ -483,14 +483,14 @@ namespace ViewerGUI
         /// <summary>
         /// Get a tree element from a command link
         /// </summary>
-        private FrameworkElement GetTreeItemFromCommand(object commandParamater)
+        private FrameworkElement GetTreeItemFromCommand(object commandParameter)
         {
             //Commands done from a context-menu bring us back a context-menu. The menu is often actually an item - so move to that first
-            if (commandParamater is ContextMenu contextMenu && contextMenu.PlacementTarget is FrameworkElement item)
+            if (commandParameter is ContextMenu contextMenu && contextMenu.PlacementTarget is FrameworkElement item)
                 return item;
 
             //This is the element that metched our command
-            if (commandParamater is FrameworkElement frameworkElement)
+            if (commandParameter is FrameworkElement frameworkElement)
                 return frameworkElement;
 
             // Null makes every caller treat the command as not aimed at a header or row.
