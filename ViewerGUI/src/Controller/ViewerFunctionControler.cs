@@ -440,7 +440,7 @@ namespace ViewerGUI.Controller
 				//update the line count
 			    _model.Pagination.TotalRecords = _reader.LineCount();
 				//save the current filter set so it can be restored simply between batch passes
-			    _model.Session.RestoreFilters = _reader.GetFilter().Select(t => t).ToList();
+			    _model.Session.RestoreFilters = _reader.GetFilter().ToList();
 				//load a new page
 				LoadPageData();
 				//redraw
