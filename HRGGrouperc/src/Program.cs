@@ -355,7 +355,7 @@ namespace HRGGrouperc
                                     {
                                         if (batch.setLogic(logic) == true)
                                         {
-                                            batch.setPackageVerison(HRGGrouperc.Settings1.Default.Application_PackageVersion);
+                                            batch.setPackageVersion(HRGGrouperc.Settings1.Default.Application_PackageVersion);
                                             // Processing runs on this thread, so the Progress
                                             // handler updates lastargs before the check below.
                                             batch.SetConsoleBehaviour();

@@ -1764,7 +1764,7 @@ namespace Obtanix.Grouper.Batch
             return logics;
         }
 
-        public void setPackageVerison(string version)
+        public void setPackageVersion(string version)
         {
             BatchVersion = version;
         }
