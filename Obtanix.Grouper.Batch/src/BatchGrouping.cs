@@ -124,8 +124,8 @@ namespace Obtanix.Grouper.Batch
             sortKey = sKey;
             sortSize = recordlimit;
             outputFile = output;
-            Stopwatch elapted = new Stopwatch();
-            elapted.Start();
+            Stopwatch elapsed = new Stopwatch();
+            elapsed.Start();
 
             try
             {
@@ -213,8 +213,8 @@ namespace Obtanix.Grouper.Batch
                 GC.Collect();
                 _argsP.JobName = "Sort - Merge";
                 _argsP.ProcessedPercentage = 0;
-                Stopwatch elapted = new Stopwatch();
-                elapted.Start();
+                Stopwatch elapsed = new Stopwatch();
+                elapsed.Start();
 
                 // Prepare the first set of records from each file.
                 for(int fileno=0; fileno < files.Count; fileno++)
@@ -353,8 +353,8 @@ namespace Obtanix.Grouper.Batch
         bool Split(StreamReader sr, List<MergeFile> files)
         {
             bool bSuccess = true;
-            Stopwatch elapted = new Stopwatch();
-            elapted.Start();
+            Stopwatch elapsed = new Stopwatch();
+            elapsed.Start();
             List<Sorting> payload = new List<Sorting>();
             if(sortSize == 0)
             {
@@ -441,8 +441,8 @@ namespace Obtanix.Grouper.Batch
 
         void WritePayload(List<Sorting> payload, List<MergeFile> files)
         {
-            Stopwatch elapted = new Stopwatch();
-            elapted.Start();
+            Stopwatch elapsed = new Stopwatch();
+            elapsed.Start();
 
             if (payload.Count > 0)
             {
@@ -567,8 +567,8 @@ namespace Obtanix.Grouper.Batch
 
         long GetNumInputRecords(string input)
         {
-            Stopwatch elapted = new Stopwatch();
-            elapted.Start();
+            Stopwatch elapsed = new Stopwatch();
+            elapsed.Start();
 
             // Counts in an int, so files with more than int.MaxValue lines would overflow.
             int rtc = 0;
