@@ -510,7 +510,7 @@ namespace Obtanix.Grouper.Batch
 
                     bool beginThrottle = true;
                     // speedup
-                    int stepSizeSeconds = 6000;
+                    int stepSizeEpisodes = 6000;
 
                     // This sets the number of episodes per throttling step for each logic name.
                     // Names not listed keep the default of 6000.
@@ -518,25 +518,25 @@ namespace Obtanix.Grouper.Batch
                     {
                         case "APC":
                             {
-                                stepSizeSeconds = 3000;
+                                stepSizeEpisodes = 3000;
                                 break;
                             }
                         case "PCC":
                         case "NCC":
                             {
-                                stepSizeSeconds = 4000;
+                                stepSizeEpisodes = 4000;
                                 break;
                             }
                         case "NAC":
                             {
-                                stepSizeSeconds = 5000;
+                                stepSizeEpisodes = 5000;
                                 break;
                             }
                         case "NRD":
                         case "EM":
                         case "ACC":
                             {
-                                stepSizeSeconds = 6000;
+                                stepSizeEpisodes = 6000;
                                 break;
                             }
                     }
@@ -586,12 +586,12 @@ namespace Obtanix.Grouper.Batch
                                 return false;
                             }
 
-                            // Throttling runs once every stepSizeSeconds episodes. If that step
+                            // Throttling runs once every stepSizeEpisodes episodes. If that step
                             // finished in under a second, the remaining time is either slept or
                             // spread over the progress reports that fell within the step. If the
                             // step took longer, the per-report delay is reduced, but never below
                             // zero.
-                            if (episodesProcessed > (prevCount + stepSizeSeconds))
+                            if (episodesProcessed > (prevCount + stepSizeEpisodes))
                             {
                                 long sleeper = 1000 - TimerStopwatch.ElapsedMilliseconds;
                                 if (sleeper > 0)
