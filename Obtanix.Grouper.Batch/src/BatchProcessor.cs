@@ -845,16 +845,16 @@ namespace Obtanix.Grouper.Batch
             // record. metric is the count of records without an error.
             long metric = argsP.Total - argsP.Errors;
             double metricPercent = (100.0 * metric) / argsP.Total;
-            double headPercent = (100.0 * argsP.Errors) / argsP.Total;
+            double ungroupedPercent = (100.0 * argsP.Errors) / argsP.Total;
 
             metricPercent = Math.Round(metricPercent, 3);
-            headPercent = Math.Round(headPercent, 3);
+            ungroupedPercent = Math.Round(ungroupedPercent, 3);
 
             argsE.Message = string.Format("Time taken {3} Processed {0} records, {1} records grouped ({4:#,0.000}%), {2} records ungrouped ({5:#,0.000}%) ",
                 argsP.Total,
                 metric, argsP.Errors,
                 taken.ToString(@"d\.hh\:mm\:ss"),
-                metricPercent, headPercent);
+                metricPercent, ungroupedPercent);
             argsE.EventTime = DateTime.Now;
             errorHandler?.Invoke(this, argsE);
 
