@@ -1869,8 +1869,8 @@ namespace Obtanix.Grouper.Batch
 
                 try
                 {
-                    System.Reflection.AssemblyName frameworkName = Assembly.GetExecutingAssembly().GetName();
-                    BatchVersion = "Batch=" + frameworkName.Version.ToString();
+                    System.Reflection.AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
+                    BatchVersion = "Batch=" + assemblyName.Version.ToString();
                 }
                 catch (Exception e)
                 {
