@@ -1505,7 +1505,7 @@ namespace Obtanix.Grouper.Batch
                 rdf,
                 progressHandler,
                 cancellor,
-                _stripSortFileHeader == true ? true : (inputFileHeader && outputFileHeaders == false) ? false : false
+                _stripSortFileHeader
                 );
 
             MaxRamSort = sort.MaxRamSort;
