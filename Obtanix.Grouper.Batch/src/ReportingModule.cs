@@ -236,7 +236,7 @@ namespace Obtanix.Grouper.Batch
                 }
                 if (filespec != null)
                 {
-                    string[] lines = ((CsvReader)myReader).GetFileLines(filespec, 0).ToArray();
+                    string[] lines = myReader.GetFileLines(filespec, 0).ToArray();
                     // The lines are joined back together with newlines so the JSON can span
                     // several lines.
                     string json = String.Join("\n", lines);
