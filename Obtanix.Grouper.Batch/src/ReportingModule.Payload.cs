@@ -20,7 +20,7 @@ namespace Obtanix.Grouper.Batch
         {
             bool success = true;
 
-            StringBuilder xx = new StringBuilder(1024 * 32);
+            StringBuilder lineBuilder = new StringBuilder(1024 * 32);
 
             int reportCnt = _reportSchema.reports.Length;
 
@@ -54,7 +54,7 @@ namespace Obtanix.Grouper.Batch
                     // pass.
                     for (int ep = 0; ep < pay.payloads.Count; ep++)
                     {
-                        xx.Clear();
+                        lineBuilder.Clear();
 
                         if (resultsObj.Episodes[ep]["Errors"] != null)
                         {
@@ -98,7 +98,7 @@ namespace Obtanix.Grouper.Batch
                                         // both must list the same reports in the same order.
                                         StreamWriter sw = files[cnt];
 
-                                        xx.Clear();
+                                        lineBuilder.Clear();
 
                                         if (rf.fields != null)
                                         {
@@ -263,7 +263,7 @@ namespace Obtanix.Grouper.Batch
 
                                                     for (int i = 0; i < words.Length; i++)
                                                     {
-                                                        xx.Clear();
+                                                        lineBuilder.Clear();
 
                                                         if (staring)
                                                         {
@@ -281,22 +281,22 @@ namespace Obtanix.Grouper.Batch
                                                                 // and the item then writes no rows.
                                                                 int.TryParse(words[i].Substring(k + 1), out repeat);
 
-                                                                // xx is cleared before each repeat so the rows do
+                                                                // lineBuilder is cleared before each repeat so the rows do
                                                                 // not run into one another.
                                                                 for (int j = 1; j <= repeat; j++)
                                                                 {
-                                                                    xx.Clear();
-                                                                    ReportPayloadFields(rdf, rf, xx, pay, ep, resultsObj, sw, cnt2++, word, jsonObj);
+                                                                    lineBuilder.Clear();
+                                                                    ReportPayloadFields(rdf, rf, lineBuilder, pay, ep, resultsObj, sw, cnt2++, word, jsonObj);
                                                                 }
                                                             }
                                                             else
                                                             {
-                                                                ReportPayloadFields(rdf, rf, xx, pay, ep, resultsObj, sw, cnt2++, words[i], jsonObj);
+                                                                ReportPayloadFields(rdf, rf, lineBuilder, pay, ep, resultsObj, sw, cnt2++, words[i], jsonObj);
                                                             }
                                                         }
                                                         else
                                                         {
-                                                            ReportPayloadFields(rdf, rf, xx, pay, ep, resultsObj, sw, cnt2++, words[i], jsonObj);
+                                                            ReportPayloadFields(rdf, rf, lineBuilder, pay, ep, resultsObj, sw, cnt2++, words[i], jsonObj);
                                                         }
                                                     }
                                                 }
@@ -372,7 +372,7 @@ namespace Obtanix.Grouper.Batch
                                             {
                                                 // Reports without a special type write a single row
                                                 // for the episode, with no row index or word.
-                                                ReportPayloadFields(rdf, rf, xx, pay, ep, resultsObj, sw, -1, null, jsonObj);
+                                                ReportPayloadFields(rdf, rf, lineBuilder, pay, ep, resultsObj, sw, -1, null, jsonObj);
                                             }
                                         }
                                     }
