@@ -228,14 +228,14 @@ namespace Obtanix.Grouper.Batch
                                             if (!string.IsNullOrEmpty(rf.reportType) && rf.reportType.Contains("RowIterator"))
                                             {
                                                 StringBuilder wsb = new StringBuilder();
-                                                bool staring = false;
+                                                bool expandStars = false;
                                                 if (rf.iterator != null)
                                                 {
                                                     foreach (ReportField r1 in rf.iterator)
                                                     {
                                                         if (r1.starExpansion)
                                                         {
-                                                            staring = true;
+                                                            expandStars = true;
                                                         }
                                                         string s1 = GetReportPayloadField(rdf, r1, pay, ep, resultsObj, -1, null, jsonObj);
 
@@ -265,7 +265,7 @@ namespace Obtanix.Grouper.Batch
                                                     {
                                                         lineBuilder.Clear();
 
-                                                        if (staring)
+                                                        if (expandStars)
                                                         {
                                                             // With star expansion, "CODE*3" writes three rows
                                                             // for CODE. The star must sit at index 2 or later,
