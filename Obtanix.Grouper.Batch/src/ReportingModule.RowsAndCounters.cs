@@ -115,12 +115,12 @@ namespace Obtanix.Grouper.Batch
                                 string[] saExp = saVal.Split('*');
                                 if (saExp.Length == 2)
                                 {
-                                    int DS = 0;
-                                    Int32.TryParse(saExp[1], out DS);
+                                    int repeat = 0;
+                                    Int32.TryParse(saExp[1], out repeat);
                                     // "X*3" writes X three times, e.g. "A*2,B" fills three slots
                                     // as A,A,B. A count that does not parse becomes 0 and adds
                                     // nothing.
-                                    for (int d = 0; d < DS; d++)
+                                    for (int d = 0; d < repeat; d++)
                                     {
                                         if (i < rf.maxFields)
                                         {
@@ -205,9 +205,9 @@ namespace Obtanix.Grouper.Batch
                                         string[] saExp = saVal.Split(new char[] { '*' });
                                         if (saExp.Length == 2)
                                         {
-                                            int DS = 0;
-                                            Int32.TryParse(saExp[1], out DS);
-                                            count += DS;
+                                            int repeat = 0;
+                                            Int32.TryParse(saExp[1], out repeat);
+                                            count += repeat;
                                         }
                                         else
                                             count = count + 1;
