@@ -235,7 +235,7 @@ namespace Obtanix.Grouper.Batch
                             // rf.value is either a bare threshold such as "0", or
                             // "threshold:whenTrue:whenFalse" such as "0:Y:N". Any other number of
                             // parts keeps the defaults: threshold 0 with true/false.
-                            int ContextNo = 0;
+                            int threshold = 0;
                             string True = "true";
                             string False = "false";
                             if(rf.value.Contains(":")){
@@ -243,14 +243,14 @@ namespace Obtanix.Grouper.Batch
                                 if(szParams.Length==3){
                                     True = szParams[1];
                                     False = szParams[2];
-                                    Int32.TryParse(szParams[0], out ContextNo);
+                                    Int32.TryParse(szParams[0], out threshold);
                                 }
                             }
                             else
                                 if (!String.IsNullOrEmpty(rf.value))
-                                    Int32.TryParse(rf.value, out ContextNo);
+                                    Int32.TryParse(rf.value, out threshold);
 
-                            sb.Append((ival > ContextNo) ? True : False);
+                            sb.Append((ival > threshold) ? True : False);
                         }
                         else
                         {
