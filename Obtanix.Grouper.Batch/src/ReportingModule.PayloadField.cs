@@ -169,14 +169,14 @@ namespace Obtanix.Grouper.Batch
             else if (f.name == "ClientData")
             {
                 var sb = new StringBuilder(1024);
-                var json = pay.payloads[payk];
-                var tmp = json.Length;
+                var row = pay.payloads[payk];
+                var columnCount = row.Length;
                 var k = 0;
-                for (var j = 0; j < tmp; j++)
+                for (var j = 0; j < columnCount; j++)
                 {
                     // When the schema has a sort key, the last column of the row is skipped, so a
                     // row "a","b","k" comes out as "a,b".
-                    if (j == tmp - 1 && _schema.sortkey != null)
+                    if (j == columnCount - 1 && _schema.sortkey != null)
                     {
                         continue;
                     }
@@ -184,7 +184,7 @@ namespace Obtanix.Grouper.Batch
                     {
                         sb.Append(",");
                     }
-                    sb.Append(CsvCell(json[j]));
+                    sb.Append(CsvCell(row[j]));
                     k++;
                 }
                 value = sb.ToString();
