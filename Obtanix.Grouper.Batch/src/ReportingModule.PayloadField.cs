@@ -126,8 +126,8 @@ namespace Obtanix.Grouper.Batch
                             // Items are counted only if their text is non-empty after trimming, so
                             // blank or whitespace-only entries across all episodes are not
                             // counted.
-                            string format = string.Format("{0}", s).Trim();
-                            if (!string.IsNullOrEmpty(format))
+                            string text = string.Format("{0}", s).Trim();
+                            if (!string.IsNullOrEmpty(text))
                             {
                                 count++;
                             }
