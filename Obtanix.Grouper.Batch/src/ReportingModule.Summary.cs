@@ -14,7 +14,7 @@ namespace Obtanix.Grouper.Batch
         /// </summary>
         public bool Summary(string BatchVersion, string DBVersion, long episodesProcessed, long episodesErrored, long payloadsProcessed,
             long payloadsErrored, DateTime BatchEndTime, DateTime BatchStartTime, string inputFile,
-            string outputFile, string rdfFile, string tVersion)
+            string outputFile, string rdfFile, string tariffVersion)
         {
             StringBuilder builder = new StringBuilder(1024);
             int numFiles = _reportSchema.reports.Length;
@@ -35,7 +35,7 @@ namespace Obtanix.Grouper.Batch
                             {
                                 ReportSummaryFields(current, builder, file, BatchVersion, DBVersion,
                                     episodesProcessed, episodesErrored, payloadsProcessed, payloadsErrored,
-                                    BatchEndTime, BatchStartTime, inputFile, outputFile, rdfFile, tVersion);
+                                    BatchEndTime, BatchStartTime, inputFile, outputFile, rdfFile, tariffVersion);
                             }
                             break;
 
