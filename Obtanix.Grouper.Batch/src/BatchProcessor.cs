@@ -510,7 +510,7 @@ namespace Obtanix.Grouper.Batch
 
                     bool beginThrottle = true;
                     // speedup
-                    int stepSizeSeconds = 6000;
+                    int stepSizeEpisodes = 6000;
 
                     // This sets the number of episodes per throttling step for each logic name.
                     // Names not listed keep the default of 6000.
@@ -518,25 +518,25 @@ namespace Obtanix.Grouper.Batch
                     {
                         case "APC":
                             {
-                                stepSizeSeconds = 3000;
+                                stepSizeEpisodes = 3000;
                                 break;
                             }
                         case "PCC":
                         case "NCC":
                             {
-                                stepSizeSeconds = 4000;
+                                stepSizeEpisodes = 4000;
                                 break;
                             }
                         case "NAC":
                             {
-                                stepSizeSeconds = 5000;
+                                stepSizeEpisodes = 5000;
                                 break;
                             }
                         case "NRD":
                         case "EM":
                         case "ACC":
                             {
-                                stepSizeSeconds = 6000;
+                                stepSizeEpisodes = 6000;
                                 break;
                             }
                     }
@@ -586,12 +586,12 @@ namespace Obtanix.Grouper.Batch
                                 return false;
                             }
 
-                            // Throttling runs once every stepSizeSeconds episodes. If that step
+                            // Throttling runs once every stepSizeEpisodes episodes. If that step
                             // finished in under a second, the remaining time is either slept or
                             // spread over the progress reports that fell within the step. If the
                             // step took longer, the per-report delay is reduced, but never below
                             // zero.
-                            if (episodesProcessed > (prevCount + stepSizeSeconds))
+                            if (episodesProcessed > (prevCount + stepSizeEpisodes))
                             {
                                 long sleeper = 1000 - TimerStopwatch.ElapsedMilliseconds;
                                 if (sleeper > 0)
@@ -845,16 +845,16 @@ namespace Obtanix.Grouper.Batch
             // record. metric is the count of records without an error.
             long metric = argsP.Total - argsP.Errors;
             double metricPercent = (100.0 * metric) / argsP.Total;
-            double headPercent = (100.0 * argsP.Errors) / argsP.Total;
+            double ungroupedPercent = (100.0 * argsP.Errors) / argsP.Total;
 
             metricPercent = Math.Round(metricPercent, 3);
-            headPercent = Math.Round(headPercent, 3);
+            ungroupedPercent = Math.Round(ungroupedPercent, 3);
 
             argsE.Message = string.Format("Time taken {3} Processed {0} records, {1} records grouped ({4:#,0.000}%), {2} records ungrouped ({5:#,0.000}%) ",
                 argsP.Total,
                 metric, argsP.Errors,
                 taken.ToString(@"d\.hh\:mm\:ss"),
-                metricPercent, headPercent);
+                metricPercent, ungroupedPercent);
             argsE.EventTime = DateTime.Now;
             errorHandler?.Invoke(this, argsE);
 
@@ -1505,7 +1505,7 @@ namespace Obtanix.Grouper.Batch
                 rdf,
                 progressHandler,
                 cancellor,
-                _stripSortFileHeader == true ? true : (inputFileHeader && outputFileHeaders == false) ? false : false
+                _stripSortFileHeader
                 );
 
             MaxRamSort = sort.MaxRamSort;
@@ -1764,7 +1764,7 @@ namespace Obtanix.Grouper.Batch
             return logics;
         }
 
-        public void setPackageVerison(string version)
+        public void setPackageVersion(string version)
         {
             BatchVersion = version;
         }
@@ -1869,8 +1869,8 @@ namespace Obtanix.Grouper.Batch
 
                 try
                 {
-                    System.Reflection.AssemblyName frameworkName = Assembly.GetExecutingAssembly().GetName();
-                    BatchVersion = "Batch=" + frameworkName.Version.ToString();
+                    System.Reflection.AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
+                    BatchVersion = "Batch=" + assemblyName.Version.ToString();
                 }
                 catch (Exception e)
                 {
