@@ -49,7 +49,7 @@ namespace Tests
             var session = new SingleSessionVM();
             var controller = Controller(session, _plugins.GetPluginDataDir());
             var first = session.CurrentEpisode;
-            Field(first, "Age").SingleSpellNameOveride = "Patient age";
+            Field(first, "Age").SingleSpellNameOverride = "Patient age";
             Field(first, "Age").ValueFormat = SingleSpellFieldVM.Format.Date;
 
             // A new episode copies the label and format of each field.

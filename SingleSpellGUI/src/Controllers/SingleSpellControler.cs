@@ -830,7 +830,7 @@ namespace SingleSpellGUI.Controllers
                         SortKey = list.Count,
                         Value = field.DefaultValue,
                         Section = field.Owner,
-                        SingleSpellNameOveride = rdfName != null ? rdfName.singleSpellNameOverride : null,
+                        SingleSpellNameOverride = rdfName != null ? rdfName.singleSpellNameOverride : null,
                         ValueFormat = field.IsDate ? SingleSpellFieldVM.Format.Date : field.IsCurrency ? SingleSpellFieldVM.Format.Currency : SingleSpellFieldVM.Format.None,
                         Required = field.Required && (field.RequiredLimit == GrouperFieldDefinition.LIMIT_UNLIMITED || i < field.RequiredLimit),
                         RdfName = rdfName != null ? rdfName.name : "",
@@ -852,7 +852,7 @@ namespace SingleSpellGUI.Controllers
                     Required = field.Required,
                     SortKey = list.Count,
                     Section = field.Owner,
-                    SingleSpellNameOveride = rdfName != null ? rdfName.singleSpellNameOverride : null,
+                    SingleSpellNameOverride = rdfName != null ? rdfName.singleSpellNameOverride : null,
                     ValueFormat =
                         field.IsDate
                             ? SingleSpellFieldVM.Format.Date
@@ -1317,7 +1317,7 @@ namespace SingleSpellGUI.Controllers
                         field.HasWarning = field.HasError = false;
                         // On the spell section, the caption is reset to "Spell Errors" so it does
                         // not show the last error's field list.
-                        field.SingleSpellNameOveride = section == "spell" ? "Spell Errors" : null;
+                        field.SingleSpellNameOverride = section == "spell" ? "Spell Errors" : null;
                         field.ErrorMessage = null;
                         field.NotifyChanged("FriendlyName", null, "FormatFieldForDisplay");
                     } else if (field.FieldName == "Warnings")
@@ -1325,7 +1325,7 @@ namespace SingleSpellGUI.Controllers
                         if (!data.ContainsKey("Errors"))
                         {
                             field.HasWarning = field.HasError = false;
-                            field.SingleSpellNameOveride = null;
+                            field.SingleSpellNameOverride = null;
                             field.ErrorMessage = null;
                         } else
                         {
@@ -1350,7 +1350,7 @@ namespace SingleSpellGUI.Controllers
                             field.HasWarning = found;
                             if (found)
                             {
-                                field.SingleSpellNameOveride = fieldBuilder.ToString();
+                                field.SingleSpellNameOverride = fieldBuilder.ToString();
                                 field.Value = valueBuilder.ToString();
                                 field.ErrorMessage = descriptionBuilder.ToString();
                             } else
@@ -1386,7 +1386,7 @@ namespace SingleSpellGUI.Controllers
                         field.HasError = found;
                         if (found)
                         {
-                            field.SingleSpellNameOveride = fieldBuilder.ToString();
+                            field.SingleSpellNameOverride = fieldBuilder.ToString();
                             field.Value = valueBuilder.ToString();
                             field.ErrorMessage = descriptionBuilder.ToString();
                         } else
@@ -1699,7 +1699,7 @@ namespace SingleSpellGUI.Controllers
                 {
                     FieldName = outputField.FieldName,
                     RdfName = outputField.RdfName,
-                    SingleSpellNameOveride = outputField.SingleSpellNameOveride,
+                    SingleSpellNameOverride = outputField.SingleSpellNameOverride,
                     Index = outputField.Index,
                     ArrayFormat = outputField.ArrayFormat,
                     SortKey = outputField.SortKey

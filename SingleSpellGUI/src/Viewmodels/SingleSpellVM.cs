@@ -65,7 +65,7 @@ namespace SingleSpellGUI.Viewmodels {
         }
 
         /// <summary>
-        /// Changing ArrayFormat, Index or SingleSpellNameOveride's sources here does not raise
+        /// Changing ArrayFormat, Index or SingleSpellNameOverride's sources here does not raise
         /// FriendlyName, so bound displays of the name keep the old text until another name
         /// property changes.
         /// </summary>
@@ -100,11 +100,11 @@ namespace SingleSpellGUI.Viewmodels {
             }
         }
 
-        public string SingleSpellNameOveride {
+        public string SingleSpellNameOverride {
             get { return _ssNameOverride; }
             set {
                 _ssNameOverride = value;
-                NotifyChanged(propertyName: "SingleSpellNameOveride");
+                NotifyChanged(propertyName: "SingleSpellNameOverride");
                 NotifyChanged(propertyName: "FriendlyName");
             }
         }
