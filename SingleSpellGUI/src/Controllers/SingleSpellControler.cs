@@ -1554,7 +1554,7 @@ namespace SingleSpellGUI.Controllers
             if (episodeIndex >= 0 && episodeIndex < _model.Session.SubProcesses.Count)
             {
                 _model.Session.CurrentEpisode = (SingleEpisodeVM)_model.Session.SubProcesses[episodeIndex];
-                if (!_model.Session.SupressEpisodeEvent)
+                if (!_model.Session.SuppressEpisodeEvent)
                 {
                     _model.Session.SubProcesses[episodeIndex].Select();
                     _model.Session.IsExpanded = true;

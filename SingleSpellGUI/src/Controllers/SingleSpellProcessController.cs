@@ -247,9 +247,9 @@ namespace SingleSpellGUI.Controllers
                             // The flag is raised only around this assignment so that moving the
                             // index to match the requested episode does not raise the episode
                             // event; it is lowered straight after.
-                            singleSpellVM.SupressEpisodeEvent = true;
+                            singleSpellVM.SuppressEpisodeEvent = true;
                             singleSpellVM.CurrentEpisodeIndex = i + 1;
-                            singleSpellVM.SupressEpisodeEvent = false;
+                            singleSpellVM.SuppressEpisodeEvent = false;
                             break;
                         }
                     }

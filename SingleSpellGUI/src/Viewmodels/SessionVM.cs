@@ -249,7 +249,7 @@ namespace SingleSpellGUI.Viewmodels
         /// No change notification is raised here, so the flag is for code to read and not for
         /// display bindings.
         /// </summary>
-        public bool SupressEpisodeEvent
+        public bool SuppressEpisodeEvent
         {
             get;
             set;
