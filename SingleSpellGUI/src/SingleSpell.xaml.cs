@@ -626,7 +626,7 @@ namespace SingleSpellGUI
             }
         }
 
-        private static SolidColorBrush dragBush = new SolidColorBrush(Colors.LightBlue);
+        private static SolidColorBrush dragBrush = new SolidColorBrush(Colors.LightBlue);
         private void InputFieldView_Drop(object sender, DragEventArgs e)
         {
             if (!(e.Data.GetData(DataFormats.Text) is string dataString))
@@ -708,7 +708,7 @@ namespace SingleSpellGUI
                     if (sourceModel != null && targetModel != null && targetModel.Index != -1 && sourceModel.RdfName == targetModel.RdfName)
                     {
                         e.Effects = DragDropEffects.Copy;
-                        ((TextBlock)sender).Background = dragBush;
+                        ((TextBlock)sender).Background = dragBrush;
                         e.Handled = true;
                         return;
                     }
