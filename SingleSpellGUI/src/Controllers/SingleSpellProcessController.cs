@@ -232,24 +232,24 @@ namespace SingleSpellGUI.Controllers
         /// <returns>The SingleSpell page to use.</returns>
         public Page SwitchTo(BaseProcessVM process, BaseSubProcessVM argument, BaseProcessVM previousProcessVm)
         {
-            var singleSpellVM = (process as SingleSessionVM);
-            if (singleSpellVM != null)
+            var session = (process as SingleSessionVM);
+            if (session != null)
             {
                 if (argument != null)
                 {
-                    for (var i = 0; i < singleSpellVM.SubProcesses.Count; i++)
+                    for (var i = 0; i < session.SubProcesses.Count; i++)
                     {
                         // Episode indices are one-based while SubProcesses is zero-based, so the
                         // match at position i corresponds to episode i + 1; an episode that is
                         // already current is left alone.
-                        if (singleSpellVM.SubProcesses[i] == argument && singleSpellVM.CurrentEpisodeIndex != i + 1)
+                        if (session.SubProcesses[i] == argument && session.CurrentEpisodeIndex != i + 1)
                         {
                             // The flag is raised only around this assignment so that moving the
                             // index to match the requested episode does not raise the episode
                             // event; it is lowered straight after.
-                            singleSpellVM.SuppressEpisodeEvent = true;
-                            singleSpellVM.CurrentEpisodeIndex = i + 1;
-                            singleSpellVM.SuppressEpisodeEvent = false;
+                            session.SuppressEpisodeEvent = true;
+                            session.CurrentEpisodeIndex = i + 1;
+                            session.SuppressEpisodeEvent = false;
                             break;
                         }
                     }
@@ -264,7 +264,7 @@ namespace SingleSpellGUI.Controllers
 
                 // A fresh page is built on each switch between sessions, sharing this controller's
                 // managers, schema and mapping.
-                return new SingleSpell(singleSpellVM, _pluginManager, _rdfMapping, _descriptionManager,
+                return new SingleSpell(session, _pluginManager, _rdfMapping, _descriptionManager,
                     _autoCompleteManager, _schema, _processesManager);
             }
 
