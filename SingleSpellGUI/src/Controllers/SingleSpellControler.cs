@@ -975,27 +975,27 @@ namespace SingleSpellGUI.Controllers
         {
             if (episode != null)
             {
-                foreach (var field0 in episode.InputFields)
+                foreach (var field in episode.InputFields)
                 {
-                    if (!string.IsNullOrWhiteSpace(field0.Value))
+                    if (!string.IsNullOrWhiteSpace(field.Value))
                     {
-                        field0.Description = _descriptionManager.GetDescription(_model.Session.CurrentDatabase.Plugin,
-                            field0.FieldName, field0.Value);
+                        field.Description = _descriptionManager.GetDescription(_model.Session.CurrentDatabase.Plugin,
+                            field.FieldName, field.Value);
                     } else
                     {
-                        field0.Description = "";
+                        field.Description = "";
                     }
                 }
 
-                foreach (var field0 in episode.OutputEpisodeFields)
+                foreach (var field in episode.OutputEpisodeFields)
                 {
-                    if (!string.IsNullOrWhiteSpace(field0.Value))
+                    if (!string.IsNullOrWhiteSpace(field.Value))
                     {
-                        field0.Description = _descriptionManager.GetDescription(_model.Session.CurrentDatabase.Plugin,
-                            field0.FieldName, field0.Value);
+                        field.Description = _descriptionManager.GetDescription(_model.Session.CurrentDatabase.Plugin,
+                            field.FieldName, field.Value);
                     } else
                     {
-                        field0.Description = "";
+                        field.Description = "";
                     }
                 }
             }
@@ -1042,11 +1042,11 @@ namespace SingleSpellGUI.Controllers
         private bool FailBlankAndConsistencySpell(StringBuilder response, IEnumerable<SingleSpellFieldVM> inputSpell, IEnumerable<SingleEpisodeVM> inputEpisodes)
         {
             bool failed = false;
-            StringBuilder response1 = new StringBuilder(1024);
+            StringBuilder errors = new StringBuilder(1024);
             Dictionary<string, string> spellFirstEpisodeValues = new Dictionary<string, string>();
 
             response.Append("{ \"Success\": false,");
-            response1.Append("\"Errors\": [");
+            errors.Append("\"Errors\": [");
 
             var firstEpisode = inputEpisodes.FirstOrDefault();
 
@@ -1074,34 +1074,34 @@ namespace SingleSpellGUI.Controllers
                         {
                             if (failed)
                             {
-                                response1.Append(",");
+                                errors.Append(",");
                             }
-                            response1.Append("{\"Field\": \"" + field.FieldName + "\",\"Message\": ");
-                            response1.Append("\"is blank\"");
-                            response1.Append(",\"Value\": \"\",\"Index\": \"\",\"Section\":");
+                            errors.Append("{\"Field\": \"" + field.FieldName + "\",\"Message\": ");
+                            errors.Append("\"is blank\"");
+                            errors.Append(",\"Value\": \"\",\"Index\": \"\",\"Section\":");
                             if (field.Section == FieldOwner.Episode)
                             {
-                                response1.Append("\"episode\"}");
+                                errors.Append("\"episode\"}");
                             } else
                             {
-                                response1.Append("\"spell\"}");
+                                errors.Append("\"spell\"}");
                             }
                             failed = true;
                         } else if (spellFirstEpisodeValues[field.RdfName] != value)
                         {
                             if (failed)
                             {
-                                response1.Append(",");
+                                errors.Append(",");
                             }
-                            response1.Append("{\"Field\": \"" + field.FieldName + "\",\"Message\": ");
-                            response1.Append("\"is inconsistent\"");
-                            response1.Append(",\"Value\": \"\",\"Index\": \"\",\"Section\":");
+                            errors.Append("{\"Field\": \"" + field.FieldName + "\",\"Message\": ");
+                            errors.Append("\"is inconsistent\"");
+                            errors.Append(",\"Value\": \"\",\"Index\": \"\",\"Section\":");
                             if (field.Section == FieldOwner.Episode)
                             {
-                                response1.Append("\"episode\"}");
+                                errors.Append("\"episode\"}");
                             } else
                             {
-                                response1.Append("\"spell\"}");
+                                errors.Append("\"spell\"}");
                             }
 
                             failed = true;
@@ -1116,8 +1116,8 @@ namespace SingleSpellGUI.Controllers
 
 
             
-            response1.Append("]");
-            response.Append(response1.ToString());
+            errors.Append("]");
+            response.Append(errors.ToString());
             response.Append(", \"HRG\": \"UZ01Z\", \"Episodes\":[");
             foreach (var episode in inputEpisodes)
             {
@@ -1172,9 +1172,9 @@ namespace SingleSpellGUI.Controllers
                         if (i >= 0 && i < _model.Session.SubProcesses.Count)
                         {
                             ProcessEpisodeErrors(((SingleEpisodeVM)_model.Session.SubProcesses[i]).InputFields, episode as JObject);
-                            foreach (var field0 in ((SingleEpisodeVM)_model.Session.SubProcesses[i]).OutputEpisodeFields)
+                            foreach (var outputField in ((SingleEpisodeVM)_model.Session.SubProcesses[i]).OutputEpisodeFields)
                             {
-                                FormatFieldForDisplay(field0, "episode", episode as JObject);
+                                FormatFieldForDisplay(outputField, "episode", episode as JObject);
                             }
                         }
                         i++;
@@ -1184,23 +1184,23 @@ namespace SingleSpellGUI.Controllers
                     var plugin = _database.GetPlugin(_model.Session.CurrentDatabase.Plugin, _model.Session.CurrentDatabase.VersionMjr);
                     if (plugin != null)
                     {
-                        StringBuilder response1 = new StringBuilder(1024 * (_model.Session.SubProcesses.Count + 1));
+                        StringBuilder pluginResponse = new StringBuilder(1024 * (_model.Session.SubProcesses.Count + 1));
                         var jsonData = SpellToPayload.Create(_model.Session.CurrentDatabase.Algorithm, _model.Session.InputSpellFields, Array.ConvertAll(_model.Session.SubProcesses.ToArray(), t => (SingleEpisodeVM)t));
                         // The plugin writes its JSON reply into the builder. A positive return is
                         // taken as the size the reply needs. The capacity is raised to that and
                         // the call is repeated once, and only a return of 0 counts as success. The
                         // first capacity allows 1024 per episode plus one, so three episodes start
                         // at 4096.
-                        int result = plugin.Group(_model.Session.CurrentDatabase.VersionMnr, jsonData, response1);
+                        int result = plugin.Group(_model.Session.CurrentDatabase.VersionMnr, jsonData, pluginResponse);
                         if (result > 0)
                         {
-                            response1.Capacity = result;
-                            result = plugin.Group(_model.Session.CurrentDatabase.VersionMnr, jsonData, response1);
+                            pluginResponse.Capacity = result;
+                            result = plugin.Group(_model.Session.CurrentDatabase.VersionMnr, jsonData, pluginResponse);
                         }
 
                         if (result == 0)
                         {
-                            JObject output = JObject.Parse(response1.ToString());
+                            JObject output = JObject.Parse(pluginResponse.ToString());
                             if (output != null)
                             {
                                 int i = 0;
@@ -1209,9 +1209,9 @@ namespace SingleSpellGUI.Controllers
                                     if (i >= 0 && i < _model.Session.SubProcesses.Count)
                                     {
                                         ProcessEpisodeErrors(((SingleEpisodeVM) _model.Session.SubProcesses[i]).InputFields, episode as JObject);
-                                        foreach (var field0 in ((SingleEpisodeVM) _model.Session.SubProcesses[i]).OutputEpisodeFields)
+                                        foreach (var outputField in ((SingleEpisodeVM) _model.Session.SubProcesses[i]).OutputEpisodeFields)
                                         {
-                                            FormatFieldForDisplay(field0, "episode", episode as JObject);
+                                            FormatFieldForDisplay(outputField, "episode", episode as JObject);
                                         }
                                     }
                                     i++;
@@ -1266,25 +1266,25 @@ namespace SingleSpellGUI.Controllers
                     {
                         if (error["Field"] != null)
                         {
-                            string field;
-                            if ((field = error["Field"].ToString()).Any())
+                            string fieldName;
+                            if ((fieldName = error["Field"].ToString()).Any())
                             {
                                 int index = -1;
                                 bool indexValid = error["Index"] != null && int.TryParse(error["Index"].ToString(), out index);
-                                foreach (var field0 in inputFields)
+                                foreach (var inputField in inputFields)
                                 {
-                                    if (field0.FieldName == field && field0.Section == FieldOwner.Episode)
+                                    if (inputField.FieldName == fieldName && inputField.Section == FieldOwner.Episode)
                                     {
-                                        if (!indexValid || field0.Index == index)
+                                        if (!indexValid || inputField.Index == index)
                                         {
                                             if (error["Section"] != null && error["Section"].ToString() ==
                                                 "Warning")
                                             {
-                                                field0.HasWarning = true;
+                                                inputField.HasWarning = true;
                                                 break;
                                             }
-                                            field0.HasError = true;
-                                            field0.ErrorMessage = error["Message"].ToString();
+                                            inputField.HasError = true;
+                                            inputField.ErrorMessage = error["Message"].ToString();
                                             break;
                                         }
                                     }
