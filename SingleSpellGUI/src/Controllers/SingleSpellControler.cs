@@ -774,10 +774,10 @@ namespace SingleSpellGUI.Controllers
         /// </summary>
         private void AddField(GrouperFieldDefinition field, ObservableCollection<SingleSpellFieldVM> list, DatabaseVM currentDatabaseVm)
         {
-            var rdfName = _mapping.ResolveToRdfField(currentDatabaseVm.Plugin, currentDatabaseVm.Algorithm,
+            var mappingField = _mapping.ResolveToRdfField(currentDatabaseVm.Plugin, currentDatabaseVm.Algorithm,
                 field.Owner.ToString().ToLower(), field.Direction == FieldDirection.Input, field.Name);
 
-            if(rdfName != null && rdfName.rdfIgnore){
+            if(mappingField != null && mappingField.rdfIgnore){
                 return;
             }
 
@@ -788,13 +788,13 @@ namespace SingleSpellGUI.Controllers
                 // data. With an RDF loaded, it becomes the largest number FormatConverter extracts
                 // from RDF names starting with the mapped name, and at least 1. An RDF whose
                 // largest such number is 12 gives 12 fields.
-                var size = rdfName != null && rdfName.array != null ? rdfName.array.defaultSize : 10;
+                var size = mappingField != null && mappingField.array != null ? mappingField.array.defaultSize : 10;
 
                 //Find the max size from an existing RDF
-                if (_model.Session.CurrentRdfFields.Any() && rdfName != null)
+                if (_model.Session.CurrentRdfFields.Any() && mappingField != null)
                 {
                     size = 1;
-                    foreach (var rdfField in _model.Session.CurrentRdfFields.Where(t => t.FieldName.StartsWith(rdfName.name)))
+                    foreach (var rdfField in _model.Session.CurrentRdfFields.Where(t => t.FieldName.StartsWith(mappingField.name)))
                     {
                         int i;
                         if (FormatConverter.NumberFromStringWithJunk(rdfField.FieldName, out i))
@@ -807,15 +807,15 @@ namespace SingleSpellGUI.Controllers
                     }
                 }
 
-                if (rdfName != null && rdfName.array != null)
+                if (mappingField != null && mappingField.array != null)
                 {
                     var model = new RdfFieldCount()
                     {
                         Count = size,
-                        Min = rdfName.array.minSize,
-                        FieldName = rdfName.name,
+                        Min = mappingField.array.minSize,
+                        FieldName = mappingField.name,
                         Label = field.Name,
-                        Format = rdfName.format,
+                        Format = mappingField.format,
                     };
                     model.PropertyChanged += RdfCount_PropertyChanged;
                     _model.Session.RdfFieldCounts.Add(model);
@@ -830,15 +830,15 @@ namespace SingleSpellGUI.Controllers
                         SortKey = list.Count,
                         Value = field.DefaultValue,
                         Section = field.Owner,
-                        SingleSpellNameOverride = rdfName != null ? rdfName.singleSpellNameOverride : null,
+                        SingleSpellNameOverride = mappingField != null ? mappingField.singleSpellNameOverride : null,
                         ValueFormat = field.IsDate ? SingleSpellFieldVM.Format.Date : field.IsCurrency ? SingleSpellFieldVM.Format.Currency : SingleSpellFieldVM.Format.None,
                         Required = field.Required && (field.RequiredLimit == GrouperFieldDefinition.LIMIT_UNLIMITED || i < field.RequiredLimit),
-                        RdfName = rdfName != null ? rdfName.name : "",
-                        AutoCompleteEnabled = rdfName == null || !rdfName.disableAutocomplete,
+                        RdfName = mappingField != null ? mappingField.name : "",
+                        AutoCompleteEnabled = mappingField == null || !mappingField.disableAutocomplete,
                     };
-                    if (rdfName != null && !string.IsNullOrEmpty(rdfName.format))
+                    if (mappingField != null && !string.IsNullOrEmpty(mappingField.format))
                     {
-                        newField.ArrayFormat = rdfName.format;
+                        newField.ArrayFormat = mappingField.format;
                     }
 
                     list.Add(newField);
@@ -852,7 +852,7 @@ namespace SingleSpellGUI.Controllers
                     Required = field.Required,
                     SortKey = list.Count,
                     Section = field.Owner,
-                    SingleSpellNameOverride = rdfName != null ? rdfName.singleSpellNameOverride : null,
+                    SingleSpellNameOverride = mappingField != null ? mappingField.singleSpellNameOverride : null,
                     ValueFormat =
                         field.IsDate
                             ? SingleSpellFieldVM.Format.Date
@@ -860,8 +860,8 @@ namespace SingleSpellGUI.Controllers
                                 ? SingleSpellFieldVM.Format.Currency
                                 : SingleSpellFieldVM.Format.None,
                     Index = field.Type == "stringarray" ? 0 : -1,
-                    RdfName = rdfName != null ? rdfName.name : "",
-                    AutoCompleteEnabled = rdfName == null || !rdfName.disableAutocomplete,
+                    RdfName = mappingField != null ? mappingField.name : "",
+                    AutoCompleteEnabled = mappingField == null || !mappingField.disableAutocomplete,
 
                 };
                 list.Add(newField);
