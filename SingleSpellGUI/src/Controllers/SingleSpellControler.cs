@@ -692,7 +692,7 @@ namespace SingleSpellGUI.Controllers
                 if (field.FieldName == "DGVP" && field.Value.Contains("+"))
                 {
                     field.Description = _descriptionManager.GetDescription(_model.Session.CurrentDatabase.Plugin,
-                        "Combination", field.Value.ToString());
+                        "Combination", field.Value);
                 } else if (field.Value.Contains(Environment.NewLine))
                 {
                     field.Description = "";
