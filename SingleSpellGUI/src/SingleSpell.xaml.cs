@@ -708,7 +708,7 @@ namespace SingleSpellGUI
                     if (sourceModel != null && targetModel != null && targetModel.Index != -1 && sourceModel.RdfName == targetModel.RdfName)
                     {
                         e.Effects = DragDropEffects.Copy;
-                        ((TextBlock)sender).Background = dragBrush;
+                        targetBox.Background = dragBrush;
                         e.Handled = true;
                         return;
                     }
