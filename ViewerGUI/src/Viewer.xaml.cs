@@ -83,7 +83,7 @@ namespace ViewerGUI
         /// <summary>
         /// Style for highlighting a column because it has a filter applied
         /// </summary>
-        private Style hiLightStyle;
+        private Style _highlightStyle;
 
         #endregion Fields
 
@@ -157,7 +157,7 @@ namespace ViewerGUI
             // Starting the controller here loads the session's files only once the page is shown.
             _controller.Initialise();
             //Find the highlight style for later use
-            hiLightStyle = FilePreviewView.FindResource("FilteredRowStyle") as Style;
+            _highlightStyle = FilePreviewView.FindResource("FilteredRowStyle") as Style;
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace ViewerGUI
                 if (_controller.IsColumnFiltered(i))
                 {
                     FilePreviewView.Columns[i].Header = FilePreviewView.Columns[i].Header; //Refresh the headers on the columns so we can see the filter icon
-                    FilePreviewView.Columns[i].HeaderStyle = hiLightStyle;
+                    FilePreviewView.Columns[i].HeaderStyle = _highlightStyle;
                 }
                 else
                 {
