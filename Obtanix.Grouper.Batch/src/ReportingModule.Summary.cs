@@ -117,7 +117,7 @@ namespace Obtanix.Grouper.Batch
                     }
                 }
             }
-            // This always returns true; the shown code never returns false.
+            // This always returns true.
             return true;
         }
     }
